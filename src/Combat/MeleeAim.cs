@@ -1,0 +1,77 @@
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace Meldador.Combat;
+
+internal static class MeleeAim
+{
+    public static ConfigEntry<bool> MeleeOn;
+
+    public static ConfigEntry<float> MaxPitch;
+
+    /// <summary>
+    /// Searches with mask 13 first. Mask 9 is tried only when the first search finds nothing.
+    /// </summary>
+    internal static bool FindTarget(Humanoid owner, Vector3 pivot, Vector3 fwd, float range, float halfAngle, out Vector3 dir)
+    {
+        dir = default(Vector3);
+        if (owner == null)
+        {
+            return false;
+        }
+        // A forward vector pointing straight up or down has no heading, so no target is sought.
+        Vector3 hFwd = new Vector3(fwd.x, 0f, fwd.z);
+        if (hFwd.sqrMagnitude < 1E-06f)
+        {
+            return false;
+        }
+        hFwd.Normalize();
+        if (FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 13, ref dir))
+        {
+            return true;
+        }
+        return FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 9, ref dir);
+    }
+
+    private static bool FindOnLayer(Humanoid owner, Vector3 pivot, Vector3 fwd, Vector3 hFwd, float range, float halfAngle, int layerMask, ref Vector3 dir)
+    {
+        // The 0.35 radius widens the cast. Candidates are living non-player characters outside the
+        // owner's group, whose hit point lies within halfAngle of the heading in the horizontal
+        // plane.
+        RaycastHit[] array = Physics.SphereCastAll(pivot, 0.35f, fwd, range, layerMask);
+        if (array == null || array.Length == 0)
+        {
+            return false;
+        }
+        bool result = false;
+        float num = float.MaxValue;
+        Vector3 val = default(Vector3);
+        foreach (RaycastHit raycastHit in array)
+        {
+            Collider collider = raycastHit.collider;
+            if (collider == null)
+            {
+                continue;
+            }
+            Character componentInParent = collider.GetComponentInParent<Character>();
+            if (!(componentInParent == null) && !(componentInParent == owner) && !componentInParent.IsDead() && !componentInParent.IsPlayer() && !BaseAI.IsSameGroup(componentInParent, owner) && !(Vector3.Angle(hFwd, new Vector3(raycastHit.point.x - pivot.x, 0f, raycastHit.point.z - pivot.z)) > halfAngle))
+            {
+                // Aims midway between the top and centre points, and the nearest wins. The 0.0001
+                // floor avoids dividing by zero.
+                Vector3 val2 = (componentInParent.GetTopPoint() + componentInParent.GetCenterPoint()) * 0.5f - pivot;
+                float magnitude = val2.magnitude;
+                if (magnitude < num)
+                {
+                    num = magnitude;
+                    val = val2 / Mathf.Max(magnitude, 0.0001f);
+                    result = true;
+                }
+            }
+        }
+        if (result)
+        {
+            dir = val;
+        }
+        return result;
+    }
+}

@@ -1,0 +1,93 @@
+using System.Reflection;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Meldador.Combat;
+
+[HarmonyPatch(typeof(Attack), "GetMeleeAttackDir")]
+internal static class Patch_Attack_GetMeleeAttackDir
+{
+    private static readonly FieldInfo F_character = AccessTools.Field(typeof(Attack), "m_character");
+
+    private static readonly System.Func<Attack, Humanoid> G_character = Fast.Getter<Attack, Humanoid>(F_character);
+
+    private static Humanoid Owner(Attack a)
+    {
+        if (G_character != null)
+        {
+            return G_character(a);
+        }
+        return F_character.GetValue(a) as Humanoid;
+    }
+
+    /// <summary>
+    /// __state keeps the old m_maxYAngle only when it was raised, and -1 otherwise. The Finalizer
+    /// uses it to know whether to restore.
+    /// </summary>
+    private static void Prefix(Attack __instance, out float __state)
+    {
+        __state = -1f;
+        if (!MeleeAim.MeleeOn.Value || MeleeAim.MaxPitch.Value <= 0f)
+        {
+            return;
+        }
+        Humanoid humanoid = Owner(__instance);
+        if (!(humanoid == null) && !(humanoid != Player.m_localPlayer))
+        {
+            float num = MeleeAim.MaxPitch.Value;
+            if (__instance.m_maxYAngle < num)
+            {
+                __state = __instance.m_maxYAngle;
+                __instance.m_maxYAngle = num;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Aims at the nearest valid target in a cone with a half-angle of at least 30 degrees. The
+    /// horizontal heading is kept and only the target's pitch is taken. Pitch is clamped to
+    /// MaxPitch, which is itself capped at 89 degrees.
+    /// </summary>
+    private static void Postfix(Attack __instance, ref Transform originJoint, ref Vector3 attackDir, float __state)
+    {
+        try
+        {
+            if (!MeleeAim.MeleeOn.Value || MeleeAim.MaxPitch.Value <= 0f)
+            {
+                return;
+            }
+            Humanoid humanoid = Owner(__instance);
+            if (!(humanoid == null) && !(humanoid != Player.m_localPlayer) && !(originJoint == null))
+            {
+                Vector3 forward = humanoid.transform.forward;
+                float num = Mathf.Max(30f, __instance.m_attackAngle * 0.5f);
+                if (MeleeAim.FindTarget(humanoid, originJoint.position, forward, __instance.m_attackRange, num, out var dir))
+                {
+                    Vector3 normalized = new Vector3(forward.x, 0f, forward.z).normalized;
+                    // 57.29578 converts radians to degrees. Example: a target 1 m up and 1 m away
+                    // horizontally gives 45 degrees.
+                    float f = Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * 57.29578f;
+                    float num2 = Mathf.Clamp(MeleeAim.MaxPitch.Value, 0f, 89f);
+                    f = Mathf.Clamp(f, 0f - num2, num2);
+                    attackDir = (normalized * Mathf.Cos(f * ((float)System.Math.PI / 180f)) + Vector3.up * Mathf.Sin(f * ((float)System.Math.PI / 180f))).normalized;
+                }
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// Runs even if the original or the Postfix throws, so the raised angle is never left on the
+    /// Attack. The exception is passed on unchanged.
+    /// </summary>
+    private static System.Exception Finalizer(Attack __instance, float __state, System.Exception __exception)
+    {
+        if (__state >= 0f && __instance != null)
+        {
+            __instance.m_maxYAngle = __state;
+        }
+        return __exception;
+    }
+}

@@ -1,0 +1,29 @@
+using HarmonyLib;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Meldador.Farm.Plant
+{
+    /// <summary>
+    /// 심기 — 수확 후 재배치(Replant)용 식물 정보. 식물 프리팹 이름으로 등록된다.
+    /// </summary>
+    internal sealed class ReplantDB
+    {
+        public static readonly Dictionary<string, ReplantDB> Registry =
+            new Dictionary<string, ReplantDB>();
+
+        public string PlantName { get; private set; }
+        public Pickable Pickable { get; private set; }
+
+        public ReplantDB(GameObject plantPrefab)
+        {
+            PlantName = plantPrefab.name;
+            // Uses only the first grown prefab. This throws if the prefab has no Plant component
+            // or m_grownPrefabs is empty.
+            Pickable = plantPrefab.GetComponent<global::Plant>()
+                .m_grownPrefabs[0].GetComponent<Pickable>();
+            // A later plant with the same prefab name replaces the earlier entry.
+            Registry[PlantName] = this;
+        }
+    }
+}
