@@ -9,6 +9,16 @@ internal static class MeleeAim
 
     public static ConfigEntry<float> MaxPitch;
 
+    public static void Init(ConfigFile config, ServerSync sync)
+    {
+        string p = Shared.P("Meldador.Combat", "9. 근접 공격");
+        MeleeOn = config.Bind(p, "사용", true,
+            "근접 공격이 앞쪽 가까운 몬스터의 높이를 따라 위아래로 휘두릅니다(좌우 방향은 그대로). 끄면 바닐라.");
+        MaxPitch = config.Bind(p, "최대 각도(도)", 45f,
+            new ConfigDescription("위아래로 따라가는 최대 각도입니다. 0 = 따라가지 않음.", new AcceptableValueRange<float>(0f, 89f)));
+        sync.Add(MeleeOn, MaxPitch);
+    }
+
     /// <summary>
     /// Searches with mask 13 first. Mask 9 is tried only when the first search finds nothing.
     /// </summary>

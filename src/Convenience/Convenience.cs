@@ -6,9 +6,6 @@ using System.Reflection.Emit;
 using BepInEx.Logging;
 using UnityEngine;
 using HarmonyLib;
-using Meldador.Fishing;
-using Meldador.Configs;
-using Meldador.Status;
 
 namespace Meldador.Convenience
 {

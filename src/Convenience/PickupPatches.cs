@@ -35,7 +35,7 @@ internal static class Patch_InventoryGui_SetupRequirement
         IEnumerable<CodeInstruction> i)
     {
         var list = new List<CodeInstruction>(CraftChests.Replace(
-            i, "InventoryGui.SetupRequirement", craftUses: true));
+            i, "InventoryGui.SetupRequirement", true, false, false, false));
         var sites = 0;
         var site = -1;
         if (M_setText != null && M_intToString != null && M_defer != null) {

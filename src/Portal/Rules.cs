@@ -3,9 +3,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
-using Meldador.Localization;
-using Meldador.State;
-using Meldador.UI;
 
 namespace Meldador.Portal
 {

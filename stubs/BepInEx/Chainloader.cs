@@ -32,7 +32,7 @@ namespace BepInEx.Bootstrap
                 {
                     if (Load(dep.DependencyGUID)) continue;
                     if ((dep.Flags & BepInDependency.DependencyFlags.HardDependency) == 0) continue;
-                    Console.WriteLine("[Error  :BepInEx] " + guid + " is missing its dependency " + dep.DependencyGUID + " and is skipped");
+                    System.Console.WriteLine("[Error  :BepInEx] " + guid + " is missing its dependency " + dep.DependencyGUID + " and is skipped");
                     return false;
                 }
                 done.Add(guid);

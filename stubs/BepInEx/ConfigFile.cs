@@ -69,6 +69,29 @@ namespace BepInEx.Configuration
             "# Acceptable value range: From " + TomlTypeConverter.ToText(MinValue) + " to " + TomlTypeConverter.ToText(MaxValue);
     }
 
+    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    {
+        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
+
+        public T[] AcceptableValues { get; }
+
+        public override object Clamp(object value) =>
+            value is T v && Array.Exists(AcceptableValues, a => a.Equals(v)) ? value : AcceptableValues[0];
+
+        public override string ToDescriptionString() =>
+            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.ToText(v)));
+    }
+
+    /// <summary>A key setting; its text form is the key's name.</summary>
+    public struct KeyboardShortcut
+    {
+        public KeyboardShortcut(UnityEngine.KeyCode mainKey) { MainKey = mainKey; }
+
+        public UnityEngine.KeyCode MainKey { get; }
+
+        public override string ToString() => MainKey.ToString();
+    }
+
     public sealed class SettingChangedEventArgs : EventArgs
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
@@ -249,6 +272,7 @@ namespace BepInEx.Configuration
                 if (type == typeof(string)) return text.Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\\\", "\\");
                 if (type == typeof(bool)) return bool.Parse(text);
                 if (type.IsEnum) return Enum.Parse(type, text, true);
+                if (type == typeof(KeyboardShortcut)) return new KeyboardShortcut((UnityEngine.KeyCode)Enum.Parse(typeof(UnityEngine.KeyCode), text, true));
                 return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             }
             catch (Exception e) when (!(e is FormatException))

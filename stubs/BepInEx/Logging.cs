@@ -14,10 +14,11 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        private void Write(string level, object data) => Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+        private void Write(string level, object data) => System.Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
+        public void LogDebug(object data) => Write("Debug", data);
     }
 }

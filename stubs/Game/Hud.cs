@@ -1,16 +1,31 @@
-// Stand-in for the game's HUD: the build menu and the message display.
-using System;
+// Stand-in for the game's HUD: the build menu, the message display and the windows that take text input.
 using UnityEngine;
 
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_pieceSelectionWindow;
+    public GameObject m_radialMenu;
 
     private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsPieceSelectionVisible() =>
         instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
+
+    public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.activeSelf;
+
+    /// <summary>A piece was picked in the build menu: the menu closes.</summary>
+    public void OnLeftClickPiece()
+    {
+        if (m_pieceSelectionWindow != null) m_pieceSelectionWindow.SetActive(false);
+    }
+}
+
+/// <summary>The build menu panel.</summary>
+public class BuildUi : MonoBehaviour
+{
+    public void Close() => gameObject.SetActive(false);
 }
 
 public class MessageHud : MonoBehaviour
@@ -24,7 +39,41 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
 
     private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool log = false, bool once = false) =>
-        Console.WriteLine("[MessageHud] " + type + ": " + text + (amount != 0 ? " x" + amount : ""));
+        System.Console.WriteLine("[MessageHud] " + type + ": " + text + (amount != 0 ? " x" + amount : ""));
+}
+
+// The windows below are open while their object is active.
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public bool HasFocus() => gameObject.activeInHierarchy;
+}
+
+public class Console : MonoBehaviour
+{
+    public static Console instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.gameObject.activeInHierarchy;
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.gameObject.activeInHierarchy;
+}
+
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.gameObject.activeInHierarchy;
 }

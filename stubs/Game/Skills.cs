@@ -40,7 +40,7 @@ public class Skills : MonoBehaviour
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
-    private Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
+    public Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
 
     /// <summary>The player's skill of that type, created on first use.</summary>
     public Skill GetSkill(SkillType type)
@@ -49,5 +49,15 @@ public class Skills : MonoBehaviour
         var def = m_skills.Find(d => d.m_skill == type);
         if (def == null) return null;
         return m_skillData[type] = new Skill(def);
+    }
+
+    /// <summary>Every skill loses that share of its level (on death).</summary>
+    public void LowerAllSkills(float factor)
+    {
+        foreach (Skill skill in m_skillData.Values)
+        {
+            skill.m_level -= skill.m_level * factor;
+            skill.m_accumulator = 0f;
+        }
     }
 }

@@ -35,6 +35,6 @@ public class ZRoutedRpc
     }
 
     // Each receiver reads a package from its start, as it would after the wire.
-    private static object[] Copy(object[] parameters) =>
+    internal static object[] Copy(object[] parameters) =>
         Array.ConvertAll(parameters, p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p);
 }

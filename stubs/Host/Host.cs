@@ -33,30 +33,50 @@ namespace Host
 
         public static void Start(string configDir)
         {
-            Console.SetOut(new Tee(Console.Out, Output));
+            System.Console.SetOut(new Tee(System.Console.Out, Output));
             Directory.CreateDirectory(configDir);
             Paths.ConfigPath = configDir;
-            CreateWorld();
+            // BepInEx loads the plug-ins as the game starts, before any world exists.
             var dll = Path.Combine(AppContext.BaseDirectory, "Meldador.dll");
             Plugins = Chainloader.LoadPlugins(Assembly.Load(AssemblyName.GetAssemblyName(dll)));
+            CreateWorld(configDir);
+            SpawnPlayer();
         }
 
-        /// <summary>A server session with this machine as the server, and the local player in it.</summary>
-        private static void CreateWorld()
+        /// <summary>A server session with this machine as the server.</summary>
+        private static void CreateWorld(string configDir)
         {
+            PlayerProfile.s_folder = Path.Combine(configDir, "characters");
             ZNet.SetUID(1L);
-            new GameObject("_NetScene").AddComponent<ZNet>();
+            var net = new GameObject("_NetScene");
+            net.AddComponent<ZNet>();
+            net.AddComponent<ZNetScene>();
             ZRoutedRpc.instance = new ZRoutedRpc();
             var main = new GameObject("_GameMain");
             main.AddComponent<Game>().m_playerProfile.m_playerID = 1001L;
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<ObjectDB>();
             main.AddComponent<Hud>();
             main.AddComponent<MessageHud>();
+            new GameObject("_GUI", typeof(RectTransform)).AddComponent<InventoryGui>();
+        }
 
+        /// <summary>The local player, loaded from its character file (a new character from its own first save).</summary>
+        private static void SpawnPlayer()
+        {
             var go = new GameObject("Player");
+            go.AddComponent<ZNetView>();
             var skills = go.AddComponent<Skills>();
             foreach (Skills.SkillType t in Enum.GetValues(typeof(Skills.SkillType)))
                 if (t != Skills.SkillType.None && t != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = t });
-            Player.m_localPlayer = go.AddComponent<Player>();
+            var player = Player.m_localPlayer = go.AddComponent<Player>();
+            if (!Game.instance.GetPlayerProfile().LoadPlayerFromDisk())
+            {
+                var pkg = new ZPackage();
+                player.Save(pkg);
+                player.Load(new ZPackage(pkg.GetArray()));
+            }
+            player.OnSpawned();
         }
 
         public static void Step(int frames, float dt = FrameTime)

@@ -5,9 +5,9 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
+        public static void Log(object message) => System.Console.WriteLine(message);
+        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
     }
 }

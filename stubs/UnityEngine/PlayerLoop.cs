@@ -19,6 +19,7 @@ namespace UnityEngine
         private static bool _sorted = true;
         private static readonly List<(MonoBehaviour owner, IEnumerator routine)> _routines = new List<(MonoBehaviour, IEnumerator)>();
         private static readonly List<(Object obj, float at)> _doomed = new List<(Object, float)>();
+        private static readonly List<Invocation> _invokes = new List<Invocation>();
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
         private static float _fixedAccum;
 
@@ -42,6 +43,7 @@ namespace UnityEngine
             foreach (var b in Live())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Send(b, "Start"); }
             Pass("Update");
+            RunInvokes();
             RunRoutines();
             Pass("LateUpdate");
             Pass("OnGUI");
@@ -142,6 +144,31 @@ namespace UnityEngine
             }
         }
 
+        private sealed class Invocation
+        {
+            public MonoBehaviour owner;
+            public string method;
+            public float at, repeat;
+        }
+
+        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat) =>
+            _invokes.Add(new Invocation { owner = owner, method = method, at = Time.time + time, repeat = repeat });
+
+        internal static void CancelInvokes(MonoBehaviour owner, string method) =>
+            _invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && i.method == method);
+
+        // Invoked methods run by name when their time comes, while the object is active; repeating ones are rescheduled.
+        private static void RunInvokes()
+        {
+            foreach (var i in _invokes.ToArray())
+            {
+                if (i.owner.m_destroyed) { _invokes.Remove(i); continue; }
+                if (i.at > Time.time || !i.owner.gameObject.activeInHierarchy || !_invokes.Contains(i)) continue;
+                if (i.repeat > 0f) i.at += i.repeat; else _invokes.Remove(i);
+                Send(i.owner, i.method);
+            }
+        }
+
         internal static void Destroy(Object obj, float delay)
         {
             if (!ReferenceEquals(obj, null)) _doomed.Add((obj, Time.time + delay));
@@ -168,6 +195,8 @@ namespace UnityEngine
                 else m_roots.Remove(go);
                 go.transform.m_destroyed = true;
                 go.m_destroyed = true;
+                Object.m_live.Remove(go.transform.m_id);
+                Object.m_live.Remove(go.m_id);
                 return;
             }
             if (obj is Behaviour b && b.m_awoken)
@@ -176,9 +205,11 @@ namespace UnityEngine
                 Send(b, "OnDestroy");
                 _behaviours.Remove(b);
                 StopRoutines(b);
+                _invokes.RemoveAll(i => ReferenceEquals(i.owner, b));
             }
             if (obj is Component comp) comp.gameObject.m_components.Remove(comp);
             obj.m_destroyed = true;
+            Object.m_live.Remove(obj.m_id);
         }
     }
 }

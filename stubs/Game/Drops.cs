@@ -1,0 +1,50 @@
+// Stand-in for the game's loot: drop tables and what a character drops on death.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+[Serializable]
+public class DropTable
+{
+    [Serializable]
+    public struct DropData
+    {
+        public GameObject m_item;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    /// <summary>Chance (0..1) that the table drops anything at all.</summary>
+    public float m_dropChance = 1f;
+
+    /// <summary>Every listed item once, or nothing when the chance roll fails.</summary>
+    public List<GameObject> GetDropList()
+    {
+        var list = new List<GameObject>();
+        if (m_dropChance < 1f && UnityEngine.Random.value >= m_dropChance) return list;
+        foreach (DropData d in m_drops)
+            if (d.m_item != null) list.Add(d.m_item);
+        return list;
+    }
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+    [NonSerialized] public Character m_character;
+
+    public void Awake() => m_character = GetComponent<Character>();
+
+    /// <summary>Drops one of each listed prefab where the character died.</summary>
+    public void OnDeath()
+    {
+        foreach (Drop d in m_drops)
+            if (d != null && d.m_prefab != null)
+                Instantiate(d.m_prefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+    }
+}
