@@ -8,6 +8,7 @@ public class Character : MonoBehaviour
 
     public static List<Character> s_characters = new List<Character>();
 
+    public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
     public bool m_tamed;
@@ -80,9 +81,9 @@ public class Character : MonoBehaviour
         return c != null ? c.bounds.center + Vector3.up * c.bounds.extents.y : transform.position + Vector3.up * 2f;
     }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = false)
+    // Only a player has a screen to show messages on.
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = false)
     {
-        if (this == Player.m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, log, false);
     }
 
     /// <summary>A hit: blocked by a humanoid's shield, then taken from health; the AI hears of it, and at 0 the character dies.</summary>

@@ -73,6 +73,11 @@ public class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, log, false);
+    }
     public Skills GetSkills() => m_skills;
     public List<Food> GetFoods() => m_foods;
     public Piece GetHoveringPiece() => m_hoveringPiece;

@@ -1,0 +1,89 @@
+using System.Linq;
+using Meldador.Convenience;
+using UnityEngine;
+using Xunit;
+using static Meldador.Tests.World;
+
+namespace Meldador.Tests
+{
+    [Collection("Host")]
+    public class ConvenienceTests
+    {
+        /// <summary>A hammer whose build table holds one floor piece that costs one wood.</summary>
+        private static Piece HammerWithFloor()
+        {
+            var wood = new GameObject("Wood").AddComponent<ItemDrop>();
+            wood.m_itemData = Item("나무", maxStack: 50);
+            var floor = new GameObject("wood_floor");
+            floor.transform.position = new Vector3(0f, -1000f, 0f);
+            // A flat floor: its collider stays under the look ray.
+            floor.transform.localScale = new Vector3(1f, 0.1f, 1f);
+            floor.AddComponent<CapsuleCollider>().radius = 0.3f;
+            var piece = floor.AddComponent<Piece>();
+            piece.m_name = "나무 바닥";
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 1 } };
+            var table = new GameObject("HammerPieces").AddComponent<PieceTable>();
+            table.m_pieces.Add(floor);
+            var hammer = Item("망치", ItemDrop.ItemData.ItemType.Tool);
+            hammer.m_shared.m_buildPieces = table;
+            Bag.AddItem(hammer);
+            Me.EquipItem(hammer, false);
+            Bag.AddItem(Item("나무", stack: 10, maxStack: 50));
+            return piece;
+        }
+
+        private static void Look(float pitch)
+        {
+            float half = pitch * (float)System.Math.PI / 360f;
+            Me.transform.rotation = new Quaternion(Mathf.Sin(half), 0f, 0f, Mathf.Cos(half));
+            Host.Host.Step(2);
+        }
+
+        private static int[] BuiltAt(Piece prefab) =>
+            Piece.s_allPieces.Where(p => p.m_name == prefab.m_name && p.gameObject != Me.m_placementGhost && p != prefab && p.transform.position.y > -1f)
+                .Select(p => Mathf.RoundToInt(p.transform.position.z)).OrderBy(z => z).ToArray();
+
+        [Fact]
+        public void BuildDrag_HoldAndDrag_BuildsARow_SkippingTakenCells()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = Vector3.zero;
+            var floor = HammerWithFloor();
+            try
+            {
+                Look(45f);
+                // The head is 2 m up: 45 degrees down meets the ground 2 m ahead, 18.43 degrees 6 m ahead.
+                Object.Instantiate(floor.gameObject, new Vector3(0f, 0f, 4f), Quaternion.identity);
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(1);
+                Host.Host.Wait(0.3f);
+                Assert.Equal(new[] { 4 }, BuiltAt(floor));
+                Look(18.435f);
+                Assert.Equal(5, BuildDrag.DragCount);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(2);
+
+                Assert.Equal(new[] { 2, 3, 4, 5, 6 }, BuiltAt(floor));
+                Assert.Equal(6, Bag.CountItems("나무", -1, true));
+                Assert.Equal(0, BuildDrag.DragCount);
+
+                // A short press builds one piece, as the game does.
+                Look(26.565f);
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(2);
+                Assert.Equal(5, Bag.CountItems("나무", -1, true));
+            }
+            finally
+            {
+                ZInput.SetButton("Attack", false);
+                ClearBag();
+                foreach (var p in Piece.s_allPieces.Where(p => p.m_name == floor.m_name).ToList()) Object.DestroyImmediate(p.gameObject);
+                Me.transform.rotation = Quaternion.identity;
+                Host.Host.Step(2);
+            }
+        }
+    }
+}
