@@ -43,7 +43,10 @@ namespace Meldador.Convenience
             bool usable = PlayerModule.BuildOn.Value && PlayerModule.BuildDrag.Value && p.InPlaceMode() && ghost != null
                 && p.GetSelectedPiece() != null && p.GetSelectedPiece().m_resources.Length > 0
                 && !InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible();
-            if (!usable) { End(); return; }
+            // The click that picks a piece from the build menu, or closes it, is no place press.
+            bool takeInput = usable;
+            PieceClickGuard.Filter(p, ref takeInput);
+            if (!takeInput) { End(); return; }
 
             if (!_pressing)
             {

@@ -43,6 +43,50 @@ namespace Meldador.Tests
             Piece.s_allPieces.Where(p => p.m_name == prefab.m_name && p.gameObject != Me.m_placementGhost && p != prefab && p.transform.position.y > -1f)
                 .Select(p => Mathf.RoundToInt(p.transform.position.z)).OrderBy(z => z).ToArray();
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PieceClickGuard_TheClickThatPicksAPiece_DoesNotPlaceOne(bool buildDrag)
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = Vector3.zero;
+            var floor = HammerWithFloor();
+            PlayerModule.BuildDrag.Value = buildDrag;
+            var menu = Hud.instance.m_pieceSelectionWindow = new GameObject("PieceSelection");
+            try
+            {
+                Look(45f);
+                ZInput.SetButton("Attack", true);
+                Hud.instance.OnLeftClickPiece();
+                Host.Host.Step(3);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(3);
+                Assert.Empty(BuiltAt(floor));
+
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(2);
+                Assert.Equal(new[] { 2 }, BuiltAt(floor));
+            }
+            finally
+            {
+                PlayerModule.BuildDrag.Value = true;
+                Object.DestroyImmediate(menu);
+                Cleanup(floor);
+            }
+        }
+
+        private static void Cleanup(Piece floor)
+        {
+            ZInput.SetButton("Attack", false);
+            ClearBag();
+            foreach (var p in Piece.s_allPieces.Where(p => p.m_name == floor.m_name).ToList()) Object.DestroyImmediate(p.gameObject);
+            Me.transform.rotation = Quaternion.identity;
+            Host.Host.Step(2);
+        }
+
         [Fact]
         public void BuildDrag_HoldAndDrag_BuildsARow_SkippingTakenCells()
         {
@@ -76,14 +120,7 @@ namespace Meldador.Tests
                 Host.Host.Step(2);
                 Assert.Equal(5, Bag.CountItems("나무", -1, true));
             }
-            finally
-            {
-                ZInput.SetButton("Attack", false);
-                ClearBag();
-                foreach (var p in Piece.s_allPieces.Where(p => p.m_name == floor.m_name).ToList()) Object.DestroyImmediate(p.gameObject);
-                Me.transform.rotation = Quaternion.identity;
-                Host.Host.Step(2);
-            }
+            finally { Cleanup(floor); }
         }
     }
 }
