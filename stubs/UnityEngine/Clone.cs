@@ -86,7 +86,7 @@ namespace UnityEngine
                 bool engine = IsEngine(t);
                 foreach (var f in t.GetFields(Fields))
                 {
-                    if (f.IsNotSerialized || f.IsLiteral || (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField)))) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsLiteral || (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField)))) continue;
                     var v = CopyValue(f.GetValue(from), map);
                     if (v != Skip) f.SetValue(to, v);
                 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum IMECompositionMode { Auto = 0, On = 1, Off = 2 }
+    public enum IMECompositionMode { Auto = 0, On = 1 }
 
     public static class Input
     {
