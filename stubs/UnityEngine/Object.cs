@@ -54,7 +54,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => PlayerLoop.Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => PlayerLoop.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => PlayerLoop.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         /// <summary>A clone keeping the original's local pose under <paramref name="parent"/>.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
