@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 
 [Serializable]
-public class Attack
+public partial class Attack
 {
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
@@ -55,7 +55,7 @@ public class Attack
     }
 }
 
-public class Projectile : MonoBehaviour
+public partial class Projectile : MonoBehaviour
 {
     /// <summary>Also hits characters that are not enemies of the owner.</summary>
     public bool m_hitFriendly;

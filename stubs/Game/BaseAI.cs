@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     /// <summary>Players, their creatures and the tamed stand against everyone else; the others do not fight each other.</summary>
     public static bool IsEnemy(Character a, Character b)
@@ -21,7 +21,7 @@ public class BaseAI : MonoBehaviour
     }
 }
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     public Character m_targetCreature;
     /// <summary>The items this creature eats.</summary>

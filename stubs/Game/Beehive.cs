@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Beehive : MonoBehaviour, Interactable
+public partial class Beehive : MonoBehaviour, Interactable
 {
     public string m_extractText = "";
     public float m_secPerUnit = 10f;
@@ -46,7 +46,7 @@ public class Beehive : MonoBehaviour, Interactable
     public string GetHoverText() => "( " + GetHoneyLevel() + " / " + m_maxHoney + " )\n" + m_extractText;
 }
 
-public class SapCollector : MonoBehaviour
+public partial class SapCollector : MonoBehaviour
 {
     public float m_secPerUnit = 10f;
     public int m_maxLevel = 10;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Tameable : MonoBehaviour
+public partial class Tameable : MonoBehaviour
 {
     public float m_tamingTime = 1800f;
     [NonSerialized] public ZNetView m_nview;
@@ -18,7 +18,7 @@ public class Tameable : MonoBehaviour
     }
 }
 
-public class Procreation : MonoBehaviour
+public partial class Procreation : MonoBehaviour
 {
     public float m_updateInterval = 10f;
     public float m_pregnancyChance = 0.5f;
@@ -47,7 +47,7 @@ public class Procreation : MonoBehaviour
     }
 }
 
-public class EggGrow : MonoBehaviour
+public partial class EggGrow : MonoBehaviour
 {
     public float m_growTime = 60f;
     public GameObject m_grownPrefab;
@@ -68,7 +68,7 @@ public class EggGrow : MonoBehaviour
     }
 }
 
-public class Growup : MonoBehaviour
+public partial class Growup : MonoBehaviour
 {
     public float m_growTime = 60f;
     public GameObject m_grownPrefab;

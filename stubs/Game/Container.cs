@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 
-public class Container : MonoBehaviour, Interactable
+public partial class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private, Public }
 

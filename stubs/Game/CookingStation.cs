@@ -3,12 +3,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class CookingStation : MonoBehaviour
+public partial class CookingStation : MonoBehaviour
 {
     public enum Status { NotDone, Done, Burnt }
 
     [Serializable]
-    public class ItemConversion
+    public partial class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;

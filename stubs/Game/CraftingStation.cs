@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class CraftingStation : MonoBehaviour
+public partial class CraftingStation : MonoBehaviour
 {
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
 

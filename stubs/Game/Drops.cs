@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [Serializable]
-public class DropTable
+public partial class DropTable
 {
     [Serializable]
-    public struct DropData
+    public partial struct DropData
     {
         public GameObject m_item;
     }
@@ -27,10 +27,10 @@ public class DropTable
     }
 }
 
-public class CharacterDrop : MonoBehaviour
+public partial class CharacterDrop : MonoBehaviour
 {
     [Serializable]
-    public class Drop
+    public partial class Drop
     {
         public GameObject m_prefab;
     }

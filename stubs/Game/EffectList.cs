@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [Serializable]
-public class EffectList
+public partial class EffectList
 {
     public GameObject[] m_effectPrefabs = new GameObject[0];
 

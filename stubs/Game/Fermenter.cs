@@ -3,12 +3,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Fermenter : MonoBehaviour
+public partial class Fermenter : MonoBehaviour
 {
     public enum Status { Empty, Fermenting, Exposed, Ready }
 
     [Serializable]
-    public class ItemConversion
+    public partial class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Fireplace : MonoBehaviour
+public partial class Fireplace : MonoBehaviour
 {
     public bool m_infiniteFuel;
     public float m_secPerFuel = 3f;

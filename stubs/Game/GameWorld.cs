@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
@@ -49,7 +49,7 @@ public enum PlayerStatType
     PortalsUsed,
 }
 
-public class PlayerProfile
+public partial class PlayerProfile
 {
     public static bool s_bypassCheatChecks;
 

@@ -2,19 +2,19 @@
 using System;
 using UnityEngine;
 
-public class HitData
+public partial class HitData
 {
     public enum HitType { Undefined, PlayerHit, EnemyHit, Fall }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
     [Serializable]
-    public struct DamageModPair
+    public partial struct DamageModPair
     {
         public DamageModifier m_modifier;
     }
 
     [Serializable]
-    public struct DamageTypes
+    public partial struct DamageTypes
     {
         public float m_damage;
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's HUD: the build menu, the message display and the windows that take text input.
 using UnityEngine;
 
-public class Hud : MonoBehaviour
+public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_pieceSelectionWindow;
@@ -23,12 +23,12 @@ public class Hud : MonoBehaviour
 }
 
 /// <summary>The build menu panel.</summary>
-public class BuildUi : MonoBehaviour
+public partial class BuildUi : MonoBehaviour
 {
     public void Close() => gameObject.SetActive(false);
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
@@ -46,7 +46,7 @@ public class MessageHud : MonoBehaviour
 }
 
 // The windows below are open while their object is active.
-public class Chat : MonoBehaviour
+public partial class Chat : MonoBehaviour
 {
     public static Chat instance;
     private void Awake() => instance = this;
@@ -54,7 +54,7 @@ public class Chat : MonoBehaviour
     public bool HasFocus() => gameObject.activeInHierarchy;
 }
 
-public class Console : MonoBehaviour
+public partial class Console : MonoBehaviour
 {
     public static Console instance;
     private void Awake() => instance = this;
@@ -62,7 +62,7 @@ public class Console : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.gameObject.activeInHierarchy;
 }
 
-public class TextInput : MonoBehaviour
+public partial class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     private void Awake() => instance = this;
@@ -70,7 +70,7 @@ public class TextInput : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.gameObject.activeInHierarchy;
 }
 
-public class Menu : MonoBehaviour
+public partial class Menu : MonoBehaviour
 {
     public static Menu instance;
     private void Awake() => instance = this;

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class InventoryElement : MonoBehaviour
+public partial class InventoryElement : MonoBehaviour
 {
     public Vector2i Position;
     public Button m_button;

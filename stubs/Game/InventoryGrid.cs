@@ -5,7 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class InventoryGrid : MonoBehaviour
+public partial class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
 

@@ -6,10 +6,10 @@ using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-public class InventoryGui : MonoBehaviour
+public partial class InventoryGui : MonoBehaviour
 {
     /// <summary>One row of the recipe list: the recipe, the item it upgrades (or null), the row and whether it can be made.</summary>
-    public struct RecipeRow
+    public partial struct RecipeRow
     {
         public RecipeRow(Recipe recipe, ItemDrop.ItemData item, GameObject element, bool canCraft)
         {

@@ -3,10 +3,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType
         {
@@ -16,7 +16,7 @@ public class ItemDrop : MonoBehaviour
 
         /// <summary>What every item of one kind has in common; clones share it.</summary>
         [Serializable]
-        public class SharedData
+        public partial class SharedData
         {
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class LightFlicker : MonoBehaviour
+public partial class LightFlicker : MonoBehaviour
 {
     public float m_multiplier = 1f;
     public float m_fadeInDuration;

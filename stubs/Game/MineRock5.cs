@@ -3,9 +3,9 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class MineRock5 : MonoBehaviour
+public partial class MineRock5 : MonoBehaviour
 {
-    public class HitArea
+    public partial class HitArea
     {
         public Collider m_collider;
         public float m_health;

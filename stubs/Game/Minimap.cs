@@ -6,7 +6,7 @@ using System.IO.Compression;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Minimap : MonoBehaviour
+public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
 
@@ -14,7 +14,7 @@ public class Minimap : MonoBehaviour
 
     public enum PinType { Icon4 = 4 }
 
-    public class PinData
+    public partial class PinData
     {
         public string m_name;
         public PinType m_type;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Ragdoll : MonoBehaviour
+public partial class Ragdoll : MonoBehaviour
 {
     /// <summary>Seconds the body lies before it disappears.</summary>
     public float m_ttl = 8f;
@@ -15,7 +15,7 @@ public class Ragdoll : MonoBehaviour
     }
 }
 
-public class StaticPhysics : MonoBehaviour
+public partial class StaticPhysics : MonoBehaviour
 {
     /// <summary>Settles the object onto the ground below it.</summary>
     public void SUpdate()
@@ -27,12 +27,12 @@ public class StaticPhysics : MonoBehaviour
     }
 }
 
-public class Floating : MonoBehaviour
+public partial class Floating : MonoBehaviour
 {
     /// <summary>Height above the water surface at which the object floats.</summary>
     public float m_waterLevelOffset;
 }
 
-public class TerrainOp : MonoBehaviour
+public partial class TerrainOp : MonoBehaviour
 {
 }

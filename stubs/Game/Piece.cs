@@ -3,10 +3,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     [Serializable]
-    public class Requirement
+    public partial class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
@@ -103,7 +103,7 @@ public class Piece : MonoBehaviour
 }
 
 /// <summary>The pieces a build tool offers, and the one chosen.</summary>
-public class PieceTable : MonoBehaviour
+public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
     public int m_selectedPiece;

@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 
 /// <summary>A stand that shows one attached item; a boss trophy on it grants its guardian power.</summary>
-public class ItemStand : MonoBehaviour
+public partial class ItemStand : MonoBehaviour
 {
     public static readonly int s_itemKey = "item".GetStableHashCode();
 
@@ -25,7 +25,7 @@ public class ItemStand : MonoBehaviour
 }
 
 /// <summary>The health of a built piece; when removed or broken it tells its parts (a chest drops its contents).</summary>
-public class WearNTear : MonoBehaviour
+public partial class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
     public float m_damage;
@@ -47,12 +47,12 @@ public class WearNTear : MonoBehaviour
     }
 }
 
-public class TombStone : MonoBehaviour
+public partial class TombStone : MonoBehaviour
 {
 }
 
 /// <summary>The ring drawn on the ground around a station's area.</summary>
-public class CircleProjector : MonoBehaviour
+public partial class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
 }

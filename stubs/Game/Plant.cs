@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Plant : MonoBehaviour
+public partial class Plant : MonoBehaviour
 {
     public float m_growTime = 100f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
@@ -53,7 +53,7 @@ public class Plant : MonoBehaviour
     }
 }
 
-public class Pickable : MonoBehaviour, Interactable
+public partial class Pickable : MonoBehaviour, Interactable
 {
     public GameObject m_itemPrefab;
     [NonSerialized] public ZNetView m_nview;

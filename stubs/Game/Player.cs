@@ -2,12 +2,12 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public enum PlacementStatus { Valid, Invalid }
 
-    public class Food
+    public partial class Food
     {
         public ItemDrop.ItemData m_item;
         /// <summary>Seconds left.</summary>

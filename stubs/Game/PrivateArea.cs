@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class PrivateArea : MonoBehaviour
+public partial class PrivateArea : MonoBehaviour
 {
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
 

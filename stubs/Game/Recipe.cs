@@ -2,7 +2,7 @@
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public class Recipe : Object
+public partial class Recipe : Object
 {
     public ItemDrop m_item;
     public int m_amount = 1;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class ShieldGenerator : MonoBehaviour
+public partial class ShieldGenerator : MonoBehaviour
 {
     public int m_maxFuel = 10;
     [NonSerialized] public ZNetView m_nview;

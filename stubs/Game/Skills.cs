@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType
     {
@@ -12,13 +12,13 @@ public class Skills : MonoBehaviour
     }
 
     [Serializable]
-    public class SkillDef
+    public partial class SkillDef
     {
         public SkillType m_skill;
         public float m_increseStep = 1f;
     }
 
-    public class Skill
+    public partial class Skill
     {
         public SkillDef m_info;
         public float m_level;

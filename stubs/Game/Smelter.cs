@@ -3,10 +3,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Smelter : MonoBehaviour
+public partial class Smelter : MonoBehaviour
 {
     [Serializable]
-    public class ItemConversion
+    public partial class ItemConversion
     {
         public ItemDrop m_from;
         public ItemDrop m_to;

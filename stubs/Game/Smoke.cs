@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class SmokeSpawner : MonoBehaviour
+public partial class SmokeSpawner : MonoBehaviour
 {
     public GameObject m_smokePrefab;
     public float m_interval = 0.5f;
@@ -17,7 +17,7 @@ public class SmokeSpawner : MonoBehaviour
     }
 }
 
-public class Smoke : MonoBehaviour
+public partial class Smoke : MonoBehaviour
 {
     public static readonly List<Smoke> s_smoke = new List<Smoke>();
     public float m_ttl = 10f;

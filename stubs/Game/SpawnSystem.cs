@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class SpawnSystem : MonoBehaviour
+public partial class SpawnSystem : MonoBehaviour
 {
     public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
     public static List<Player> m_tempNearPlayers = new List<Player>();
@@ -63,7 +63,7 @@ public class SpawnSystem : MonoBehaviour
     }
 
     [Serializable]
-    public class SpawnData
+    public partial class SpawnData
     {
         public bool m_enabled = true;
         public GameObject m_prefab;
@@ -92,7 +92,7 @@ public class SpawnSystem : MonoBehaviour
     }
 }
 
-public class SpawnSystemList : MonoBehaviour
+public partial class SpawnSystemList : MonoBehaviour
 {
     public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class StatusEffect : Object
+public partial class StatusEffect : Object
 {
     public string m_category = "";
     /// <summary>Lifetime in seconds; 0 = no time limit.</summary>
@@ -46,7 +46,7 @@ public class StatusEffect : Object
     }
 }
 
-public class SE_Stats : StatusEffect
+public partial class SE_Stats : StatusEffect
 {
     public float m_healthUpFront;
     public float m_healthOverTime;
@@ -79,7 +79,7 @@ public class SE_Stats : StatusEffect
     }
 }
 
-public class SE_Rested : SE_Stats
+public partial class SE_Rested : SE_Stats
 {
     public float m_baseTTL = 300f;
     public float m_TTLPerComfortLevel = 60f;
@@ -117,7 +117,7 @@ public class SE_Rested : SE_Stats
     }
 }
 
-public class SEMan
+public partial class SEMan
 {
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();

@@ -1,7 +1,7 @@
 // Stand-in for the game's portals (TeleportWorld: tag, link, sending the player through) and dungeon doors (Teleport).
 using UnityEngine;
 
-public class TeleportWorld : MonoBehaviour
+public partial class TeleportWorld : MonoBehaviour
 {
     public ZNetView m_nview;
     public bool m_allowAllItems;
@@ -45,7 +45,7 @@ public class TeleportWorld : MonoBehaviour
 }
 
 /// <summary>A dungeon door.</summary>
-public class Teleport : MonoBehaviour
+public partial class Teleport : MonoBehaviour
 {
     public string m_enterText = "";
 }

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Turret : MonoBehaviour
+public partial class Turret : MonoBehaviour
 {
     public bool m_targetPlayers = true;
     public float m_turnRate = 10f;

@@ -2,7 +2,7 @@
 using System;
 
 [Serializable]
-public struct Vector2i
+public partial struct Vector2i
 {
     public int x;
     public int y;

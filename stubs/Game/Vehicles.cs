@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Ship : MonoBehaviour
+public partial class Ship : MonoBehaviour
 {
     public float m_sailForceFactor = 0.1f;
     public float m_backwardForce = 0.5f;
@@ -23,7 +23,7 @@ public class Ship : MonoBehaviour
     }
 }
 
-public class Vagon : MonoBehaviour
+public partial class Vagon : MonoBehaviour
 {
     [NonSerialized] public ZNetView m_nview;
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class WispSpawner : MonoBehaviour
+public partial class WispSpawner : MonoBehaviour
 {
     public GameObject m_wispPrefab;
     public int m_maxSpawned = 3;
@@ -27,7 +27,7 @@ public class WispSpawner : MonoBehaviour
     }
 }
 
-public class LuredWisp : MonoBehaviour
+public partial class LuredWisp : MonoBehaviour
 {
     /// <summary>The stand-in world has no daylight, so the wisp never despawns for it.</summary>
     public bool m_despawnInDaylight = true;
@@ -37,7 +37,7 @@ public class LuredWisp : MonoBehaviour
     }
 }
 
-public class Demister : MonoBehaviour
+public partial class Demister : MonoBehaviour
 {
     public static readonly List<Demister> s_demisters = new List<Demister>();
 

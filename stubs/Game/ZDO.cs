@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZDO
+public partial class ZDO
 {
     public ZDOID m_uid;
     private int m_prefab;
@@ -79,7 +79,7 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
 }
 
-public struct ZDOID
+public partial struct ZDOID
 {
     public static readonly ZDOID None = default(ZDOID);
 
@@ -98,7 +98,7 @@ public struct ZDOID
 }
 
 /// <summary>The keys the game's objects keep their values under.</summary>
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
@@ -109,12 +109,12 @@ public static class ZDOVars
     public static readonly int s_cheatedQueued = "cheatedQueued".GetStableHashCode();
 }
 
-public static class ZDOExtraData
+public static partial class ZDOExtraData
 {
     public enum ConnectionType { Portal = 1 }
 }
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>A hash that is the same in every process and on every machine.</summary>
     public static int GetStableHashCode(this string str)
@@ -129,7 +129,7 @@ public static class StringExtensionMethods
 }
 
 /// <summary>A zone (sector) coordinate.</summary>
-public struct Vector2s
+public partial struct Vector2s
 {
     public short x;
     public short y;

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZInput
+public partial class ZInput
 {
     public static ZInput instance = new ZInput();
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long _uid;
@@ -61,20 +61,20 @@ public class ZNet : MonoBehaviour
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
     public SimulationDistance GetSyncedSimulationDistance() => m_simulationDistance;
 
-    public struct PlayerInfo
+    public partial struct PlayerInfo
     {
         public ZDOID m_characterID;
     }
 }
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public string m_playerName;
 }
 
 /// <summary>How many zones around the reference position are simulated (near) and kept (far).</summary>
-public struct SimulationDistance
+public partial struct SimulationDistance
 {
     public int NearSimulationDistance;
     public int FarSimulationDistance;
@@ -84,7 +84,7 @@ public struct SimulationDistance
 }
 
 // Stand-in for the game's Steam transport; only the session-wide callback setup is here.
-public class ZSteamSocket
+public partial class ZSteamSocket
 {
     private static bool s_callbacksRegistered;
 

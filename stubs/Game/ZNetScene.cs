@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
 
@@ -55,7 +55,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab name of a scene object: its name without the "(Clone)" of Instantiate.</summary>
     public static string GetPrefabName(GameObject gameObject)

@@ -2,7 +2,7 @@
 using System.IO;
 using UnityEngine;
 
-public class ZPackage
+public partial class ZPackage
 {
     public readonly MemoryStream m_stream;
     private readonly BinaryWriter _writer;

@@ -4,7 +4,7 @@
 using System;
 using System.Collections.Generic;
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
@@ -46,7 +46,7 @@ public enum GlobalKeys
     activeBosses,
 }
 
-public class Location : MonoBehaviour
+public partial class Location : MonoBehaviour
 {
     public static List<Location> s_allLocations = new List<Location>();
 
@@ -55,7 +55,7 @@ public class Location : MonoBehaviour
 }
 
 /// <summary>Stands where a location goes and places it (the prefab hash under "location" in its ZDO) once it may.</summary>
-public class LocationProxy : MonoBehaviour
+public partial class LocationProxy : MonoBehaviour
 {
     public GameObject m_instance;
     private ZNetView m_nview;
@@ -77,7 +77,7 @@ public class LocationProxy : MonoBehaviour
 }
 
 /// <summary>A flat square of ground at the object's height, of one biome.</summary>
-public class Heightmap : MonoBehaviour
+public partial class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome
@@ -117,7 +117,7 @@ public class Heightmap : MonoBehaviour
     }
 }
 
-public class RandEventSystem : MonoBehaviour
+public partial class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
 
@@ -131,7 +131,7 @@ public class RandEventSystem : MonoBehaviour
 }
 
 /// <summary>An area of the world with a kind (a player base...) reaching <see cref="m_radius"/> around the object.</summary>
-public class EffectArea : MonoBehaviour
+public partial class EffectArea : MonoBehaviour
 {
     [Flags]
     public enum Type

@@ -58,6 +58,7 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<Hud>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<Minimap>();
             new GameObject("_GUI", typeof(RectTransform)).AddComponent<InventoryGui>();
         }
 
