@@ -147,6 +147,11 @@ namespace Meldador.Equip
     [HarmonyPatch(typeof(Player), nameof(Player.SetInventorySize))]
     static class P_Player_SetInventorySize
     {
+        static void Prefix(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer) Slots.Forget();
+        }
+
         /// <summary>
         /// Runs after other postfixes so the layout is fixed for the final size.
         /// </summary>

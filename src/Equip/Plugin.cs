@@ -29,7 +29,7 @@ namespace Meldador.Equip
                 "인벤토리 옆에 장비칸(투구·갑옷·바지·망토·유틸리티·장신구)을 두고, 장비를 끌어다 놓아 입고 벗습니다. false = 장비칸에 새로 놓지 않음.");
             GamepadNav = Config.Bind(Shared.P("Meldador.Equip", "장비칸"), "게임패드로 장비칸 이동", true,
                 "게임패드 방향키로 인벤토리 맨 아래 줄에서 장비칸으로 내려가고 장비칸 사이를 오갑니다.");
-            Enabled.SettingChanged += (a, b) => { if (Player.m_localPlayer != null) Slots.EnsureLayout(Player.m_localPlayer); };
+            Enabled.SettingChanged += (a, b) => { if (Player.m_localPlayer != null) { Slots.EnsureLayout(Player.m_localPlayer); Validation.Dirty = true; } };
             Sync = Shared.Sync;
             Sync.Add(Enabled);
 

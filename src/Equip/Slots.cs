@@ -10,7 +10,7 @@ namespace Meldador.Equip
     /// </summary>
     static class Slots
     {
-        /// <summary>Index of the slot row, -1 while the slot row is off.</summary>
+        /// <summary>Index of the slot row, -1 until the player's inventory is laid out.</summary>
         public static int Row = -1;
 
         public static readonly string[] Names = { "투구", "갑옷", "바지", "망토", "유틸리티", "장신구" };
@@ -38,18 +38,17 @@ namespace Meldador.Equip
 
         public static List<ItemDrop.ItemData> Items(Inventory inv) => inv == null ? null : G_items(inv);
 
-        /// <summary>Rows of the player's inventory without the slot row; -1 while the slot row is off.</summary>
+        /// <summary>Rows of the player's inventory without the slot row.</summary>
         public static int VisibleRows(Player p)
         {
-            if (!Plugin.Enabled.Value) return -1;
             var inv = p.GetInventory();
             int h = inv.GetHeight();
             return inv == _grown && h == _grownHeight ? h - 1 : h;
         }
 
         /// <summary>
-        /// Gives the inventory its slot row (or takes it away while off) and moves items that the
-        /// new height leaves outside the grid into visible empty cells.
+        /// Gives the inventory its slot row and moves items that the new height leaves outside the
+        /// grid into visible empty cells.
         /// </summary>
         public static void EnsureLayout(Player p)
         {
@@ -64,6 +63,9 @@ namespace Meldador.Equip
             foreach (var it in new List<ItemDrop.ItemData>(Items(inv)))
                 if (it.m_gridPos.y >= want && FindEmptyVisible(inv, out Vector2i pos)) it.m_gridPos = pos;
         }
+
+        /// <summary>The game sets the height itself: all of it is visible rows.</summary>
+        public static void Forget() => _grown = null;
 
         public static int SlotFor(ItemDrop.ItemData item) =>
             item == null || item.m_shared == null ? -1 : Array.IndexOf(Kinds, item.m_shared.m_itemType);
@@ -134,7 +136,7 @@ namespace Meldador.Equip
             foreach (var it in items)
             {
                 int slot = Slots.SlotFor(it);
-                if (slot < 0 || it.m_gridPos.y == Slots.Row || !p.IsItemEquiped(it) || inv.GetItemAt(slot, Slots.Row) != null) continue;
+                if (!Plugin.Enabled.Value || slot < 0 || it.m_gridPos.y == Slots.Row || !p.IsItemEquiped(it) || inv.GetItemAt(slot, Slots.Row) != null) continue;
                 it.m_gridPos = new Vector2i(slot, Slots.Row);
                 moved = true;
             }

@@ -33,6 +33,34 @@ namespace Meldador.Tests
             Me.SetInventorySize(4);
             Assert.Equal(4, Slots.Row);
             Assert.Equal(5, Bag.GetHeight());
+            // The game's own five rows are five visible rows, not four and the slot row.
+            Me.SetInventorySize(5);
+            Assert.Equal(5, Slots.Row);
+            Assert.Equal(6, Bag.GetHeight());
+            Me.SetInventorySize(4);
+        }
+
+        [Fact]
+        public void SwitchedOff_SlotRowStays_NewlyWornItemsWaitUntilOnAgain()
+        {
+            var helmet = Put(Item("투구", ItemType.Helmet), 0, 0);
+            var cape = Put(Item("망토", ItemType.Shoulder), 1, 0);
+            Me.EquipItem(helmet, false);
+            Host.Host.Step(2);
+            Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+            Plugin.Enabled.Value = false;
+            try
+            {
+                Me.EquipItem(cape, false);
+                Host.Host.Step(2);
+                Assert.Equal(4, Slots.Row);
+                Assert.Equal(5, Bag.GetHeight());
+                Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+                Assert.Equal(new Vector2i(1, 0), cape.m_gridPos);
+            }
+            finally { Plugin.Enabled.Value = true; }
+            Host.Host.Step(2);
+            Assert.Equal(new Vector2i(3, 4), cape.m_gridPos);
         }
 
         [Fact]
