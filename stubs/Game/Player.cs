@@ -87,8 +87,8 @@ public partial class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
     // Nothing (chair, ship) holds a player in place here.
     public bool IsAttached() => false;
-    // Items carry no portal restriction in this stand-in.
-    public bool IsTeleportable(bool allowAllItems) => true;
+    // A portal that allows all items takes anything; otherwise every item in the bag must be teleportable.
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || GetInventory().GetAllItems().TrueForAll(i => i.m_shared.m_teleportable);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills?.GetSkill(skill)?.Raise(value);
