@@ -84,6 +84,7 @@ public partial class Heightmap : MonoBehaviour
     {
         None = 0,
         Meadows = 1,
+        BlackForest = 2,
     }
 
     public enum BiomeArea
