@@ -105,6 +105,7 @@ namespace Meldador.Tests
         public void PRT2_OpeningTheMap_ShowsThePortals_AClickWarpsOnlyWhenWarpAnywhereIsOn(bool anywhere)
         {
             var a = Build(new Vector3(30f, 0f, 0f), "가");
+            bool was = Plugin.WarpAnywhere.Value;
             Plugin.WarpAnywhere.Value = anywhere;
             try
             {
@@ -120,7 +121,7 @@ namespace Meldador.Tests
             }
             finally
             {
-                Plugin.WarpAnywhere.Value = false;
+                Plugin.WarpAnywhere.Value = was;
                 Cleanup();
             }
         }
@@ -335,6 +336,7 @@ namespace Meldador.Tests
         public void PRT8_FastTeleport_DropsTheLoadingWait(bool fast, bool server, float arrive, float end)
         {
             var target = new Vector3(0f, 0f, 900f);
+            bool was = Plugin.FastTeleport.Value;
             Plugin.FastTeleport.Value = fast;
             ZNet.instance.m_isServer = server;
             try
@@ -353,7 +355,7 @@ namespace Meldador.Tests
             }
             finally
             {
-                Plugin.FastTeleport.Value = true;
+                Plugin.FastTeleport.Value = was;
                 ZNet.instance.m_isServer = true;
                 Cleanup();
             }
