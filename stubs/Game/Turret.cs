@@ -36,18 +36,17 @@ public partial class Turret : MonoBehaviour
     public void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_target == null) return;
-        if (Time.time - m_lastAttack < m_attackCooldown) return;
+        if (Time.time - m_lastAttack < m_attackCooldown || (m_maxAmmo > 0 && m_nview.GetZDO().GetInt("ammo", 0) <= 0)) return;
         m_lastAttack = Time.time;
         ShootProjectile();
     }
 
-    // The ZDO holds the loaded ammo ("ammo"); a turret with m_maxAmmo 0 needs none.
+    // The ZDO holds the loaded ammo ("ammo"); a turret with m_maxAmmo 0 needs none. Each shot uses one.
     public void ShootProjectile()
     {
         ZDO zdo = m_nview.GetZDO();
         int ammo = zdo.GetInt("ammo", 0);
-        if (m_maxAmmo > 0 && ammo <= 0) return;
-        if (ammo > 0) zdo.Set("ammo", ammo - 1);
+        if (m_maxAmmo > 0 && ammo > 0) zdo.Set("ammo", ammo - 1);
         if (m_projectile != null) Instantiate(m_projectile, transform.position + Vector3.up, transform.rotation);
     }
 }

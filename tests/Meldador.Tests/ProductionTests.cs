@@ -19,9 +19,16 @@ namespace Meldador.Tests
         private sealed class Base : IDisposable
         {
             public readonly Vector3 At = new Vector3(300f + 100f * ++_bases, 0f, 300f);
-            private readonly List<Object> _made = new List<Object>();
+            private readonly List<GameObject> _made = new List<GameObject>();
+            // Prefabs sit under an inactive holder, so they wake only as the clones made of them.
+            private readonly GameObject _prefabs = new GameObject("prefabs");
 
-            public Base() => Built("workbench", Vector3.zero).AddComponent<CraftingStation>();
+            public Base()
+            {
+                _prefabs.SetActive(false);
+                _made.Add(_prefabs);
+                Built("workbench", Vector3.zero).AddComponent<CraftingStation>();
+            }
 
             /// <summary>A networked object the player built, at an offset from the bench.</summary>
             public GameObject Built(string name, Vector3 offset)
@@ -40,15 +47,33 @@ namespace Meldador.Tests
                 return go;
             }
 
+            /// <summary>A prefab the scene knows by name.</summary>
+            public GameObject Prefab(string name)
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(_prefabs.transform);
+                ZNetScene.instance.m_prefabs.Add(go);
+                return go;
+            }
+
+            /// <summary>A networked object made from its prefab (whose component <typeparamref name="T"/> is set up first).</summary>
+            public T Placed<T>(string name, Vector3 offset, Action<T> setup = null) where T : Component
+            {
+                var prefab = Prefab(name);
+                prefab.AddComponent<ZNetView>();
+                setup?.Invoke(prefab.AddComponent<T>());
+                var go = Object.Instantiate(prefab, At + offset, Quaternion.identity);
+                _made.Add(go);
+                return go.GetComponent<T>();
+            }
+
             /// <summary>An item kind the world knows: in the object database and the scene's prefabs.</summary>
             public ItemDrop Kind(string prefab, string token, int maxStack = 50)
             {
-                var drop = new GameObject(prefab).AddComponent<ItemDrop>();
+                var drop = Prefab(prefab).AddComponent<ItemDrop>();
                 drop.m_itemData = Item(token, maxStack: maxStack);
                 drop.m_itemData.m_dropPrefab = drop.gameObject;
                 ObjectDB.instance.m_items.Add(drop.gameObject);
-                ZNetScene.instance.m_prefabs.Add(drop.gameObject);
-                _made.Add(drop.gameObject);
                 return drop;
             }
 
@@ -68,21 +93,19 @@ namespace Meldador.Tests
 
             public void Dispose()
             {
-                foreach (var o in _made)
-                {
-                    if (o is GameObject go) { ObjectDB.instance.m_items.Remove(go); ZNetScene.instance.m_prefabs.Remove(go); }
-                    Object.DestroyImmediate(o);
-                }
-                foreach (var d in ItemDrop.s_instances.Where(d => (d.transform.position - At).magnitude < 60f).ToList())
-                    Object.DestroyImmediate(d.gameObject);
+                foreach (Transform t in _prefabs.transform) { ObjectDB.instance.m_items.Remove(t.gameObject); ZNetScene.instance.m_prefabs.Remove(t.gameObject); }
+                foreach (var go in _made) Object.DestroyImmediate(go);
+                foreach (var d in ItemDrop.s_instances.Where(d => Near(this, d)).ToList()) Object.DestroyImmediate(d.gameObject);
                 Host.Host.Step(1);
             }
         }
 
+        private static bool Near(Base b, Component c) => (c.transform.position - b.At).magnitude < 60f;
+
         private static int Count(Container box, ItemDrop kind) => box.GetInventory().CountItems(kind.m_itemData.m_shared.m_name);
 
         private static int Dropped(Base b, ItemDrop kind) =>
-            ItemDrop.s_instances.Where(d => d.m_itemData.m_shared.m_name == kind.m_itemData.m_shared.m_name && (d.transform.position - b.At).magnitude < 60f)
+            ItemDrop.s_instances.Where(d => d.m_itemData.m_shared.m_name == kind.m_itemData.m_shared.m_name && Near(b, d))
                 .Sum(d => d.m_itemData.m_stack);
 
         private static Smelter Smelter(Base b, string name, ItemDrop fuel, params (ItemDrop from, ItemDrop to)[] conv)
@@ -112,6 +135,158 @@ namespace Meldador.Tests
             Host.Host.Wait(13f);
             Assert.Equal(4, Count(box, bar));
             Assert.Equal(0, Dropped(b, bar));
+        }
+        /// <summary>Runs the test body with a setting changed, then puts it back.</summary>
+        private static void With<T>(BepInEx.Configuration.ConfigEntry<T> e, T value, Action body)
+        {
+            T old = e.Value;
+            e.Value = value;
+            try { body(); }
+            finally { e.Value = old; }
+        }
+
+        // PRD-2
+        [Fact]
+        public void Fermenter_FillsFromTheChest_ShowsTheTimeLeft_AndItsDrinksLandInTheChest()
+        {
+            using var b = new Base();
+            var mead = b.Kind("MeadBase", "$item_meadbase");
+            var drink = b.Kind("Mead", "$item_mead", 10);
+            var box = b.Chest(new Vector3(0f, 0f, 3f), (mead, 1));
+            var f = b.Net("fermenter", new Vector3(3f, 0f, 0f)).AddComponent<Fermenter>();
+            f.m_outputPoint = f.transform;
+            f.m_conversion.Add(new Fermenter.ItemConversion { m_from = mead, m_to = drink, m_producedItems = 6 });
+            With(ProdCfg.AllSpeed, 100f, () => With(ProdCfg.AllShow, true, () =>
+            {
+                Host.Host.Wait(3f);
+                Assert.Equal(0, Count(box, mead));
+                Assert.Contains("(남은 시간: 2", f.GetHoverText());
+
+                Host.Host.Wait(25f);
+                Assert.Equal(6, Count(box, drink));
+                Assert.Equal(0, Dropped(b, drink));
+            }));
+        }
+
+        // PRD-3
+        [Fact]
+        public void Beehive_WhenFull_EmptiesIntoTheChest()
+        {
+            using var b = new Base();
+            var honey = b.Kind("Honey", "$item_honey");
+            var box = b.Chest(new Vector3(0f, 0f, 3f));
+            var hive = b.Net("beehive", new Vector3(3f, 0f, 0f)).AddComponent<Beehive>();
+            hive.m_honeyItem = honey;
+            hive.m_spawnPoint = hive.transform;
+            With(ProdCfg.AllSpeed, 100f, () =>
+            {
+                Host.Host.Wait(50f);
+                Assert.Equal(4, Count(box, honey));
+                Assert.Equal(0, hive.GetHoneyLevel());
+            });
+        }
+
+        // PRD-4
+        [Fact]
+        public void CookingStation_PopsTheCookedMeatOut_BeforeItBurns()
+        {
+            using var b = new Base();
+            var raw = b.Kind("RawMeat", "$item_meat_raw");
+            var cooked = b.Kind("CookedMeat", "$item_meat_cooked");
+            var coal = b.Kind("Coal", "$item_coal");
+            var cs = b.Net("cookingstation", new Vector3(3f, 0f, 0f)).AddComponent<CookingStation>();
+            cs.m_slots = new[] { cs.transform };
+            cs.m_overCookedItem = coal;
+            cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked, m_cookTime = 5f });
+            cs.SetSlot(0, "RawMeat", 0f, CookingStation.Status.NotDone, false, 0L);
+
+            Host.Host.Wait(14f);
+            Assert.Equal(1, Dropped(b, cooked));
+            Assert.Equal(0, Dropped(b, coal));
+            cs.GetSlot(0, out string left, out _, out _, out _);
+            Assert.Equal("", left);
+        }
+
+        // PRD-5
+        [Fact]
+        public void Fireplace_AndShieldGenerator_KeepTheirFuel()
+        {
+            using var b = new Base();
+            var fire = b.Net("fire_pit", new Vector3(3f, 0f, 0f)).AddComponent<Fireplace>();
+            fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 5f);
+            var shield = b.Net("shieldgenerator", new Vector3(-3f, 0f, 0f)).AddComponent<ShieldGenerator>();
+            shield.SetFuel(shield.m_maxFuel);
+
+            Host.Host.Wait(10f);
+            shield.OnProjectileHit();
+            shield.OnProjectileHit();
+            Assert.Equal(5f, fire.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f));
+            Assert.Equal(shield.m_maxFuel, shield.GetFuel());
+        }
+
+        // PRD-6
+        [Theory]
+        [InlineData("Wisp")]
+        [InlineData("FaderEmber")]
+        public void WispSpawner_AndPyre_SpawnAtEveryTry(string kind)
+        {
+            using var b = new Base();
+            var wisp = b.Prefab(kind).AddComponent<LuredWisp>();
+            WispSpawner w = null;
+            With(ProdCfg.WispDay, true, () =>
+            {
+                w = b.Placed<WispSpawner>("spawner_" + kind, new Vector3(3f, 0f, 0f), s => s.m_wispPrefab = wisp.gameObject);
+                Host.Host.Wait(31f);
+                Assert.Equal(3, w.m_spawned.Count);
+                // Lured wisps stay by day; embers are left as they are.
+                Assert.All(w.m_spawned, x => Assert.Equal(kind == "FaderEmber", x.GetComponent<LuredWisp>().m_despawnInDaylight));
+            });
+            foreach (var x in w.m_spawned) Object.DestroyImmediate(x);
+        }
+
+        // PRD-7
+        [Fact]
+        public void Ballista_ShootsOnWithoutUsingAmmo_AndIgnoresPlayers()
+        {
+            using var b = new Base();
+            var bolt = b.Kind("TurretBolt", "$item_turretbolt");
+            var t = b.Placed<Turret>("turret", new Vector3(3f, 0f, 0f), x => x.m_projectile = bolt.gameObject);
+            t.GetComponent<ZNetView>().GetZDO().Set("ammo", 2);
+            var boar = b.Net("boar", new Vector3(5f, 0f, 0f)).AddComponent<Character>();
+
+            Host.Host.Wait(6f);
+            Assert.False(t.m_targetPlayers);
+            Assert.True(Dropped(b, bolt) >= 4);
+            Assert.Equal(2, t.GetComponent<ZNetView>().GetZDO().GetInt("ammo", 0));
+        }
+
+        // PRD-8
+        [Fact]
+        public void Hen_LaysSooner_ItsEggsHatchSooner_AndChicksGrowUpSooner()
+        {
+            using var b = new Base();
+            var chick = b.Prefab("Chicken").AddComponent<Growup>();
+            var egg = b.Prefab("ChickenEgg").AddComponent<EggGrow>();
+            egg.m_grownPrefab = chick.gameObject;
+            b.Placed<Procreation>("Hen", new Vector3(3f, 0f, 0f), h => { h.m_pregnancyChance = 1f; h.m_noPartnerOffspring = egg.gameObject; });
+            List<T> Here<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(x => Near(b, x)).ToList();
+            try
+            {
+                Host.Host.Wait(5f);
+                var eggs = Here<EggGrow>();
+                Assert.NotEmpty(eggs);
+                Host.Host.Wait(11f);
+                Assert.All(eggs, x => Assert.True(x == null));
+                var chicks = Here<Growup>();
+                Assert.NotEmpty(chicks);
+                Host.Host.Wait(11f);
+                Assert.All(chicks, x => Assert.True(x == null));
+            }
+            finally
+            {
+                foreach (var x in Here<EggGrow>()) Object.DestroyImmediate(x.gameObject);
+                foreach (var x in Here<Growup>()) Object.DestroyImmediate(x.gameObject);
+            }
         }
     }
 }
