@@ -136,6 +136,118 @@ namespace Meldador.Tests
             Assert.Equal(4, Count(box, bar));
             Assert.Equal(0, Dropped(b, bar));
         }
+        // PRD-1: the kiln stops at its stock of charcoal; the windmill skips a flour it has enough of.
+        [Theory]
+        [InlineData(ProdSmelter.N_Kiln, 99, true)]
+        [InlineData(ProdSmelter.N_Kiln, 100, false)]
+        [InlineData(ProdSmelter.N_Windmill, 100, false)]
+        public void KilnAndWindmill_TakeNoMoreInput_OnceTheChestsHoldTheirStock(string station, int stock, bool takes)
+        {
+            using var b = new Base();
+            var input = b.Kind("Wood", "$item_wood");
+            var output = b.Kind("Product", "$item_product");
+            var box = b.Chest(new Vector3(0f, 0f, 3f), (input, 10), (output, 50), (output, stock - 50));
+            Smelter(b, station, null, (input, output));
+
+            Host.Host.Wait(2f);
+            Assert.Equal(takes, Count(box, input) < 10);
+        }
+
+        /// <summary>A smelter with one ore put in by hand, and what it makes of it.</summary>
+        private static (Smelter s, ItemDrop bar) OneOre(Base b)
+        {
+            var ore = b.Kind("CopperOre", "$item_copperore");
+            var bar = b.Kind("Copper", "$item_copper");
+            var s = Smelter(b, "$piece_smelter", null, (ore, bar));
+            s.GetComponent<ZNetView>().InvokeRPC("RPC_AddOre", "CopperOre", false);
+            return (s, bar);
+        }
+
+        // Output goes to a chest that holds the same item first, else to the nearest; only public chests the player built count.
+        [Theory]
+        [InlineData("plain", false)]
+        [InlineData("far holds the bar", true)]
+        [InlineData("near is private", true)]
+        [InlineData("near is not built", true)]
+        public void Output_GoesToTheChestHoldingTheItem_ElseTheNearestUsable(string how, bool toFar)
+        {
+            using var b = new Base();
+            var (_, bar) = OneOre(b);
+            var far = b.Chest(new Vector3(-6f, 0f, 0f));
+            if (how == "far holds the bar") Base.Add(far, bar, 1);
+            var near = how == "near is not built"
+                ? b.Net("chest", new Vector3(4f, 0f, 1f)).AddComponent<Container>()
+                : b.Chest(new Vector3(4f, 0f, 1f));
+            if (how == "near is private") near.m_privacy = Container.PrivacySetting.Private;
+
+            Host.Host.Wait(5f);
+            Assert.Equal(toFar ? 0 : 1, Count(near, bar));
+            Assert.Equal((toFar ? 1 : 0) + (how == "far holds the bar" ? 1 : 0), Count(far, bar));
+        }
+
+        /// <summary>The base's only chest belongs to another peer (played by the test, which records what is sent to it).</summary>
+        private static void WithRemoteChest(Action<Base, Container, ItemDrop, List<string>> body)
+        {
+            var sent = new List<string>();
+            var old = ZRoutedRpc.instance.m_remote;
+            ZRoutedRpc.instance.m_remote = (peer, method, args) => { if (peer == 2L) sent.Add(method); };
+            try
+            {
+                using var b = new Base();
+                var box = b.Chest(new Vector3(0f, 0f, 3f));
+                box.m_nview.GetZDO().SetOwner(2L);
+                var (_, bar) = OneOre(b);
+                body(b, box, bar, sent);
+            }
+            finally
+            {
+                ZRoutedRpc.instance.m_remote = old;
+                Gui.Hide();
+            }
+        }
+
+        /// <summary>Peer 2 hands the chest over and answers.</summary>
+        private static void Grant(Container box)
+        {
+            box.m_nview.GetZDO().SetOwner(ZNet.GetUID());
+            box.m_nview.InvokeRPC(ZNet.GetUID(), "RPC_OpenResponse", true);
+        }
+
+        // PRD-1/PRD-9: output for a chest another peer holds waits while the chest is asked for; the answer goes to the station, not to the window.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Output_ForAnotherPeersChest_IsHeldWhileAsked_ThenStoredOnTheAnswer_OrDropped(bool answered) =>
+            WithRemoteChest((b, box, bar, sent) =>
+            {
+                Host.Host.Wait(4f);
+                Assert.Contains("RPC_RequestOpen", sent);
+                Assert.Equal(0, Dropped(b, bar));
+                if (!answered)
+                {
+                    Host.Host.Wait(27f);
+                    Assert.Equal(1, Dropped(b, bar));
+                    return;
+                }
+                Grant(box);
+                Host.Host.Wait(2f);
+                Assert.NotSame(box, Gui.m_currentContainer);
+                Assert.Equal(1, Count(box, bar));
+                Assert.Equal(0, Dropped(b, bar));
+            });
+
+        // PRD-9: a chest the player opened by hand while it was asked for opens in the window.
+        [Fact]
+        public void OpenResponse_ForAChestThePlayerOpenedMeanwhile_OpensTheWindow() =>
+            WithRemoteChest((b, box, bar, sent) =>
+            {
+                Host.Host.Wait(2f);
+                box.Interact(Me, false, false);
+                Grant(box);
+                Assert.True(InventoryGui.IsVisible());
+                Assert.Same(box, Gui.m_currentContainer);
+            });
+
         /// <summary>Runs the test body with a setting changed, then puts it back.</summary>
         private static void With<T>(BepInEx.Configuration.ConfigEntry<T> e, T value, Action body)
         {
