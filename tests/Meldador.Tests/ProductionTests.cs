@@ -281,20 +281,31 @@ namespace Meldador.Tests
         }
 
         // PRD-3
-        [Fact]
-        public void Beehive_WhenFull_EmptiesIntoTheChest()
+        [Theory]
+        [InlineData(false, 50f, 4)]
+        [InlineData(true, 10.5f, 10)]
+        public void BeehiveAndSapCollector_WhenFull_EmptyIntoTheChest(bool sap, float seconds, int full)
         {
             using var b = new Base();
-            var honey = b.Kind("Honey", "$item_honey");
+            var item = b.Kind("Honey", "$item_honey");
             var box = b.Chest(new Vector3(0f, 0f, 3f));
-            var hive = b.Net("beehive", new Vector3(3f, 0f, 0f)).AddComponent<Beehive>();
-            hive.m_honeyItem = honey;
-            hive.m_spawnPoint = hive.transform;
+            var go = b.Net("station", new Vector3(3f, 0f, 0f));
+            Func<int> level;
+            if (sap)
+            {
+                var s = go.AddComponent<SapCollector>();
+                (s.m_spawnItem, s.m_spawnPoint, level) = (item, s.transform, s.GetLevel);
+            }
+            else
+            {
+                var h = go.AddComponent<Beehive>();
+                (h.m_honeyItem, h.m_spawnPoint, level) = (item, h.transform, h.GetHoneyLevel);
+            }
             With(ProdCfg.AllSpeed, 100f, () =>
             {
-                Host.Host.Wait(50f);
-                Assert.Equal(4, Count(box, honey));
-                Assert.Equal(0, hive.GetHoneyLevel());
+                Host.Host.Wait(seconds);
+                Assert.Equal(full, Count(box, item));
+                Assert.Equal(0, level());
             });
         }
 
@@ -321,19 +332,21 @@ namespace Meldador.Tests
 
         // PRD-5
         [Fact]
-        public void Fireplace_AndShieldGenerator_KeepTheirFuel()
+        public void Fireplace_ShieldGenerator_AndOven_KeepTheirFuel()
         {
             using var b = new Base();
             var fire = b.Net("fire_pit", new Vector3(3f, 0f, 0f)).AddComponent<Fireplace>();
             fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 5f);
             var shield = b.Net("shieldgenerator", new Vector3(-3f, 0f, 0f)).AddComponent<ShieldGenerator>();
             shield.SetFuel(shield.m_maxFuel);
+            var oven = b.Placed<CookingStation>("piece_oven", new Vector3(0f, 0f, 3f), c => { c.m_name = ProdCooking.N_Oven; c.m_useFuel = true; });
 
             Host.Host.Wait(10f);
             shield.OnProjectileHit();
             shield.OnProjectileHit();
             Assert.Equal(5f, fire.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f));
             Assert.Equal(shield.m_maxFuel, shield.GetFuel());
+            Assert.Equal(oven.m_maxFuel, oven.GetFuel());
         }
 
         // PRD-6
@@ -374,9 +387,13 @@ namespace Meldador.Tests
 
         // PRD-8
         [Fact]
-        public void Hen_LaysSooner_ItsEggsHatchSooner_AndChicksGrowUpSooner()
+        public void Taming_AndBreeding_GoFaster()
         {
             using var b = new Base();
+            var boar = b.Net("boar", new Vector3(-3f, 0f, 0f)).AddComponent<Tameable>();
+            boar.DecreaseRemainingTime(1f);
+            Assert.Equal(boar.m_tamingTime - 10f, boar.GetComponent<ZNetView>().GetZDO().GetFloat("TameTimeLeft", 0f));
+
             var chick = b.Prefab("Chicken").AddComponent<Growup>();
             var egg = b.Prefab("ChickenEgg").AddComponent<EggGrow>();
             egg.m_grownPrefab = chick.gameObject;
