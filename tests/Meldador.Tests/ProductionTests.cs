@@ -108,7 +108,7 @@ namespace Meldador.Tests
             ItemDrop.s_instances.Where(d => d.m_itemData.m_shared.m_name == kind.m_itemData.m_shared.m_name && Near(b, d))
                 .Sum(d => d.m_itemData.m_stack);
 
-        private static Smelter Smelter(Base b, string name, ItemDrop fuel, params (ItemDrop from, ItemDrop to)[] conv)
+        private static Smelter NewSmelter(Base b, string name, ItemDrop fuel, params (ItemDrop from, ItemDrop to)[] conv)
         {
             var s = b.Net("smelter", new Vector3(3f, 0f, 0f)).AddComponent<Smelter>();
             s.m_name = name;
@@ -126,7 +126,7 @@ namespace Meldador.Tests
             var coal = b.Kind("Coal", "$item_coal");
             var bar = b.Kind("Copper", "$item_copper");
             var box = b.Chest(new Vector3(0f, 0f, 3f), (ore, 4), (coal, 20));
-            var s = Smelter(b, "$piece_smelter", coal, (ore, bar));
+            var s = NewSmelter(b, "$piece_smelter", coal, (ore, bar));
 
             Host.Host.Wait(2f);
             Assert.Equal(0, Count(box, ore));
@@ -136,6 +136,7 @@ namespace Meldador.Tests
             Assert.Equal(4, Count(box, bar));
             Assert.Equal(0, Dropped(b, bar));
         }
+
         // PRD-1: the kiln stops at its stock of charcoal; the windmill skips a flour it has enough of.
         [Theory]
         [InlineData(ProdSmelter.N_Kiln, 99, true)]
@@ -147,20 +148,20 @@ namespace Meldador.Tests
             var input = b.Kind("Wood", "$item_wood");
             var output = b.Kind("Product", "$item_product");
             var box = b.Chest(new Vector3(0f, 0f, 3f), (input, 10), (output, 50), (output, stock - 50));
-            Smelter(b, station, null, (input, output));
+            NewSmelter(b, station, null, (input, output));
 
             Host.Host.Wait(2f);
             Assert.Equal(takes, Count(box, input) < 10);
         }
 
         /// <summary>A smelter with one ore put in by hand, and what it makes of it.</summary>
-        private static (Smelter s, ItemDrop bar) OneOre(Base b)
+        private static ItemDrop OneOre(Base b)
         {
             var ore = b.Kind("CopperOre", "$item_copperore");
             var bar = b.Kind("Copper", "$item_copper");
-            var s = Smelter(b, "$piece_smelter", null, (ore, bar));
+            var s = NewSmelter(b, "$piece_smelter", null, (ore, bar));
             s.GetComponent<ZNetView>().InvokeRPC("RPC_AddOre", "CopperOre", false);
-            return (s, bar);
+            return bar;
         }
 
         // Output goes to a chest that holds the same item first, else to the nearest; only public chests the player built count.
@@ -172,7 +173,7 @@ namespace Meldador.Tests
         public void Output_GoesToTheChestHoldingTheItem_ElseTheNearestUsable(string how, bool toFar)
         {
             using var b = new Base();
-            var (_, bar) = OneOre(b);
+            var bar = OneOre(b);
             var far = b.Chest(new Vector3(-6f, 0f, 0f));
             if (how == "far holds the bar") Base.Add(far, bar, 1);
             var near = how == "near is not built"
@@ -196,7 +197,7 @@ namespace Meldador.Tests
                 using var b = new Base();
                 var box = b.Chest(new Vector3(0f, 0f, 3f));
                 box.m_nview.GetZDO().SetOwner(2L);
-                var (_, bar) = OneOre(b);
+                var bar = OneOre(b);
                 body(b, box, bar, sent);
             }
             finally
