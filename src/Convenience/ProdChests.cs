@@ -111,7 +111,7 @@ namespace Meldador.Convenience
             if (e.C == null || e.Vehicle) return false;
             if (e.NV == null) e.NV = NViewOf(e.C);
             if (e.NV == null || !e.NV.IsValid()) return false;
-            if (e.C.m_privacy != Container.PrivacySetting.Public) return false;
+            if (e.C.m_privacy != Container.PrivacySetting.Private) return false;
             if (e.P == null) return false;
             // IsPlacedByPlayer is asked only until it is true once. After that Built skips it.
             if (!e.Built)
@@ -655,7 +655,7 @@ namespace Meldador.Convenience
             return true;
         }
 
-        // 플레이어가 지은 공개 상자만 받는다. 수레와 배에 달린 상자는 뺀다
+        // 플레이어가 지은 개인 상자만 받는다. 수레와 배에 달린 상자는 뺀다
         private static bool CouldUse(ZDO z)
         {
             int prefab = z.GetPrefab();
@@ -664,7 +664,7 @@ namespace Meldador.Convenience
             {
                 var pp = ZNetScene.instance.GetPrefab(prefab);
                 var c = pp == null ? null : pp.GetComponentInChildren<Container>(true);
-                cached = c != null && c.m_privacy == Container.PrivacySetting.Public
+                cached = c != null && c.m_privacy == Container.PrivacySetting.Private
                          && pp.GetComponent<Piece>() != null
                          && pp.GetComponentInChildren<Vagon>(true) == null
                          && pp.GetComponentInChildren<Ship>(true) == null;

@@ -80,6 +80,7 @@ namespace Meldador.Tests
             public Container Chest(Vector3 offset, params (ItemDrop kind, int n)[] items)
             {
                 var box = Built("chest", offset).AddComponent<Container>();
+                box.m_privacy = Container.PrivacySetting.Private;
                 foreach (var (kind, n) in items) Add(box, kind, n);
                 return box;
             }
@@ -168,7 +169,7 @@ namespace Meldador.Tests
         [Theory]
         [InlineData("plain", false)]
         [InlineData("far holds the bar", true)]
-        [InlineData("near is private", true)]
+        [InlineData("near is public", true)]
         [InlineData("near is not built", true)]
         public void Output_GoesToTheChestHoldingTheItem_ElseTheNearestUsable(string how, bool toFar)
         {
@@ -179,7 +180,7 @@ namespace Meldador.Tests
             var near = how == "near is not built"
                 ? b.Net("chest", new Vector3(4f, 0f, 1f)).AddComponent<Container>()
                 : b.Chest(new Vector3(4f, 0f, 1f));
-            if (how == "near is private") near.m_privacy = Container.PrivacySetting.Private;
+            if (how == "near is public") near.m_privacy = Container.PrivacySetting.Public;
 
             Host.Host.Wait(5f);
             Assert.Equal(toFar ? 0 : 1, Count(near, bar));
