@@ -136,7 +136,7 @@ namespace Meldador.Convenience
                     ghost.transform.position = cell;
                     ghost.transform.rotation = _rot;
                     bool underground = ZoneSystem.instance != null && cell.y < ZoneSystem.instance.GetGroundHeight(cell) - 0.3f;
-                    if (underground || Grid.Overlaps(ghost)) { skipped++; continue; }
+                    if (underground || Grid.Overlaps(ghost) || InTheWay(ghost)) { skipped++; continue; }
                     _placed = 0;
                     if (!p.TryPlacePiece(piece)) break;
                     built += _placed;
@@ -149,6 +149,15 @@ namespace Meldador.Convenience
                 ghost.transform.rotation = rot;
             }
             Plugin.Log.LogInfo("드래그로 건축: " + built + "칸 지음" + (skipped > 0 ? ", " + skipped + "칸 건너뜀" : ""));
+        }
+
+        /// <summary>Another piece's collider inside one of the ghost's (touching neighbours do not count).</summary>
+        static bool InTheWay(GameObject ghost)
+        {
+            foreach (Collider c in ghost.GetComponentsInChildren<Collider>())
+                foreach (Collider o in Physics.OverlapSphere(c.bounds.center, Mathf.Min(c.bounds.extents.x, c.bounds.extents.z) - 0.05f, ~0))
+                    if (!o.transform.IsChildOf(ghost.transform) && o.GetComponentInParent<Piece>() != null) return true;
+            return false;
         }
 
         static void End()

@@ -82,13 +82,13 @@ namespace Meldador.Tests
         {
             ZInput.SetButton("Attack", false);
             ClearBag();
-            foreach (var p in Piece.s_allPieces.Where(p => p.m_name == floor.m_name).ToList()) Object.DestroyImmediate(p.gameObject);
+            foreach (var p in Piece.s_allPieces.Where(p => p.m_name.StartsWith(floor.m_name)).ToList()) Object.DestroyImmediate(p.gameObject);
             Me.transform.rotation = Quaternion.identity;
             Host.Host.Step(2);
         }
 
         [Fact]
-        public void BuildDrag_HoldAndDrag_BuildsARow_SkippingTakenCells()
+        public void BuildDrag_HoldAndDrag_BuildsARow_SkippingCellsInTheWay()
         {
             Gui.Hide();
             ClearBag();
@@ -99,6 +99,12 @@ namespace Meldador.Tests
                 Look(45f);
                 // The head is 2 m up: 45 degrees down meets the ground 2 m ahead, 18.43 degrees 6 m ahead.
                 Object.Instantiate(floor.gameObject, new Vector3(0f, 0f, 4f), Quaternion.identity);
+                // Another piece in the way of the cell at 5 m.
+                var post = new GameObject("stub");
+                post.transform.position = new Vector3(0f, 0f, 5f);
+                post.transform.localScale = new Vector3(1f, 0.1f, 1f);
+                post.AddComponent<CapsuleCollider>().radius = 0.2f;
+                post.AddComponent<Piece>().m_name = floor.m_name + " 기둥";
                 ZInput.SetButton("Attack", true);
                 Host.Host.Step(1);
                 Host.Host.Wait(0.3f);
@@ -108,8 +114,8 @@ namespace Meldador.Tests
                 ZInput.SetButton("Attack", false);
                 Host.Host.Step(2);
 
-                Assert.Equal(new[] { 2, 3, 4, 5, 6 }, BuiltAt(floor));
-                Assert.Equal(6, Bag.CountItems("나무", -1, true));
+                Assert.Equal(new[] { 2, 3, 4, 6 }, BuiltAt(floor));
+                Assert.Equal(7, Bag.CountItems("나무", -1, true));
                 Assert.Equal(0, BuildDrag.DragCount);
 
                 // A short press builds one piece, as the game does.
@@ -118,7 +124,7 @@ namespace Meldador.Tests
                 Host.Host.Step(2);
                 ZInput.SetButton("Attack", false);
                 Host.Host.Step(2);
-                Assert.Equal(5, Bag.CountItems("나무", -1, true));
+                Assert.Equal(6, Bag.CountItems("나무", -1, true));
             }
             finally { Cleanup(floor); }
         }
