@@ -159,7 +159,8 @@ public partial class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player p = Player.m_localPlayer;
-        if (!IsVisible()) return;
+        // The inventory key opens the window.
+        if (!IsVisible()) { if (p != null && !p.IsDead() && ZInput.GetButtonDown("Inventory")) Show(null); return; }
         if (p == null || p.IsDead()) { Hide(); return; }
         UpdateContainer(p);
         m_playerGrid.UpdateInventory(p.GetInventory(), p, m_dragItem);

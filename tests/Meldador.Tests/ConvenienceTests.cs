@@ -128,5 +128,161 @@ namespace Meldador.Tests
             }
             finally { Cleanup(floor); }
         }
+            // ── Map ──
+
+        private static Minimap Map => Minimap.instance;
+
+        [Fact]
+        public void TabClosesMap_TabOnTheLargeMap_ClosesItWithoutOpeningTheInventory()
+        {
+            Gui.Hide();
+            try
+            {
+                Map.SetMapMode(Minimap.MapMode.Large);
+                ZInput.SetButton("Inventory", true);
+                Host.Host.Step(2);
+                Assert.Equal(Minimap.MapMode.Small, Map.m_mode);
+                Assert.False(InventoryGui.IsVisible());
+
+                ZInput.SetButton("Inventory", false);
+                PlayerModule.TabClosesMap.Value = false;
+                Map.SetMapMode(Minimap.MapMode.Large);
+                ZInput.SetButton("Inventory", true);
+                Host.Host.Step(2);
+                Assert.Equal(Minimap.MapMode.Large, Map.m_mode);
+            }
+            finally
+            {
+                PlayerModule.TabClosesMap.Value = true;
+                ZInput.SetButton("Inventory", false);
+                Map.SetMapMode(Minimap.MapMode.Small);
+                Gui.Hide();
+                Host.Host.Step(1);
+            }
+        }
+
+        [Fact]
+        public void PinZoomSize_ZoomedIn_PinsGrowWithTheZoom()
+        {
+            var pin = Map.AddPin(new Vector3(10f, 0f, 10f), Minimap.PinType.Icon4, "집", false, false);
+            float zoom = Map.m_largeZoom;
+            try
+            {
+                Map.SetMapMode(Minimap.MapMode.Large);
+                Map.m_largeZoom = 0.05f;
+                Host.Host.Step(2);
+                Assert.Equal(64f, pin.m_uiElement.rect.size.x, 1);
+                Map.m_largeZoom = 0.5f;
+                Host.Host.Step(2);
+                Assert.Equal(12.8f, pin.m_uiElement.rect.size.x, 1);
+
+                PlayerModule.PinZoomSize.Value = false;
+                Map.SetMapMode(Minimap.MapMode.Small);
+                Map.SetMapMode(Minimap.MapMode.Large);
+                Host.Host.Step(2);
+                Assert.Equal(32f, pin.m_uiElement.rect.size.x, 1);
+            }
+            finally
+            {
+                PlayerModule.PinZoomSize.Value = true;
+                Map.m_largeZoom = zoom;
+                Map.SetMapMode(Minimap.MapMode.Small);
+                Map.RemovePin(pin);
+            }
+        }
+
+        [Fact]
+        public void DungeonPins_WalkingUpToAnEntrance_PinsItOnceByName()
+        {
+            var loc = new GameObject("Crypt2").AddComponent<Location>();
+            loc.transform.position = new Vector3(600f, 0f, 600f);
+            var door = new GameObject("door").AddComponent<Teleport>();
+            door.transform.SetParent(loc.transform, false);
+            door.transform.localPosition = new Vector3(0f, 0f, 10f);
+            door.m_enterText = "$location_crypt";
+            Localization.instance.m_translations["location_crypt"] = "지하 묘지";
+            int before = Map.m_pins.Count;
+            try
+            {
+                Me.transform.position = new Vector3(600f, 0f, 540f);
+                Host.Host.Wait(1.1f);
+                Assert.Equal(before, Map.m_pins.Count);
+
+                Me.transform.position = new Vector3(600f, 0f, 580f);
+                Host.Host.Wait(1.1f);
+                var pin = Assert.Single(Map.m_pins.Skip(before));
+                Assert.Equal("지하 묘지", pin.m_name);
+                Assert.Equal(610f, pin.m_pos.z, 1);
+
+                Map.RemovePin(pin);
+                Host.Host.Wait(1.1f);
+                Assert.Equal(before, Map.m_pins.Count);
+            }
+            finally
+            {
+                Object.DestroyImmediate(loc.gameObject);
+                Me.transform.position = Vector3.zero;
+            }
+        }
+
+        [Fact]
+        public void ExploreRadius_WalkingSomewhereNew_ClearsTheMultipliedRadius()
+        {
+            // A map cell 250 m east of where the player stands (16 m a cell).
+            bool Explored(Vector3 at) =>
+                Map.m_explored[Mathf.FloorToInt(at.z / Map.m_pixelSize + Map.m_textureSize / 2f) * Map.m_textureSize + Mathf.FloorToInt((at.x + 250f) / Map.m_pixelSize + Map.m_textureSize / 2f)];
+            try
+            {
+                var a = new Vector3(-1500f, 0f, 1500f);
+                Me.transform.position = a;
+                Host.Host.Step(2);
+                Assert.True(Explored(a));
+
+                PlayerModule.ExploreMult.Value = 1f;
+                var b = new Vector3(-1500f, 0f, -1500f);
+                Me.transform.position = b;
+                Host.Host.Step(2);
+                Assert.False(Explored(b));
+            }
+            finally
+            {
+                PlayerModule.ExploreMult.Value = 3f;
+                Me.transform.position = Vector3.zero;
+                Host.Host.Step(1);
+            }
+        }
+
+        [Fact]
+        public void DemistRange_PieceAndCarriedDemisters_ReachTheirMultipliedRange()
+        {
+            Demister Make(bool piece)
+            {
+                var go = new GameObject(piece ? "demister_piece" : "wisp_light");
+                if (piece) go.AddComponent<Piece>();
+                var field = new GameObject("field").AddComponent<UnityEngine.ParticleSystemForceField>();
+                field.endRange = 10f;
+                field.transform.SetParent(go.transform, false);
+                return go.AddComponent<Demister>();
+            }
+            var fountain = Make(true);
+            var light = Make(false);
+            try
+            {
+                Assert.Equal(15f, fountain.m_forceField.endRange, 2);
+                Assert.Equal(15f, light.m_forceField.endRange, 2);
+                PlayerModule.DemistItemMult.Value = 3f;
+                Assert.Equal(30f, light.m_forceField.endRange, 2);
+                Assert.Equal(15f, fountain.m_forceField.endRange, 2);
+                PlayerModule.DemistOn.Value = false;
+                Assert.Equal(10f, fountain.m_forceField.endRange, 2);
+            }
+            finally
+            {
+                PlayerModule.DemistOn.Value = true;
+                PlayerModule.DemistItemMult.Value = 1.5f;
+                Object.DestroyImmediate(fountain.gameObject);
+                Object.DestroyImmediate(light.gameObject);
+            }
+        }
     }
 }
