@@ -128,7 +128,270 @@ namespace Meldador.Tests
             }
             finally { Cleanup(floor); }
         }
-            // ── Map ──
+            // ── Benches, base and chests ──
+
+        /// <summary>The wood the chests hold: an item prefab the object database knows, so chests save and load it.</summary>
+        private static ItemDrop ChestWood()
+        {
+            var go = ObjectDB.instance.GetItemPrefab("ConvWood");
+            if (go != null) return go.GetComponent<ItemDrop>();
+            var drop = new GameObject("ConvWood").AddComponent<ItemDrop>();
+            drop.m_itemData = Item("나무", maxStack: 50);
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
+            ObjectDB.instance.m_items.Add(drop.gameObject);
+            return drop;
+        }
+
+        private static ItemDrop.ItemData Wood(int n)
+        {
+            var it = ChestWood().m_itemData.Clone();
+            it.m_stack = n;
+            return it;
+        }
+
+        /// <summary>A networked object built by the player at pos.</summary>
+        private static GameObject Built(string name, Vector3 pos)
+        {
+            var go = new GameObject(name);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>().SetCreator(Me.GetPlayerID());
+            return go;
+        }
+
+        private static CraftingStation Bench(Vector3 pos) => Built("piece_workbench", pos).AddComponent<CraftingStation>();
+
+        private static Container Chest(Vector3 pos, int wood)
+        {
+            var c = Built("piece_chest_wood", pos).AddComponent<Container>();
+            if (wood > 0) c.GetInventory().AddItem(Wood(wood));
+            return c;
+        }
+
+        private static void Destroy(params Component[] parts)
+        {
+            foreach (var c in parts) if (c != null) Object.DestroyImmediate(c.gameObject);
+            BaseArea.InvalidateChests();
+            Host.Host.Wait(1.1f);
+        }
+
+        [Fact]
+        public void BuildInteract_UseKeyWithTheHammerOut_OpensTheChestAhead()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = Vector3.zero;
+            var floor = HammerWithFloor();
+            var chest = Chest(new Vector3(0f, 2f, 1.5f), 0);
+            chest.gameObject.AddComponent<CapsuleCollider>();
+            try
+            {
+                Host.Host.Step(1);
+                ZInput.SetButton("Use", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Use", false);
+                Assert.Same(chest, Gui.m_currentContainer);
+
+                Gui.Hide();
+                PlayerModule.BuildInteract.Value = false;
+                Host.Host.Step(1);
+                ZInput.SetButton("Use", true);
+                Host.Host.Step(2);
+                Assert.False(InventoryGui.IsVisible());
+            }
+            finally
+            {
+                PlayerModule.BuildInteract.Value = true;
+                ZInput.SetButton("Use", false);
+                Gui.Hide();
+                Destroy(chest);
+                Cleanup(floor);
+            }
+        }
+
+        [Fact]
+        public void BenchRange_ABenchIsBuilt_ItsRangeAndRingFollowTheSetting_AndNoRoofIsNeeded()
+        {
+            var go = new GameObject("piece_workbench");
+            var ring = new GameObject("AreaMarker");
+            ring.AddComponent<CircleProjector>().m_radius = 20f;
+            ring.transform.SetParent(go.transform, false);
+            var bench = go.AddComponent<CraftingStation>();
+            bench.m_areaMarker = ring;
+            bench.m_haveRoof = false;
+            try
+            {
+                Host.Host.Step(1);
+                Assert.Equal(50f, bench.m_rangeBuild);
+                Assert.Equal(50f, ring.GetComponent<CircleProjector>().m_radius);
+                Assert.Equal(2.5f, ring.transform.localScale.x, 3);
+                PlayerModule.BenchRange.Value = 30f;
+                Assert.Equal(30f, bench.m_rangeBuild);
+                Assert.Equal(1.5f, ring.transform.localScale.x, 3);
+                PlayerModule.BenchOn.Value = false;
+                Assert.Equal(20f, bench.m_rangeBuild);
+                Assert.Equal(1f, ring.transform.localScale.x, 3);
+                Assert.False(bench.CheckUsable(Me, false));
+
+                PlayerModule.BenchOn.Value = true;
+                Assert.True(bench.CheckUsable(Me, false));
+            }
+            finally
+            {
+                PlayerModule.BenchOn.Value = true;
+                PlayerModule.BenchRange.Value = 50f;
+                Object.DestroyImmediate(go);
+            }
+        }
+
+        [Theory]
+        [InlineData(50f, true)]
+        [InlineData(30f, false)]
+        public void BaseArea_BenchesWhoseRangesTouch_FormOneBaseWithTheChestsInside(float range, bool joined)
+        {
+            PlayerModule.BenchRange.Value = range;
+            var a = Bench(new Vector3(1000f, 0f, 0f));
+            var b = Bench(new Vector3(1090f, 0f, 0f));
+            var far = Bench(new Vector3(1300f, 0f, 0f));
+            var nearB = Chest(new Vector3(1110f, 0f, 0f), 1);
+            var nearFar = Chest(new Vector3(1300f, 0f, 10f), 1);
+            try
+            {
+                Host.Host.Wait(1.1f);
+                var baseOfA = BaseArea.Cluster(new Vector3(1010f, 0f, 0f));
+                Assert.Equal(joined ? 2 : 1, baseOfA.Count);
+                Assert.Equal(joined, BaseArea.Chests(baseOfA).Contains(nearB));
+                Assert.DoesNotContain(nearFar, BaseArea.Chests(baseOfA));
+                Assert.Empty(BaseArea.Cluster(new Vector3(1200f, 0f, 0f)));
+            }
+            finally
+            {
+                PlayerModule.BenchRange.Value = 50f;
+                Destroy(a, b, far, nearB, nearFar);
+            }
+        }
+
+        [Fact]
+        public void CraftChests_BuildingWithAnEmptyBag_TakesTheWoodFromTheBaseChest()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = Vector3.zero;
+            var floor = HammerWithFloor();
+            Bag.RemoveItem("나무", 10, -1, true);
+            var bench = Bench(new Vector3(0f, 0f, -3f));
+            var chest = Chest(new Vector3(3f, 0f, 0f), 5);
+            try
+            {
+                Look(45f);
+                Host.Host.Wait(1.1f);
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(2);
+                Assert.Equal(new[] { 2 }, BuiltAt(floor));
+                Assert.Equal(4, chest.GetInventory().CountItems("나무", -1, true));
+
+                PlayerModule.CfcOn.Value = false;
+                Look(26.565f);
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(2);
+                Assert.Equal(new[] { 2 }, BuiltAt(floor));
+            }
+            finally
+            {
+                PlayerModule.CfcOn.Value = true;
+                Destroy(bench, chest);
+                Cleanup(floor);
+            }
+        }
+
+        [Theory]
+        [InlineData(6, true, 0, 1)]
+        [InlineData(8, false, 2, 5)]
+        public void CraftChests_CountsTheBagPlusTheChests_AndTakesFromTheBagFirst(int need, bool can, int bagLeft, int chestLeft)
+        {
+            ClearBag();
+            Me.transform.position = new Vector3(2000f, 0f, 0f);
+            var bench = Bench(new Vector3(2000f, 0f, 3f));
+            var chest = Chest(new Vector3(2003f, 0f, 0f), 5);
+            Bag.AddItem(Wood(2));
+            var piece = new GameObject("wood_wall").AddComponent<Piece>();
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = ChestWood(), m_amount = need } };
+            try
+            {
+                Host.Host.Wait(1.1f);
+                Assert.Equal(can, Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+                if (can) Me.ConsumeResources(piece.m_resources, 0, -1, 1);
+                Assert.Equal(bagLeft, Bag.CountItems("나무", -1, true));
+                Assert.Equal(chestLeft, chest.GetInventory().CountItems("나무", -1, true));
+            }
+            finally
+            {
+                ClearBag();
+                Me.transform.position = Vector3.zero;
+                Destroy(bench, chest, piece);
+            }
+        }
+
+        // ── Player, ships, food ──
+
+        [Fact]
+        public void SkipIntro_LoadingACharacter_SkipsTheFirstSpawnIntro()
+        {
+            var profile = Game.instance.GetPlayerProfile();
+            try
+            {
+                profile.m_firstSpawn = true;
+                profile.SavePlayerToDisk();
+                Assert.True(profile.LoadPlayerFromDisk());
+                Assert.False(profile.m_firstSpawn);
+                PlayerModule.SkipIntro.Value = false;
+                profile.m_firstSpawn = true;
+                profile.LoadPlayerFromDisk();
+                Assert.True(profile.m_firstSpawn);
+            }
+            finally
+            {
+                PlayerModule.SkipIntro.Value = true;
+                profile.m_firstSpawn = false;
+            }
+        }
+
+        [Fact]
+        public void ShipSpeed_SailingForASecond_GoesFourTimesAsFar()
+        {
+            // The ship's prefab holds its own forces; the ship in the world is made from it.
+            var prefab = new GameObject("ConvKarve");
+            prefab.SetActive(false);
+            prefab.AddComponent<Ship>().m_sailForceFactor = 1f;
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            var go = new GameObject("ConvKarve");
+            go.AddComponent<ZNetView>();
+            var ship = go.AddComponent<Ship>();
+            ship.m_sailForceFactor = 1f;
+            ship.m_speed = 1f;
+            try
+            {
+                Host.Host.Wait(1f);
+                float four = ship.transform.position.z;
+                PlayerModule.ShipSpeed.Value = 1f;
+                ship.transform.position = Vector3.zero;
+                Host.Host.Wait(1f);
+                Assert.InRange(four / ship.transform.position.z, 3.8f, 4.2f);
+            }
+            finally
+            {
+                PlayerModule.ShipSpeed.Value = 4f;
+                ZNetScene.instance.m_prefabs.Remove(prefab);
+                Object.DestroyImmediate(go);
+                Object.DestroyImmediate(prefab);
+            }
+        }
+
+        // ── Map ──
 
         private static Minimap Map => Minimap.instance;
 
