@@ -391,6 +391,271 @@ namespace Meldador.Tests
             }
         }
 
+        [Fact]
+        public void ChestKnowledge_OpeningTheInventoryInABase_LearnsWhatItsChestsHold_AndCountsFollowTheirChanges()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = new Vector3(3000f, 0f, 0f);
+            var bench = Bench(new Vector3(3000f, 0f, 3f));
+            var chest = Chest(new Vector3(3003f, 0f, 0f), 2);
+            var stone = new GameObject("ConvOddStone").AddComponent<ItemDrop>();
+            stone.m_itemData = Item("이상한 돌", maxStack: 20);
+            stone.m_itemData.m_dropPrefab = stone.gameObject;
+            ObjectDB.instance.m_items.Add(stone.gameObject);
+            var odd = stone.m_itemData.Clone();
+            chest.GetInventory().AddItem(odd);
+            var wall = new GameObject("wood_wall").AddComponent<Piece>();
+            wall.m_resources = new[] { new Piece.Requirement { m_resItem = ChestWood(), m_amount = 4 } };
+            try
+            {
+                Host.Host.Wait(3.1f);
+                Assert.DoesNotContain("이상한 돌", Me.m_knownMaterial);
+                ZInput.SetButton("Inventory", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Inventory", false);
+                Assert.True(InventoryGui.IsVisible());
+                Assert.Contains("이상한 돌", Me.m_knownMaterial);
+
+                Assert.False(Me.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+                chest.GetInventory().AddItem(Wood(2));
+                Host.Host.Wait(0.6f);
+                Assert.True(Me.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+            }
+            finally
+            {
+                Gui.Hide();
+                Me.m_knownMaterial.Remove("이상한 돌");
+                ObjectDB.instance.m_items.Remove(stone.gameObject);
+                Me.transform.position = Vector3.zero;
+                Destroy(bench, chest, wall, stone);
+            }
+        }
+
+        // ── Grid ──
+
+        private static void Tap(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            Host.Host.Step(2);
+            Input.SetKey(key, false);
+            Host.Host.Step(2);
+        }
+
+        [Fact]
+        public void Grid_TheToggleKey_SnapsTheGhostToTheGrid_AndKeepsItsTurnWhenThePieceChanges()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.transform.position = Vector3.zero;
+            var floor = HammerWithFloor();
+            var table = Me.GetRightItem().m_shared.m_buildPieces;
+            var other = Object.Instantiate(floor.gameObject, floor.transform.position, Quaternion.identity);
+            other.GetComponent<Piece>().m_name = floor.m_name + " 2";
+            table.m_pieces.Add(other);
+            try
+            {
+                // 35 degrees down meets the ground 2.87 m ahead.
+                Look(35f);
+                Assert.Equal(2.87f, Me.m_placementGhost.transform.position.z, 2);
+                Tap(KeyCode.LeftAlt);
+                Assert.Equal(3f, Me.m_placementGhost.transform.position.z, 2);
+
+                Me.m_placeRotation = 4;
+                table.m_selectedPiece = 1;
+                Host.Host.Step(2);
+                Assert.Equal(4, Me.m_placeRotation);
+
+                Tap(KeyCode.LeftAlt);
+                Assert.Equal(2.87f, Me.m_placementGhost.transform.position.z, 2);
+                table.m_selectedPiece = 0;
+                Host.Host.Step(2);
+                Assert.Equal(0, Me.m_placeRotation);
+            }
+            finally
+            {
+                Grid.Toggled = false;
+                Object.DestroyImmediate(other);
+                Cleanup(floor);
+            }
+        }
+
+        /// <summary>Snaps a ghost of a piece (a 0.5 m floor, or a 2 m wall with snap points at its corners) turned by yaw.</summary>
+        [Theory]
+        [InlineData(false, 0f, false, 1.3f, 2.2f, 1.5f, 2f)]
+        [InlineData(false, 0f, true, 1.3f, 2.1f, 1f, 2f)]
+        [InlineData(false, 90f, false, 1.3f, 2.2f, 1.5f, 2f)]
+        [InlineData(false, 45f, false, 1f, 0f, 0.71f, 0f)]
+        [InlineData(true, 0f, false, 0.3f, 0.6f, 1f, 1f)]
+        [InlineData(true, 90f, false, 0.3f, 0.6f, 0f, 1f)]
+        public void Grid_Snap_PutsTheGhostOnThePiecesOwnGrid(bool wall, float yaw, bool altPlace, float x, float z, float wantX, float wantZ)
+        {
+            var ghost = new GameObject(wall ? "wood_wall" : "wood_floor");
+            ghost.AddComponent<Piece>();
+            if (wall)
+                foreach (var c in new[] { new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(-1f, 2f, 0f), new Vector3(1f, 2f, 0f) })
+                {
+                    var sp = new GameObject("_snappoint");
+                    sp.transform.SetParent(ghost.transform, false);
+                    sp.transform.localPosition = c;
+                }
+            float half = yaw * (float)System.Math.PI / 360f;
+            ghost.transform.rotation = new Quaternion(0f, Mathf.Sin(half), 0f, Mathf.Cos(half));
+            ghost.transform.position = new Vector3(x, 0.4f, z);
+            ZInput.SetButton("AltPlace", altPlace);
+            try
+            {
+                Grid.Snap(Me, ghost);
+                Vector3 p = ghost.transform.position;
+                Assert.Equal(wantX, p.x, 2);
+                Assert.Equal(wantZ, p.z, 2);
+                Assert.Equal(wall ? 0f : 0.4f, p.y, 2);
+            }
+            finally
+            {
+                ZInput.SetButton("AltPlace", false);
+                Object.DestroyImmediate(ghost);
+            }
+        }
+
+        // ── Inventory clicks ──
+
+        private static void RightClick(InventoryGrid grid, int x, int y)
+        {
+            Host.Host.Step(1);
+            grid.OnRightDown(grid.m_elements[y * grid.m_width + x].m_button);
+        }
+
+        [Fact]
+        public void InvClicks_ShiftRightClick_PicksUpHalfTheStack()
+        {
+            ClearBag();
+            var wood = Put(Item("나무", stack: 9, maxStack: 50), 2, 1);
+            OpenInventory();
+            try
+            {
+                Input.SetKey(KeyCode.LeftShift, true);
+                RightClick(Gui.m_playerGrid, 2, 1);
+                Input.SetKey(KeyCode.LeftShift, false);
+                Assert.Equal(5, Gui.m_dragAmount);
+                Click(Gui.m_playerGrid, 5, 2);
+                Assert.Equal(5, Bag.GetItemAt(5, 2).m_stack);
+                Assert.Equal(4, wood.m_stack);
+
+                PlayerModule.InvOn.Value = false;
+                Input.SetKey(KeyCode.LeftShift, true);
+                RightClick(Gui.m_playerGrid, 2, 1);
+                Assert.Null(Gui.m_dragGo);
+            }
+            finally
+            {
+                PlayerModule.InvOn.Value = true;
+                Input.SetKey(KeyCode.LeftShift, false);
+                Gui.SetupDragItem(null, null, 1);
+                Gui.Hide();
+                ClearBag();
+            }
+        }
+
+        // ── Food, map data, performance ──
+
+        [Fact]
+        public void Food_EatingFromTheHotbar_LastsByTheSetting_AndKeepsItsFullValue()
+        {
+            Gui.Hide();
+            ClearBag();
+            Me.m_foods.Clear();
+            var meat = Put(Item("구운 고기", ItemDrop.ItemData.ItemType.Consumable, stack: 2, maxStack: 20), 0, 0);
+            meat.m_shared.m_food = 30f;
+            meat.m_shared.m_foodBurnTime = 10f;
+            PlayerModule.FoodDurationPct.Value = 2f;
+            try
+            {
+                ZInput.SetButton("Hotbar1", true);
+                Host.Host.Step(2);
+                ZInput.SetButton("Hotbar1", false);
+                Assert.Equal(20f, Me.m_foods.Single().m_time, 0);
+                Host.Host.Wait(15f);
+                Me.GetTotalFoodValue(out float hp, out _, out _);
+                Assert.Equal(Me.m_baseHP + 30f, hp, 1);
+                PlayerModule.NoFoodDegrade.Value = false;
+                Me.GetTotalFoodValue(out hp, out _, out _);
+                Assert.Equal(Me.m_baseHP + 15f, hp, 0);
+            }
+            finally
+            {
+                PlayerModule.FoodDurationPct.Value = 1f;
+                PlayerModule.NoFoodDegrade.Value = true;
+                Me.m_foods.Clear();
+                ClearBag();
+            }
+        }
+
+        [Fact]
+        public void MapData_BuiltAheadOfTheAutosave_AndDroppedWhenAMapIsLoaded()
+        {
+            var pin = Map.AddPin(new Vector3(-40f, 0f, 70f), Minimap.PinType.Icon4, "광산", true, false);
+            var job = typeof(Patch_Minimap_GetMapData_Fast).GetField("_job", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            try
+            {
+                Game.instance.m_saveTimer = Game.m_saveInterval - 3f;
+                Host.Host.Wait(0.5f);
+                Assert.Null(job.GetValue(null));
+                Host.Host.Wait(1f);
+                Assert.NotNull(job.GetValue(null));
+
+                byte[] data = Map.GetMapData();
+                Map.RemovePin(pin);
+                Map.SetMapData(data);
+                Assert.Null(Patch_Minimap_GetMapData_Fast._cached);
+                pin = Assert.Single(Map.m_pins, p => p.m_name == "광산");
+                Assert.Equal(70f, pin.m_pos.z, 1);
+            }
+            finally
+            {
+                Map.RemovePin(pin);
+                Game.instance.m_saveTimer = 0f;
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Performance_TheSwitch_CapsCatchUpAndSmoke_AndSteadiesLights(bool on)
+        {
+            var smoke = new GameObject("smoke");
+            smoke.AddComponent<Smoke>().m_ttl = 60f;
+            for (int i = 0; i < 40; i++) Object.Instantiate(smoke, Vector3.zero, Quaternion.identity);
+            var spawner = new GameObject("fire").AddComponent<SmokeSpawner>();
+            spawner.m_smokePrefab = smoke;
+            var light = new GameObject("torch").AddComponent<Light>();
+            light.intensity = 2f;
+            light.gameObject.AddComponent<LightFlicker>();
+            // On a client: a server keeps the engine's catch-up cap.
+            ZNet.instance.m_isServer = false;
+            PlayerModule.PerfOn.Value = !on;
+            PlayerModule.PerfOn.Value = on;
+            try
+            {
+                int before = Smoke.GetTotalSmoke();
+                spawner.Spawn();
+                Assert.Equal(on ? before : before + 1, Smoke.GetTotalSmoke());
+                Assert.Equal(on ? 0.1f : 0.3333f, Time.maximumDeltaTime, 3);
+                Host.Host.Wait(0.7f);
+                Assert.Equal(on, Mathf.Approximately(2f, light.intensity));
+            }
+            finally
+            {
+                ZNet.instance.m_isServer = true;
+                PlayerModule.PerfOn.Value = false;
+                PlayerModule.PerfOn.Value = true;
+                foreach (var s in Smoke.s_smoke.ToArray()) Object.DestroyImmediate(s.gameObject);
+                Object.DestroyImmediate(spawner.gameObject);
+                Object.DestroyImmediate(light.gameObject);
+                Object.DestroyImmediate(smoke);
+            }
+        }
+
         // ── Map ──
 
         private static Minimap Map => Minimap.instance;
