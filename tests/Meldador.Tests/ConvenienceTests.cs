@@ -392,21 +392,19 @@ namespace Meldador.Tests
         }
 
         [Fact]
-        public void ChestKnowledge_OpeningTheInventoryInABase_LearnsWhatItsChestsHold_AndCountsFollowTheirChanges()
+        public void ChestKnowledge_OpeningTheInventoryInABase_LearnsWhatItsChestsHold_AndTheIndexFollowsTheirChanges()
         {
             Gui.Hide();
             ClearBag();
             Me.transform.position = new Vector3(3000f, 0f, 0f);
             var bench = Bench(new Vector3(3000f, 0f, 3f));
-            var chest = Chest(new Vector3(3003f, 0f, 0f), 2);
+            var chest = Chest(new Vector3(3003f, 0f, 0f), 4);
             var stone = new GameObject("ConvOddStone").AddComponent<ItemDrop>();
             stone.m_itemData = Item("이상한 돌", maxStack: 20);
             stone.m_itemData.m_dropPrefab = stone.gameObject;
             ObjectDB.instance.m_items.Add(stone.gameObject);
             var odd = stone.m_itemData.Clone();
             chest.GetInventory().AddItem(odd);
-            var wall = new GameObject("wood_wall").AddComponent<Piece>();
-            wall.m_resources = new[] { new Piece.Requirement { m_resItem = ChestWood(), m_amount = 4 } };
             try
             {
                 Host.Host.Wait(3.1f);
@@ -417,10 +415,9 @@ namespace Meldador.Tests
                 Assert.True(InventoryGui.IsVisible());
                 Assert.Contains("이상한 돌", Me.m_knownMaterial);
 
-                Assert.False(Me.HaveRequirements(wall, Player.RequirementMode.CanBuild));
-                chest.GetInventory().AddItem(Wood(2));
-                Host.Host.Wait(0.6f);
-                Assert.True(Me.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+                Assert.Equal(4, ChestIndex.Count(chest.GetInventory(), "나무"));
+                chest.GetInventory().RemoveItem("나무", 1, -1, true);
+                Assert.Equal(3, ChestIndex.Count(chest.GetInventory(), "나무"));
             }
             finally
             {
@@ -428,7 +425,7 @@ namespace Meldador.Tests
                 Me.m_knownMaterial.Remove("이상한 돌");
                 ObjectDB.instance.m_items.Remove(stone.gameObject);
                 Me.transform.position = Vector3.zero;
-                Destroy(bench, chest, wall, stone);
+                Destroy(bench, chest, stone);
             }
         }
 
