@@ -618,13 +618,16 @@ namespace Meldador.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void Performance_TheSwitch_CapsCatchUpAndSmoke_AndSteadiesLights(bool on)
+        public void Performance_TheSwitch_CapsCatchUpAndSmoke_AndCalmsFireLights(bool on)
         {
             var smoke = new GameObject("smoke");
             smoke.AddComponent<Smoke>().m_ttl = 60f;
             for (int i = 0; i < 40; i++) Object.Instantiate(smoke, Vector3.zero, Quaternion.identity);
             var spawner = new GameObject("fire").AddComponent<SmokeSpawner>();
             spawner.m_smokePrefab = smoke;
+            var flame = new GameObject("flame").AddComponent<Light>();
+            flame.shadows = LightShadows.Soft;
+            flame.transform.SetParent(spawner.transform, false);
             var light = new GameObject("torch").AddComponent<Light>();
             light.intensity = 2f;
             light.gameObject.AddComponent<LightFlicker>();
@@ -632,8 +635,11 @@ namespace Meldador.Tests
             ZNet.instance.m_isServer = false;
             PlayerModule.PerfOn.Value = !on;
             PlayerModule.PerfOn.Value = on;
+            PlayerModule.FireNoShadows.Value = true;
             try
             {
+                spawner.gameObject.AddComponent<Fireplace>();
+                Assert.Equal(on ? LightShadows.None : LightShadows.Soft, flame.shadows);
                 int before = Smoke.GetTotalSmoke();
                 spawner.Spawn();
                 Assert.Equal(on ? before : before + 1, Smoke.GetTotalSmoke());
@@ -644,6 +650,7 @@ namespace Meldador.Tests
             finally
             {
                 ZNet.instance.m_isServer = true;
+                PlayerModule.FireNoShadows.Value = false;
                 PlayerModule.PerfOn.Value = false;
                 PlayerModule.PerfOn.Value = true;
                 foreach (var s in Smoke.s_smoke.ToArray()) Object.DestroyImmediate(s.gameObject);
