@@ -23,13 +23,14 @@ namespace Meldador.Tests
         }
 
         [Fact]
-        public void ConfigFile_CanonicalSections_SavedOnFirstTick_OrphansKeptUntilEveryModuleLoads()
+        public void ConfigFile_CanonicalSections_SavedOnFirstTick_OrphansPrunedOnceEveryModuleLoads()
         {
             string text = File.ReadAllText(HostFixture.CfgPath);
             Assert.Contains("[03-1 경험치 · 기본]", text);
             Assert.Contains("전체 배율 = ", text);
             bool everyModule = Root.ModuleGuids.All(g => Host.Host.Plugins.Any(p => ((BepInEx.BepInPlugin)Attribute.GetCustomAttribute(p.GetType(), typeof(BepInEx.BepInPlugin))).GUID == g));
-            Assert.Equal(!everyModule, text.Contains("옛 키 = 1"));
+            Assert.True(everyModule);
+            Assert.DoesNotContain("옛 키 = 1", text);
         }
 
         [Fact]

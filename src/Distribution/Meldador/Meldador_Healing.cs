@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Meldador.Farm.Plant
 {
     /// <summary>
-    /// 심기 — 수확 후 재배치(Replant)용 식물 정보. 식물 프리팹 이름으로 등록된다.
+    /// 심기 — 수확 후 재배치(Replant)용 식물 정보. 다 자란 채집물의 프리팹 이름으로 등록된다.
     /// </summary>
     internal sealed class ReplantDB
     {
@@ -22,8 +22,9 @@ namespace Meldador.Farm.Plant
             // or m_grownPrefabs is empty.
             Pickable = plantPrefab.GetComponent<global::Plant>()
                 .m_grownPrefabs[0].GetComponent<Pickable>();
-            // A later plant with the same prefab name replaces the earlier entry.
-            Registry[PlantName] = this;
+            // Harvesting looks the entry up by the picked pickable's prefab name. A later plant
+            // growing into the same pickable replaces the earlier entry.
+            Registry[Pickable.gameObject.name] = this;
         }
     }
 }
