@@ -225,7 +225,7 @@ public partial class Player : Humanoid
         {
             m_placePressedTime = -9999f;
             if (selected.m_resources.Length == 0) Repair(GetRightItem(), selected);
-            else TryPlacePiece(selected);
+            else if (TryPlacePiece(selected)) UseStamina(GetRightItem().m_shared.m_attack.m_attackStamina);
         }
         if (ZInput.GetButtonDown("Remove")) RemovePiece();
     }
