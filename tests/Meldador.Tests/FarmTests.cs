@@ -115,33 +115,44 @@ namespace Meldador.Tests
             return hit;
         }
 
-        [Fact]
-        public void AreaMining_PickaxeHitOnOneArea_DamagesTheLiveAreasWithinTheRadius()
+        [Theory]
+        [InlineData("", new[] { 60f, 60f, 60f, 60f, 80f })]   // 40 × 2 shared by the four areas within 3 m
+        [InlineData("minerock_t", new[] { 40f, 80f, 80f, 80f, 80f })]   // an excluded rock: only the area hit
+        public void AreaMining_PickaxeHitOnOneArea_DamagesTheLiveAreasWithinTheRadius(string exclude, float[] health)
         {
             var rock = Rock(new Vector3(20f, 0f, 20f), new Vector3(21f, 0f, 20f), new Vector3(22f, 0f, 20f), new Vector3(20f, 0f, 21f), new Vector3(28f, 0f, 20f));
+            Meldador.Farm.Mining.AreaMining.Exclude.Value = exclude;
             try
             {
                 rock.Damage(PickaxeHit(rock, 40f));
                 Host.Host.Step(3);
-                // 40 × 2 shared by the four areas within 3 m.
-                Assert.Equal(new[] { 60f, 60f, 60f, 60f, 80f }, rock.m_hitAreas.Select(a => a.m_health));
+                Assert.Equal(health, rock.m_hitAreas.Select(a => a.m_health));
             }
-            finally { Object.DestroyImmediate(rock.gameObject); }
+            finally
+            {
+                Meldador.Farm.Mining.AreaMining.Exclude.Value = "";
+                Object.DestroyImmediate(rock.gameObject);
+            }
         }
 
         [Fact]
-        public void DragPlant_DragWithACrop_PlantsA3x2Grid_TakingSeedsForSix()
+        public void DragPlant_DragWithACrop_PlantsA3x2Grid_TakingSeedsAndStaminaForSix()
         {
             HoldCultivator(10);
+            Me.GetRightItem().m_shared.m_attack.m_attackStamina = 5f;
+            // Stamina is spent only when the no-combat stamina rule of Combat is off.
+            Meldador.Combat.Plugin.ST_Enabled.Value = false;
             try
             {
                 DragThreeByTwo();
+                Me.m_stamina = 75f;
                 ZInput.SetButton("Attack", false);
                 Host.Host.Step(6);
                 Assert.Equal(new[] { "0,2", "0,3", "0,4", "1,2", "1,3", "1,4" }, Planted());
                 Assert.Equal(4, Bag.CountItems(Seeds, -1, true));
+                Assert.InRange(Me.m_stamina, 45f, 46f);
             }
-            finally { Cleanup(); }
+            finally { Meldador.Combat.Plugin.ST_Enabled.Value = true; Cleanup(); }
         }
 
         [Theory]
