@@ -22,6 +22,7 @@ namespace Meldador.Tests
             if (_crop == null)
             {
                 var seed = new GameObject("TestSeeds").AddComponent<ItemDrop>();
+                seed.transform.position = new Vector3(0f, -1000f, 0f);
                 seed.m_itemData = Item(Seeds, maxStack: 50);
                 _grown = new GameObject("Pickable_TestCrop");
                 _grown.transform.position = new Vector3(0f, -1000f, 0f);
