@@ -531,14 +531,15 @@ namespace Meldador.Storage
                 }
             }
             // 남은 양만 새 칸으로 — 한 번에 한 스택까지
-            while (allowEmpty && want > 0 && FindEmptySlot(to, preferNonHotbar, out int fx, out int fy))
+            while (allowEmpty && want > 0 && from.ContainsItem(item) && FindEmptySlot(to, preferNonHotbar, out int fx, out int fy))
             {
                 // Max(1, ...) keeps the chunk at least one for items whose max stack is zero or
                 // one, so the loop still progresses.
                 int chunk = Math.Min(want, Math.Max(1, maxStack));   // 스택 불가 아이템은 1개씩
                 int before = item.m_stack;
                 to.MoveItemToThis(from, item, chunk, fx, fy);
-                int gone = before - item.m_stack;
+                // A whole stack moves as it is and leaves the source inventory.
+                int gone = from.ContainsItem(item) ? before - item.m_stack : before;
                 if (gone <= 0) break;
                 moved += gone;
                 want -= gone;

@@ -159,6 +159,8 @@ public partial class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player p = Player.m_localPlayer;
+        // The inventory key opens the window and closes it again.
+        if (p != null && !p.IsDead() && ZInput.GetButtonDown("Inventory")) { if (IsVisible()) Hide(); else Show(null); return; }
         if (!IsVisible()) return;
         if (p == null || p.IsDead()) { Hide(); return; }
         UpdateContainer(p);

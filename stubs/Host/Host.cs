@@ -59,7 +59,7 @@ namespace Host
             main.AddComponent<Hud>();
             main.AddComponent<MessageHud>();
             main.AddComponent<Minimap>();
-            new GameObject("_GUI", typeof(RectTransform)).AddComponent<InventoryGui>();
+            new GameObject("_GUI", typeof(RectTransform), typeof(Canvas)).AddComponent<InventoryGui>();
         }
 
         /// <summary>The local player, loaded from its character file (a new character from its own first save).</summary>
