@@ -3320,7 +3320,8 @@ namespace Meldador.Storage
                     }
                     int before = it.m_stack;
                     inv.MoveItemToThis(src, it, n, x, y);
-                    int moved = before - it.m_stack;
+                    // A whole stack moves as it is and leaves the chest.
+                    int moved = src.ContainsItem(it) ? before - it.m_stack : before;
                     // Stops as soon as a move transfers nothing, instead of trying every chest
                     // stack.
                     if (moved <= 0)

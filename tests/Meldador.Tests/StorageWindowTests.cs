@@ -255,36 +255,59 @@ namespace Meldador.Tests
 
         // ---- STO-5 ----
 
-        [Fact]
-        public void MoveClick_TakesAStackFromTheChestsIntoTheBag()
+        [Theory]
+        [InlineData("click", 50)]
+        [InlineData("split", 25)]
+        [InlineData("move", 50)]
+        [InlineData("ctrl-right", 25)]
+        [InlineData("right", 0)]
+        public void Take_ByClickSplitMoveClickRightClickAndCtrlRightClick(string how, int wood)
         {
-            using (var b = new Base(new[] { Stack("Wood", 30) }, new[] { Stack("Wood", 25) }))
+            var club = Prefab("Club", 1).m_itemData;
+            club.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            using (var b = new Base(new[] { Stack("Wood", 30), Stack("Club", 1) }, new[] { Stack("Wood", 25) }))
             {
                 Tab();
-                Vector2i cell = Cell("Wood");
-                WithKey(KeyCode.LeftControl, () => Click(Gui.m_containerGrid, cell.x, cell.y));
+                var grid = Gui.m_containerGrid;
+                Vector2i cell = Cell(how == "right" ? "Club" : "Wood");
+                var button = grid.m_elements[cell.y * grid.m_width + cell.x].m_button;
+                if (how == "click") Click(grid, cell.x, cell.y);
+                if (how == "split") WithKey(KeyCode.LeftShift, () => Click(grid, cell.x, cell.y));
+                if (how == "click" || how == "split") Click(Gui.m_playerGrid, 4, 2);
+                if (how == "move") WithKey(KeyCode.LeftControl, () => Click(grid, cell.x, cell.y));
+                if (how == "ctrl-right") WithKey(KeyCode.LeftControl, () => grid.OnRightDown(button));
+                if (how == "right") grid.OnRightDown(button);
                 Host.Host.Step(2);
-                Assert.Equal(50, Count(Bag, "Wood"));
-                Assert.Equal(5, b.Chests.Sum(c => Count(c.GetInventory(), "Wood")));
-                Assert.Equal(5, Count(Plugin.Window.Virtual, "Wood"));
+                Assert.Equal(wood, Count(Bag, "Wood"));
+                Assert.Equal(55 - wood, b.Chests.Sum(c => Count(c.GetInventory(), "Wood")));
+                Assert.Equal(55 - wood, Count(Plugin.Window.Virtual, "Wood"));
+                if (how == "click" || how == "split") Assert.Equal(wood, Bag.GetItemAt(4, 2).m_stack);
+                if (how == "right") Assert.True(Me.IsItemEquiped(Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_club")));
             }
         }
 
         // ---- STO-6 ----
 
-        [Fact]
-        public void Drag_OntoTheGrid_DepositsIntoTheChestThatHoldsTheItem()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Deposit_ByDragOrMoveClick_GoesToTheChestThatHoldsTheItem(bool moveClick)
         {
-            using (var b = new Base(new[] { Stack("Wood", 30) }, new[] { Stack("Wood", 5), Stack("Stone", 5) }))
+            using (var b = new Base(new[] { Stack("Wood", 30) }, new[] { Stack("Wood", 5), Stack("Stone", 45) }))
             {
                 Put(Stack("Stone", 10), 2, 1);
                 Tab();
-                Click(Gui.m_playerGrid, 2, 1);
-                Click(Gui.m_containerGrid, 7, 5);
+                if (moveClick) WithKey(KeyCode.LeftControl, () => Click(Gui.m_playerGrid, 2, 1));
+                else
+                {
+                    Click(Gui.m_playerGrid, 2, 1);
+                    Click(Gui.m_containerGrid, 7, 5);
+                }
                 Host.Host.Step(2);
+                // The nearer chest has free slots, but the stone goes to the one holding stone (topped up, then a new slot).
                 Assert.Equal(0, Count(Bag, "Stone"));
                 Assert.Equal(0, Count(b.Chests[0].GetInventory(), "Stone"));
-                Assert.Equal(15, Count(b.Chests[1].GetInventory(), "Stone"));
+                Assert.Equal(55, Count(b.Chests[1].GetInventory(), "Stone"));
             }
         }
 
