@@ -207,8 +207,9 @@ namespace Meldador.Tests
         // ---- STO-3 ----
 
         [Fact]
-        public void Wheel_ScrollsTheGridByRows()
+        public void WheelAndScrollbar_ScrollTheGridByRows()
         {
+            string First() => Plugin.Window.Virtual.GetAllItems().Single(i => i.m_gridPos.x == 0 && i.m_gridPos.y == 0).m_shared.m_name;
             var many = Enumerable.Range(0, 56).Select(i => Stack("Kind" + i.ToString("00"), 1)).ToArray();
             using (var b = new Base(many))
             {
@@ -221,10 +222,14 @@ namespace Meldador.Tests
                 // One row down: the grid now starts with the ninth kind and holds the last six rows.
                 var shown = Plugin.Window.Virtual.GetAllItems();
                 Assert.Equal(48, shown.Count);
-                Assert.Equal("$item_kind08", shown.Single(i => i.m_gridPos.x == 0 && i.m_gridPos.y == 0).m_shared.m_name);
+                Assert.Equal("$item_kind08", First());
                 Input.SetScroll(new Vector2(0f, 1f));
                 Host.Host.Step(3);
-                Assert.Equal("$item_kind00", Plugin.Window.Virtual.GetAllItems().Single(i => i.m_gridPos.x == 0 && i.m_gridPos.y == 0).m_shared.m_name);
+                Assert.Equal("$item_kind00", First());
+                // The bar dragged to its end shows the last rows too.
+                Gui.m_containerGrid.m_scrollbar.value = 1f;
+                Host.Host.Step(2);
+                Assert.Equal("$item_kind08", First());
                 foreach (var go in many.Select(i => i.m_dropPrefab)) { ObjectDB.instance.m_items.Remove(go); UnityEngine.Object.Destroy(go); }
             }
         }
