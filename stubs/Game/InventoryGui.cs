@@ -81,6 +81,8 @@ public partial class InventoryGui : MonoBehaviour
         if (m_containerWeight == null) m_containerWeight = Part<TextMeshProUGUI>("Weight", m_container);
         if (m_takeAllButton == null) m_takeAllButton = Part<Button>("TakeAll", m_container);
         if (m_stackAllButton == null) m_stackAllButton = Part<Button>("StackAll", m_container);
+        foreach (var b in new[] { m_takeAllButton, m_stackAllButton })
+            if (b.GetComponentInChildren<TMP_Text>(true) == null) Part<TextMeshProUGUI>("Text", b.transform);
         if (m_tabCraft == null) m_tabCraft = Part<Button>("TabCraft", m_crafting);
         if (m_tabUpgrade == null) m_tabUpgrade = Part<Button>("TabUpgrade", m_crafting);
         if (m_craftButton == null) m_craftButton = Part<Button>("Craft", m_crafting);

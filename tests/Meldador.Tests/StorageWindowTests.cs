@@ -11,7 +11,7 @@ namespace Meldador.Tests
 {
     /// <summary>The combined chest window (STO-1..12) and the rules under it: the sorter and the chest ownership wait.</summary>
     [Collection("Host")]
-    public class StorageWindowTests
+    public class StorageWindowTests : IDisposable
     {
         private static readonly Vector3 BasePos = new Vector3(500f, 0f, 500f);
         private const long OtherPeer = 77L;
@@ -25,10 +25,21 @@ namespace Meldador.Tests
                 go = new GameObject(name);
                 go.AddComponent<ItemDrop>().m_itemData = Item("$item_" + name.ToLowerInvariant(), maxStack: maxStack);
                 ObjectDB.instance.m_items.Add(go);
+                _prefabs.Add(go);
             }
             var drop = go.GetComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = go;
             return drop;
+        }
+
+        private static readonly List<GameObject> _prefabs = new List<GameObject>();
+
+        /// <summary>The item kinds a test made leave the object database again.</summary>
+        public void Dispose()
+        {
+            foreach (var go in _prefabs) { ObjectDB.instance.m_items.Remove(go); UnityEngine.Object.Destroy(go); }
+            _prefabs.Clear();
+            Host.Host.Step(1);
         }
 
         private static ItemDrop.ItemData Stack(string name, int n)
@@ -45,6 +56,7 @@ namespace Meldador.Tests
         private sealed class Base : IDisposable
         {
             private readonly List<GameObject> _made = new List<GameObject>();
+            private readonly Vector3 _was = Me.transform.position;
             public readonly List<Container> Chests = new List<Container>();
 
             public Base(params ItemDrop.ItemData[][] chests)
@@ -83,7 +95,7 @@ namespace Meldador.Tests
                 Gui.Hide();
                 Host.Host.Step(2);
                 foreach (var go in _made) UnityEngine.Object.Destroy(go);
-                Me.transform.position = Vector3.zero;
+                Me.transform.position = _was;
                 Host.Host.Step(2);
                 ClearBag();
             }
@@ -109,6 +121,8 @@ namespace Meldador.Tests
             Gui.m_container.Find(name).GetComponent<Button>().onClick.Invoke();
             Host.Host.Step(2);
         }
+
+        private static string Label(string name) => Gui.m_container.Find(name).GetComponentInChildren<TMPro.TMP_Text>(true).text;
 
         /// <summary>The cell of the combined grid that shows the item.</summary>
         private static Vector2i Cell(string name) =>
@@ -211,17 +225,17 @@ namespace Meldador.Tests
         {
             string First() => Plugin.Window.Virtual.GetAllItems().Single(i => i.m_gridPos.x == 0 && i.m_gridPos.y == 0).m_shared.m_name;
             var many = Enumerable.Range(0, 56).Select(i => Stack("Kind" + i.ToString("00"), 1)).ToArray();
-            using (var b = new Base(many))
+            using (new Base(many))
             {
                 Tab();
                 Assert.Equal(48, Plugin.Window.Virtual.GetAllItems().Count);
                 StorageWindow.ScreenRect(Gui.m_container, out Rect panel);
+                Vector3 mouse = Input.mousePosition;
                 Input.mousePosition = new Vector3(panel.x + panel.width / 2f, panel.y + panel.height / 2f, 0f);
                 Input.SetScroll(new Vector2(0f, -1f));
                 Host.Host.Step(3);
                 // One row down: the grid now starts with the ninth kind and holds the last six rows.
-                var shown = Plugin.Window.Virtual.GetAllItems();
-                Assert.Equal(48, shown.Count);
+                Assert.Equal(48, Plugin.Window.Virtual.GetAllItems().Count);
                 Assert.Equal("$item_kind08", First());
                 Input.SetScroll(new Vector2(0f, 1f));
                 Host.Host.Step(3);
@@ -230,7 +244,7 @@ namespace Meldador.Tests
                 Gui.m_containerGrid.m_scrollbar.value = 1f;
                 Host.Host.Step(2);
                 Assert.Equal("$item_kind08", First());
-                foreach (var go in many.Select(i => i.m_dropPrefab)) { ObjectDB.instance.m_items.Remove(go); UnityEngine.Object.Destroy(go); }
+                Input.mousePosition = mouse;
             }
         }
 
@@ -318,8 +332,10 @@ namespace Meldador.Tests
 
         // ---- STO-7 ----
 
-        [Fact]
-        public void RefillButton_TopsUpPartialStacks_AndFetchesThePiecesMaterials()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RefillAndTakeAll_TopUpPartialStacks_AndFetchThePiecesMaterials(bool takeAll)
         {
             using (var b = new Base(new[] { Stack("Wood", 30) }, new[] { Stack("Wood", 25), Stack("Stone", 9) }))
             {
@@ -333,7 +349,11 @@ namespace Meldador.Tests
                 Me.EquipItem(hammer, false);
                 Put(Stack("Wood", 10), 3, 1);
                 Tab();
-                BarButton("Meldador_Take");
+                Assert.Equal("보충", Label("Meldador_Take"));
+                // The window hides the game's take-all button; the game's take-all action is taken over.
+                if (takeAll) Gui.OnTakeAll();
+                else BarButton("Meldador_Take");
+                Host.Host.Step(2);
                 Assert.Equal(50, Count(Bag, "Wood"));
                 Assert.Equal(50, Bag.GetItemAt(3, 1).m_stack);
                 Assert.Equal(3, Count(Bag, "Stone"));
@@ -357,18 +377,19 @@ namespace Meldador.Tests
                 try
                 {
                     Tab();
+                    Assert.Equal("전부 넣기", Label("Meldador_Deposit"));
                     BarButton("Meldador_Deposit");
                     Assert.Equal(0, Count(Bag, "Stone"));
                     Assert.Equal(12, Count(b.Chests[0].GetInventory(), "Stone"));
                     Assert.Equal(10, Count(Bag, "Wood"));
                     Assert.Equal(4, Count(Bag, "Resin"));
                     Assert.True(Bag.ContainsItem(club));
-                    Assert.True(Plugin.Window.UndoReady);
+                    Assert.Equal("다시 꺼내기", Label("Meldador_Deposit"));
 
                     BarButton("Meldador_Deposit");
                     Assert.Equal(7, Bag.GetItemAt(1, 1).m_stack);
                     Assert.Equal(5, Count(b.Chests[0].GetInventory(), "Stone"));
-                    Assert.False(Plugin.Window.UndoReady);
+                    Assert.Equal("전부 넣기", Label("Meldador_Deposit"));
                 }
                 finally { SlotLocks.Toggle(2, 1); }
             }
@@ -404,6 +425,7 @@ namespace Meldador.Tests
                                     new[] { Stack("Stone", 4), Stack("Wood", 15) }))
             {
                 Tab();
+                Assert.Equal("상자 정리", Label("Meldador_Sort"));
                 BarButton("Meldador_Sort");
                 var near = b.Chests[0].GetInventory().GetAllItems();
                 var far = b.Chests[1].GetInventory().GetAllItems();
@@ -565,8 +587,12 @@ namespace Meldador.Tests
                     Tab();
                     Gui.m_container.GetWorldCorners(corners);
                     Vector3 rest = corners[1];
+                    // Kept per screen size and UI scale, as fractions of the screen.
                     string saved = PlayerPrefs.GetString(key, "");
-                    Assert.StartsWith(Screen.width + "x" + Screen.height + "@1,", saved);
+                    string[] f = saved.Split(',');
+                    Assert.Equal(Screen.width + "x" + Screen.height + "@1", f[0]);
+                    Assert.Equal(rest.x, float.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture) * Screen.width, 2);
+                    Assert.Equal(rest.y, float.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture) * Screen.height, 2);
 
                     Tab();
                     ZInput.SetButton("Inventory", true);
