@@ -74,10 +74,15 @@ public partial class InventoryGui : MonoBehaviour
         if (m_player.Find("Bkg") == null) Part<Image>("Bkg", m_player);
         if (m_playerGrid == null) m_playerGrid = Part<InventoryGrid>("PlayerGrid", m_player);
         if (m_containerGrid == null) m_containerGrid = Part<InventoryGrid>("ContainerGrid", m_container);
+        // The container's cells scroll in a view with a vertical bar.
+        if (m_containerGrid.m_scrollbar == null)
+            m_containerGrid.gameObject.AddComponent<ScrollRect>().verticalScrollbar = m_containerGrid.m_scrollbar = Part<Scrollbar>("Scrollbar", m_container);
         if (m_containerName == null) m_containerName = Part<TextMeshProUGUI>("container_name", m_container);
         if (m_containerWeight == null) m_containerWeight = Part<TextMeshProUGUI>("Weight", m_container);
         if (m_takeAllButton == null) m_takeAllButton = Part<Button>("TakeAll", m_container);
         if (m_stackAllButton == null) m_stackAllButton = Part<Button>("StackAll", m_container);
+        foreach (var b in new[] { m_takeAllButton, m_stackAllButton })
+            if (b.GetComponentInChildren<TMP_Text>(true) == null) Part<TextMeshProUGUI>("Text", b.transform);
         if (m_tabCraft == null) m_tabCraft = Part<Button>("TabCraft", m_crafting);
         if (m_tabUpgrade == null) m_tabUpgrade = Part<Button>("TabUpgrade", m_crafting);
         if (m_craftButton == null) m_craftButton = Part<Button>("Craft", m_crafting);
@@ -159,8 +164,9 @@ public partial class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player p = Player.m_localPlayer;
-        // The inventory key opens the window.
-        if (!IsVisible()) { if (p != null && !p.IsDead() && ZInput.GetButtonDown("Inventory")) Show(null); return; }
+        // The inventory key opens the window and closes it again.
+        if (p != null && !p.IsDead() && ZInput.GetButtonDown("Inventory")) { if (IsVisible()) Hide(); else Show(null); return; }
+        if (!IsVisible()) return;
         if (p == null || p.IsDead()) { Hide(); return; }
         UpdateContainer(p);
         m_playerGrid.UpdateInventory(p.GetInventory(), p, m_dragItem);
