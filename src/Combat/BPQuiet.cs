@@ -8,7 +8,7 @@ namespace Meldador.Combat
         public static bool Loading;
         public static bool Restoring;
 
-        public static bool Muted => Loading || Restoring;
+        public static bool Muted => Loading || Restoring || Meldador.Convenience.BuffKeep.Restoring;
 
         /// <summary>A boss power being set up on the local player.</summary>
         public static bool Active(StatusEffect se) =>

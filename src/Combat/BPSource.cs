@@ -17,6 +17,7 @@ internal static class BP_SrcAdd
             Character character = ((__instance != null) ? __instance.m_character : null);
             if (character != null && !(character != Player.m_localPlayer) && statusEffect != null)
             {
+                if (statusEffect.NameHash() == SEMan.s_statusEffectRested) BP.OnRestRefreshed(Player.m_localPlayer);
                 BPSource.OnAdded(__instance, statusEffect.NameHash(), character);
             }
         }

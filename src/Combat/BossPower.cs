@@ -114,6 +114,13 @@ namespace Meldador.Combat
         }
     }
 
+    /// <summary>Every loaded stand is tracked, so BP.Tick sees the heads hung on it.</summary>
+    [HarmonyPatch(typeof(ItemStand), "Awake")]
+    static class BP_ItemStandAwake
+    {
+        static void Postfix(ItemStand __instance) => BP.Stands.Add(__instance);
+    }
+
     [HarmonyPatch(typeof(Player), "OnSpawned")]
     static class BP_PlayerOnSpawned
     {

@@ -61,9 +61,8 @@ public partial class Character : MonoBehaviour
     public bool IsDead() => m_health <= 0f;
     public bool IsSwimming() => !m_flying && transform.position.y < m_waterLevel - 1.5f;
     public bool IsOnGround() => m_groundContact && !IsSwimming();
-    // No knock-back or stagger is simulated here.
-    public bool IsKnockedBack() => false;
-    public bool IsStaggering() => false;
+    public bool IsKnockedBack() => Time.time < m_knockbackUntil;
+    public bool IsStaggering() => Time.time < m_staggerUntil;
     public virtual bool InPlaceMode() => false;
     public SEMan GetSEMan() => m_seman;
     public BaseAI GetBaseAI() => m_baseAI;
@@ -173,9 +172,8 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : m_rightItem;
-    // No attack or dodge animation runs here.
-    public bool InAttack() => false;
-    public bool InDodge() => false;
+    public bool InAttack() => m_currentAttack != null;
+    public bool InDodge() => Time.time < m_dodgeUntil;
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
         item != null && (item == m_rightItem || item == m_leftItem || m_wornItems.ContainsValue(item));

@@ -85,8 +85,7 @@ public partial class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Vector3 GetLookDir() => transform.forward;
     public bool IsTeleporting() => m_teleporting;
-    // Nothing (chair, ship) holds a player in place here.
-    public bool IsAttached() => false;
+    public bool IsAttached() => m_attached;
     // Items carry no portal restriction in this stand-in.
     public bool IsTeleportable(bool allowAllItems) => true;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
