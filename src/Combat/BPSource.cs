@@ -201,7 +201,8 @@ internal static class BPSource
 				_off.Add(item.Key);
 			}
 		}
-		foreach (int item2 in _off)
+		// A copy, because each removal saves (BP_SrcRemove), and Save clears _off.
+		foreach (int item2 in _off.ToArray())
 		{
 			_src.Remove(item2);
 			try

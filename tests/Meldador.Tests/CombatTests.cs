@@ -522,6 +522,7 @@ namespace Meldador.Tests
             var a = Power("GP_TestA");
             var b = Power("GP_TestB");
             var c = Power("GP_TestC");
+            var d = Power("GP_TestD");
             var sem = Me.GetSEMan();
             try
             {
@@ -530,7 +531,10 @@ namespace Meldador.Tests
                 sem.AddStatusEffect(c.NameHash());
                 Assert.Null(On(a));
                 Assert.NotNull(On(b));
-                Assert.NotNull(On(c));
+                sem.AddStatusEffect(d.NameHash());
+                Assert.Null(On(c));
+                Assert.NotNull(On(b));
+                Assert.NotNull(On(d));
             }
             finally { Clean(); }
         }
