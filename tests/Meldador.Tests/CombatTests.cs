@@ -558,6 +558,14 @@ namespace Meldador.Tests
 
         // ---- CMB-10 no spawns in a base ----
 
+        /// <summary>A workbench the player built; the module finds it on its next scan (every 30 s on the server).</summary>
+        private static void Bench(Vector3 at)
+        {
+            var bench = Make<ZNetView>("piece_workbench", at).gameObject;
+            bench.AddComponent<Piece>().SetCreator(Me.GetPlayerID());
+            bench.AddComponent<CraftingStation>();
+        }
+
         private static List<Character> Spawned() => Character.s_characters.FindAll(c => c != null && c.name == "Neck(Clone)");
 
         [Fact]
@@ -578,9 +586,7 @@ namespace Meldador.Tests
                 Host.Host.Wait(4.1f);
                 Assert.NotEmpty(Spawned());
 
-                var bench = Make<ZNetView>("piece_workbench", here).gameObject;
-                bench.AddComponent<Piece>().SetCreator(Me.GetPlayerID());
-                bench.AddComponent<CraftingStation>();
+                Bench(here);
                 Host.Host.Wait(31f);
                 Assert.Contains(sent, s => s.to == 0L && s.method == "LanremexChaWon.BaseNoSpawn.Positions");
                 foreach (var c in Spawned()) Object.DestroyImmediate(c.gameObject);
@@ -590,6 +596,37 @@ namespace Meldador.Tests
             finally
             {
                 foreach (var c in Spawned()) Object.DestroyImmediate(c.gameObject);
+                Me.transform.position = at;
+                Clean();
+            }
+        }
+
+        [Theory]
+        [InlineData(10f, false, false, true, false)]
+        [InlineData(10f, true, false, true, true)]
+        [InlineData(10f, false, true, true, true)]
+        [InlineData(70f, false, false, true, false)]
+        [InlineData(70f, false, false, false, true)]
+        public void Spawn_OfAMonster_IsBlockedInABase_AndNearAPlayerInIt_NotForEventsOrAnimals(float away, bool eventSpawn, bool animal, bool guardPlayers, bool spawned)
+        {
+            Vector3 at = Me.transform.position, here = new Vector3(3000f, 0f, 3000f);
+            Me.transform.position = here;
+            BaseNoSpawn.GuardPlayers.Value = guardPlayers;
+            Bench(here);
+            var neck = Make<Character>("Neck", here);
+            neck.gameObject.SetActive(false);
+            if (animal) neck.m_faction = Character.Faction.AnimalsVeg;
+            var system = Make<SpawnSystem>("SpawnSystem", here);
+            try
+            {
+                Host.Host.Wait(31f);
+                system.Spawn(new SpawnSystem.SpawnData { m_prefab = neck.gameObject }, here + new Vector3(away, 0f, 0f), eventSpawn);
+                Assert.Equal(spawned, Spawned().Count == 1);
+            }
+            finally
+            {
+                foreach (var c in Spawned()) Object.DestroyImmediate(c.gameObject);
+                BaseNoSpawn.GuardPlayers.Value = true;
                 Me.transform.position = at;
                 Clean();
             }
