@@ -1,5 +1,4 @@
 // Stand-in for the game's character states in a fight: a knock-back or stagger, an attack or dodge in progress.
-
 public partial class Character
 {
     /// <summary>Time.time until which a hit keeps the character pushed back or staggering.</summary>
