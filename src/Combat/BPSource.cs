@@ -17,6 +17,7 @@ internal static class BP_SrcAdd
             Character character = ((__instance != null) ? __instance.m_character : null);
             if (character != null && !(character != Player.m_localPlayer) && statusEffect != null)
             {
+                if (statusEffect.NameHash() == SEMan.s_statusEffectRested) BP.OnRestRefreshed(Player.m_localPlayer);
                 BPSource.OnAdded(__instance, statusEffect.NameHash(), character);
             }
         }
@@ -200,7 +201,8 @@ internal static class BPSource
 				_off.Add(item.Key);
 			}
 		}
-		foreach (int item2 in _off)
+		// A copy, because each removal saves (BP_SrcRemove), and Save clears _off.
+		foreach (int item2 in _off.ToArray())
 		{
 			_src.Remove(item2);
 			try

@@ -85,8 +85,7 @@ public partial class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Vector3 GetLookDir() => transform.forward;
     public bool IsTeleporting() => m_teleporting;
-    // Nothing (chair, ship) holds a player in place here.
-    public bool IsAttached() => false;
+    public bool IsAttached() => m_attached;
     // A portal that allows all items takes anything; otherwise every item in the bag must be teleportable.
     public bool IsTeleportable(bool allowAllItems) => allowAllItems || GetInventory().GetAllItems().TrueForAll(i => i.m_shared.m_teleportable);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
