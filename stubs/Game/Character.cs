@@ -215,6 +215,7 @@ public partial class Humanoid : Character
             m_wornItems[type] = item;
         }
         item.m_equipped = true;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         return true;
     }
 
@@ -226,6 +227,7 @@ public partial class Humanoid : Character
         else if (m_wornItems.TryGetValue(item.m_shared.m_itemType, out var worn) && worn == item) m_wornItems.Remove(item.m_shared.m_itemType);
         else return;
         item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
     }
 
     /// <summary>Puts the hand items away (only the right one if asked); true when something was put away.</summary>
@@ -253,12 +255,14 @@ public partial class Humanoid : Character
         if (amount <= 0 || item == null || !inventory.ContainsItem(item)) return false;
         amount = Mathf.Min(amount, item.m_stack);
         if (IsItemEquiped(item)) UnequipItem(item, false);
-        var go = new GameObject(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
-        go.transform.position = transform.position + transform.forward + Vector3.up;
+        Vector3 at = transform.position + transform.forward + Vector3.up;
+        var go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, at, Quaternion.identity) : new GameObject(item.m_shared.m_name);
+        go.transform.position = at;
         var data = item.Clone();
         data.m_stack = amount;
         data.m_equipped = false;
-        go.AddComponent<ItemDrop>().m_itemData = data;
+        var drop = go.GetComponent<ItemDrop>();
+        (drop != null ? drop : go.AddComponent<ItemDrop>()).m_itemData = data;
         inventory.RemoveItem(item, amount);
         return true;
     }

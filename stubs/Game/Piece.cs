@@ -49,9 +49,11 @@ public partial class Piece : MonoBehaviour
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
-    /// <summary>A piece holding a chest can be removed only once the chest is empty.</summary>
+    /// <summary>A piece holding a chest can be removed only once the chest is empty; a ship not while anyone is aboard.</summary>
     public bool CanBeRemoved()
     {
+        var ship = GetComponentInChildren<Ship>();
+        if (ship != null && ship.HasPlayerOnboard()) return false;
         var box = GetComponentInChildren<Container>();
         return box == null || box.CanBeRemoved();
     }

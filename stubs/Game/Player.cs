@@ -319,7 +319,7 @@ public partial class Player : Humanoid
     {
         Piece piece = m_hoveringPiece;
         if (piece == null) return false;
-        if (!piece.m_canBeRemoved) return false;
+        if (!piece.m_canBeRemoved || !piece.CanBeRemoved()) return false;
         piece.DropResources();
         WearNTear wear = piece.GetComponent<WearNTear>();
         if (wear != null) wear.Remove();
@@ -328,7 +328,7 @@ public partial class Player : Humanoid
         return true;
     }
 
-    /// <summary>Repairs the piece looked at with the tool: stamina for a repair, a message either way.</summary>
+    /// <summary>Repairs the piece looked at with the tool: stamina and the piece's effect for a repair, a message either way.</summary>
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
     {
         Piece piece = m_hoveringPiece;
@@ -338,6 +338,7 @@ public partial class Player : Humanoid
         if (wear != null && wear.Repair())
         {
             UseStamina(toolItem.m_shared.m_attack.m_attackStamina);
+            piece.m_placeEffect.Create(piece.transform.position, piece.transform.rotation, null, 1f, -1, default(ZDOID));
             Message(MessageHud.MessageType.TopLeft, "$msg_repaired " + piece.m_name, 0, null, false);
         }
         else Message(MessageHud.MessageType.TopLeft, piece.m_name + " $msg_doesnotneedrepair", 0, null, false);
