@@ -142,6 +142,26 @@ namespace Meldador.Tests
             }
         }
 
+        [Fact]
+        public void PlayerSectionOff_GivesBackTheGamesOwnLimits()
+        {
+            Fresh();
+            PlayerModule.PlayerOn.Value = false;
+            PlayerModule.BuildOn.Value = false;
+            try
+            {
+                Host.Host.Wait(1.1f);
+                Assert.Equal((300f, 2f, 8f), (Me.m_maxCarryWeight, Me.m_autoPickupRange, Me.m_maxPlaceDistance));
+            }
+            finally
+            {
+                PlayerModule.PlayerOn.Value = true;
+                PlayerModule.BuildOn.Value = true;
+                Host.Host.Wait(1.1f);
+                CleanUp();
+            }
+        }
+
         // ---- CNV-2 ----
 
         [Fact]
@@ -261,8 +281,8 @@ namespace Meldador.Tests
                 Assert.NotNull(back);
                 Assert.Equal(590f, back.GetRemaningTime(), 0);
 
+                Assert.NotNull(CharStore.Get(BuffKeep.Key));
                 Me.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 10000f } });
-                Me.Save(new ZPackage());
                 Assert.Null(CharStore.Get(BuffKeep.Key));
             }
             finally
@@ -595,7 +615,7 @@ namespace Meldador.Tests
         }
 
         [Fact]
-        public void MiningAndPicking_DropUnderTheGatherFactor()
+        public void MiningFellingAndPicking_DropUnderTheGatherFactor()
         {
             Fresh();
             var ore = Prefab("구리 광석");
@@ -613,13 +633,19 @@ namespace Meldador.Tests
             bush.AddComponent<CapsuleCollider>();
             bush.AddComponent<ZNetView>();
             bush.AddComponent<Pickable>().m_itemPrefab = ore.gameObject;
+            var birch = Made(new GameObject("birch"));
+            birch.transform.position = Spot + new Vector3(3f, 0f, 0f);
+            birch.AddComponent<ZNetView>();
+            var tree = birch.AddComponent<TreeBase>();
+            tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ore.gameObject });
             FactorProbe.Seen.Clear();
             try
             {
                 mine.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f }, m_hitCollider = part.GetComponent<Collider>(), m_attacker = Me });
+                tree.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f }, m_attacker = Me });
                 // A pick reaches the bush's owner as its RPC.
                 bush.GetComponent<ZNetView>().InvokeRPC("RPC_Pick", 0);
-                Assert.Equal(new[] { 5f, 5f }, FactorProbe.Seen);
+                Assert.Equal(new[] { 5f, 5f, 5f }, FactorProbe.Seen);
                 Assert.Equal(1f, GatherDrops.Mult());
             }
             finally
