@@ -92,7 +92,7 @@ namespace Meldador.Tests
             return item;
         }
 
-        /// <summary>A piece standing <paramref name="ahead"/> m in front of the player's spot.</summary>
+        /// <summary>A piece with a collider at <paramref name="at"/>, costing the given items.</summary>
         private static Piece PieceAt(string name, Vector3 at, params (ItemDrop item, int amount, bool recover)[] cost)
         {
             var go = Made(new GameObject(name));
