@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Meldador.Storage;
 using UnityEngine;
 using Xunit;
@@ -6,8 +8,169 @@ using static Meldador.Tests.World;
 namespace Meldador.Tests
 {
     [Collection("Host")]
-    public class StorageTests
+    public class StorageTests : IDisposable
     {
+        // Each test builds its base far from the others' and takes it down again.
+        private static readonly Vector3 Site = new Vector3(3000f, 0f, 3000f);
+        private readonly List<UnityEngine.Object> _made = new List<UnityEngine.Object>();
+        private readonly List<Recipe> _recipes = new List<Recipe>();
+        private readonly Vector3 _home;
+
+        public StorageTests()
+        {
+            Gui.Hide();
+            ClearBag();
+            _home = Me.transform.position;
+            Me.transform.position = Site;
+        }
+
+        public void Dispose()
+        {
+            Gui.Hide();
+            ClearBag();
+            foreach (var o in _made) if (o != null) UnityEngine.Object.Destroy(o);
+            foreach (var r in _recipes) ObjectDB.instance.m_recipes.Remove(r);
+            Me.transform.position = _home;
+            ZNet.instance.m_peers.RemoveAll(p => p.m_uid == Remote);
+            Host.Host.Wait(2.1f);
+        }
+
+        private const long Remote = 77L;
+
+        /// <summary>An item kind the world knows (its prefab in the object database, so chests keep it).</summary>
+        private ItemDrop Kind(string name, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+        {
+            var go = new GameObject(name.TrimStart('$'));
+            go.SetActive(false);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = type, m_maxStackSize = maxStack };
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            _made.Add(go);
+            return drop;
+        }
+
+        private static ItemDrop.ItemData Of(ItemDrop kind, int stack)
+        {
+            var it = kind.m_itemData.Clone();
+            it.m_stack = stack;
+            return it;
+        }
+
+        /// <summary>A piece the player has built at an offset from the site.</summary>
+        private GameObject Build(string name, float dx, float dz)
+        {
+            var go = new GameObject(name);
+            go.transform.position = Site + new Vector3(dx, 0f, dz);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>().SetCreator(Me.GetPlayerID());
+            _made.Add(go);
+            return go;
+        }
+
+        private CraftingStation Bench(float dx, float dz, string name = "$piece_workbench")
+        {
+            var st = Build("bench", dx, dz).AddComponent<CraftingStation>();
+            st.m_name = name;
+            return st;
+        }
+
+        private Container Chest(float dx, float dz, params ItemDrop.ItemData[] items)
+        {
+            var c = Build("chest", dx, dz).AddComponent<Container>();
+            foreach (var it in items) c.GetInventory().AddItem(it);
+            return c;
+        }
+
+        private Recipe Recipe(ItemDrop makes, CraftingStation station, params (ItemDrop kind, int n)[] needs)
+        {
+            var r = new Recipe { m_item = makes, m_craftingStation = station };
+            r.m_resources = Array.ConvertAll(needs, x => new Piece.Requirement { m_resItem = x.kind, m_amount = x.n });
+            ObjectDB.instance.m_recipes.Add(r);
+            _recipes.Add(r);
+            Me.m_knownRecipes.Add(makes.m_itemData.m_shared.m_name);
+            return r;
+        }
+
+        /// <summary>Tab inside the base: the inventory with the combined chest window.</summary>
+        private static void Tab()
+        {
+            Host.Host.Wait(1.1f);
+            OpenInventory();
+        }
+
+        private static InventoryGui.RecipeRow Row(Recipe r) => Gui.m_availableRecipes.Find(x => x.Recipe == r);
+
+        /// <summary>Clicks the recipe's row, then the craft button, and lets the craft time run.</summary>
+        private static void Craft(Recipe r)
+        {
+            Row(r).InterfaceElement.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Gui.m_craftButton.onClick.Invoke();
+            Host.Host.Wait(Gui.m_craftDuration + 0.1f);
+        }
+
+        private static int Count(Inventory inv, ItemDrop kind) => inv.CountItems(kind.m_itemData.m_shared.m_name);
+
+        [Fact]
+        public void BaseCrafting_TheBestBenchOfTheBaseIsLentForRecipesNeedingItsLevel()
+        {
+            Bench(0f, 5f);
+            var best = Bench(10f, 0f);
+            best.m_attachedExtensions.Add(Build("extension", 11f, 0f));
+            Chest(2f, 2f);
+            var wood = Kind("$item_wood");
+            var bow = Kind("$item_bow", 1);
+            var r = Recipe(bow, best, (wood, 3));
+            r.m_minStationLevel = 2;
+            Put(Of(wood, 3), 0, 1);
+
+            Tab();
+            Assert.True(Plugin.Window.IsOpen);
+            Assert.Null(Me.GetCurrentCraftingStation());
+            Assert.True(Row(r).CanCraft);
+            Craft(r);
+
+            Assert.Equal(1, Count(Bag, bow));
+            Assert.Equal(0, Count(Bag, wood));
+        }
+
+        [Fact]
+        public void CraftFromChests_WaitsForTheChestOwnersAnswer_ThenTakesTheBagFirst()
+        {
+            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = Remote });
+            var asked = new List<string>();
+            ZRoutedRpc.instance.m_remote = (target, method, args) => { if (target == Remote) asked.Add(method); };
+            try
+            {
+                Bench(0f, 0f);
+                var wood = Kind("$item_wood");
+                var club = Kind("$item_club", 1);
+                var chest = Chest(3f, 0f, Of(wood, 5));
+                chest.m_nview.GetZDO().SetOwner(Remote);
+                var r = Recipe(club, null, (wood, 4));
+                r.m_craftingStation = null;
+                Put(Of(wood, 2), 0, 1);
+
+                Tab();
+                Assert.True(Row(r).CanCraft);
+                // The craft time runs out before the owner answers: the craft waits.
+                Gui.m_craftDuration = 0.5f;
+                Craft(r);
+                Assert.Equal(0, Count(Bag, club));
+                Assert.Equal(2, Count(Bag, wood));
+                Assert.Contains("RPC_RequestOpen", asked);
+
+                // The owner hands the chest over and answers.
+                chest.m_nview.GetZDO().SetOwner(ZNet.GetUID());
+                chest.m_nview.InvokeRPC(ZNet.GetUID(), "RPC_OpenResponse", true);
+                Host.Host.Step(2);
+                Assert.Equal(1, Count(Bag, club));
+                Assert.Equal(0, Count(Bag, wood));
+                Assert.Equal(3, Count(chest.GetInventory(), wood));
+            }
+            finally { ZRoutedRpc.instance.m_remote = null; Gui.m_craftDuration = 2f; }
+        }
+
         [Fact]
         public void AltClick_LocksASlot_ShowsTheIcon_AndKeepsTheItemInPlace()
         {
