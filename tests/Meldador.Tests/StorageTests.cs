@@ -172,6 +172,61 @@ namespace Meldador.Tests
         }
 
         [Fact]
+        public void MaterialPool_TakesTheBagFirst_ThenTheNearestChest_SkippingLockedSlots()
+        {
+            Bench(0f, 0f);
+            var stone = Kind("$item_stone");
+            var wall = Kind("$item_wall", 1);
+            var far = Chest(8f, 0f, Of(stone, 3));
+            var near = Chest(2f, 0f, Of(stone, 3));
+            var r = Recipe(wall, null, (stone, 6));
+            r.m_craftingStation = null;
+            Put(Of(stone, 2), 0, 1);
+            Put(Of(stone, 5), 4, 2);
+            SlotLocks.Toggle(4, 2);
+            try
+            {
+                Tab();
+                Craft(r);
+
+                Assert.Equal(1, Count(Bag, wall));
+                Assert.Equal(5, Count(Bag, stone));
+                Assert.Equal(0, Count(near.GetInventory(), stone));
+                Assert.Equal(2, Count(far.GetInventory(), stone));
+            }
+            finally { SlotLocks.Toggle(4, 2); }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Repair_AtTheBaseBench_OnOpenOrByTheButton(bool autoRepair)
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var axe = Kind("$item_axe", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            axe.m_itemData.m_shared.m_useDurability = true;
+            Recipe(axe, bench, (Kind("$item_flint"), 1));
+            var worn = Put(Of(axe, 1), 0, 0);
+            worn.m_durability = 10f;
+            var auto = Meldador.Convenience.PlayerModule.AutoRepair;
+            bool was = auto.Value;
+            auto.Value = autoRepair;
+            try
+            {
+                Tab();
+                if (!autoRepair)
+                {
+                    Assert.Equal(10f, worn.m_durability);
+                    Assert.True(Gui.m_repairButton.gameObject.activeSelf);
+                    Gui.m_repairButton.onClick.Invoke();
+                }
+                Assert.Equal(100f, worn.m_durability);
+            }
+            finally { auto.Value = was; }
+        }
+
+        [Fact]
         public void AltClick_LocksASlot_ShowsTheIcon_AndKeepsTheItemInPlace()
         {
             Gui.Hide();
