@@ -105,6 +105,7 @@ public partial class InventoryGrid : MonoBehaviour
             }
             if (el.m_amount != null) el.m_amount.text = item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
             if (el.m_equiped != null) el.m_equiped.enabled = player != null && item.m_equipped;
+            if (el.m_tooltip != null) CreateItemTooltip(item, el.m_tooltip);
         }
     }
 

@@ -226,6 +226,77 @@ namespace Meldador.Tests
             finally { auto.Value = was; }
         }
 
+        /// <summary>Wild meadows far from any base, a spawn system with one monster (chance 0 %) and its trophy.</summary>
+        private (ItemDrop trophy, SpawnSystem.SpawnData entry) Wilds()
+        {
+            var wild = new Vector3(-3000f, 0f, 3000f);
+            Me.transform.position = wild;
+            var ground = new GameObject("ground");
+            ground.transform.position = wild;
+            ground.AddComponent<Heightmap>().m_width = 400f;
+            _made.Add(ground);
+            var trophy = Kind("$item_trophy_lox", 1, ItemDrop.ItemData.ItemType.Trophy);
+            var mob = new GameObject("Lox");
+            mob.SetActive(false);
+            mob.AddComponent<Character>().m_name = "$enemy_lox";
+            mob.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy.gameObject });
+            _made.Add(mob);
+            var entry = new SpawnSystem.SpawnData { m_prefab = mob, m_spawnChance = 0f };
+            var sys = new GameObject("spawns");
+            sys.transform.position = wild;
+            var list = sys.AddComponent<SpawnSystemList>();
+            list.m_spawners.Add(entry);
+            sys.AddComponent<SpawnSystem>().m_spawnLists.Add(list);
+            _made.Add(sys);
+            return (trophy, entry);
+        }
+
+        private static int Pick => Me.GetComponent<ZNetView>().GetZDO().GetInt(SpawnPicker.KeyPick);
+
+        [Fact]
+        public void SpawnPicker_TabOutsideABase_ShowsTheBiomesTrophies_AClickPicksAndAgainUnpicks()
+        {
+            var (trophy, _) = Wilds();
+            OpenInventory();
+            var grid = Gui.m_containerGrid;
+            var shown = grid.GetInventory().GetAllItems();
+            Assert.Single(shown);
+            Assert.Equal("$item_trophy_lox", shown[0].m_shared.m_name);
+
+            int mark = HostFixture.Mark;
+            Click(grid, 0, 0);
+            Assert.Equal("Lox".GetStableHashCode(), Pick);
+            Assert.Contains("더 자주 나옵니다", HostFixture.Since(mark));
+            Host.Host.Step(1);
+            Assert.Contains("(고름)", grid.m_elements[0].m_tooltip.m_topic);
+
+            Click(grid, 0, 0);
+            Assert.Equal(0, Pick);
+        }
+
+        [Fact]
+        public void SpawnPicker_APickedMonsterSpawnsAtFullChanceNearThePlayer()
+        {
+            var (_, entry) = Wilds();
+            int Spawned() => Character.s_characters.FindAll(c => c.m_name == "$enemy_lox").Count;
+            try
+            {
+                OpenInventory();
+                Host.Host.Wait(4.1f);
+                Assert.Equal(0, Spawned());
+
+                Click(Gui.m_containerGrid, 0, 0);
+                Host.Host.Wait(4.1f);
+                Assert.Equal(1, Spawned());
+                Assert.Equal(0f, entry.m_spawnChance);
+            }
+            finally
+            {
+                if (Pick != 0) Click(Gui.m_containerGrid, 0, 0);
+                foreach (var c in Character.s_characters.FindAll(c => c.m_name == "$enemy_lox")) UnityEngine.Object.Destroy(c.gameObject);
+            }
+        }
+
         [Fact]
         public void AltClick_LocksASlot_ShowsTheIcon_AndKeepsTheItemInPlace()
         {
