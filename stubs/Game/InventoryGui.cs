@@ -332,7 +332,7 @@ public partial class InventoryGui : MonoBehaviour
         {
             foreach (var r in recipes) AddRecipeToList(p, r, null, p.HaveRequirements(r, false, 1, 1));
         }
-        else
+        // The upgrade tab lists the items that can be upgraded; the craft tab lists them after the new items.
         {
             foreach (var it in p.GetInventory().GetAllItems())
             {

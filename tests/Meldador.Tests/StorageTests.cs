@@ -226,6 +226,110 @@ namespace Meldador.Tests
             finally { auto.Value = was; }
         }
 
+        [Fact]
+        public void Requirement_OfAnUndiscoveredMaterial_IsMarked()
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var resin = Kind("$item_resin");
+            var torch = Kind("$item_torch", 1);
+            Recipe(torch, bench, (resin, 2));
+            Me.m_knownMaterial.Remove("$item_resin");
+
+            Tab();
+            var mark = Gui.m_recipeRequirementList[0].transform.Find("Meldador_unknown");
+            Assert.True(mark.gameObject.activeSelf);
+            Assert.Equal("미습득", mark.GetComponent<TMPro.TMP_Text>().text);
+
+            Me.m_knownMaterial.Add("$item_resin");
+            Host.Host.Step(1);
+            Assert.False(mark.gameObject.activeSelf);
+            Me.m_knownMaterial.Remove("$item_resin");
+        }
+
+        [Fact]
+        public void CraftTab_DropsUpgradeRows_TheUpgradeTabKeepsThem()
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var spear = Kind("$item_spear", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            spear.m_itemData.m_shared.m_maxQuality = 3;
+            var r = Recipe(spear, bench, (Kind("$item_flint"), 1));
+            Put(Of(spear, 1), 0, 0);
+
+            Tab();
+            Assert.Equal(new ItemDrop.ItemData[] { null }, Gui.m_availableRecipes.FindAll(x => x.Recipe == r).ConvertAll(x => x.ItemData));
+
+            Gui.m_tabUpgrade.onClick.Invoke();
+            Assert.Single(Gui.m_availableRecipes.FindAll(x => x.Recipe == r && x.ItemData != null));
+            Gui.m_tabCraft.onClick.Invoke();
+        }
+
+        [Fact]
+        public void DepositAll_TellsTheBagOfItsChangesOnce()
+        {
+            Bench(0f, 0f);
+            Chest(2f, 2f);
+            Put(Of(Kind("$item_a"), 3), 1, 1);
+            Put(Of(Kind("$item_b"), 3), 2, 1);
+            Put(Of(Kind("$item_c"), 3), 3, 1);
+            Tab();
+            int changed = 0;
+            Action was = Bag.m_onChanged;
+            Bag.m_onChanged = () => { changed++; was?.Invoke(); };
+            try
+            {
+                Bar("Meldador_Deposit").onClick.Invoke();
+                Host.Host.Step(2);
+                Assert.Empty(Bag.GetAllItems());
+                Assert.Equal(1, changed);
+            }
+            finally { Bag.m_onChanged = was; }
+        }
+
+        private static UnityEngine.UI.Button Bar(string name)
+        {
+            foreach (var b in Gui.GetComponentsInChildren<UnityEngine.UI.Button>(true))
+                if (b.name == name) return b;
+            return null;
+        }
+
+        [Fact]
+        public void ChestBuiltInTheBase_IsInTheWindowAtOnce()
+        {
+            Bench(0f, 0f);
+            Chest(2f, 2f);
+            Tab();
+            Assert.Equal("기지 상자 1개", Gui.m_containerName.text);
+            Gui.Hide();
+
+            Chest(-2f, 2f);
+            OpenInventory();
+            Assert.Equal("기지 상자 2개", Gui.m_containerName.text);
+        }
+
+        [Fact]
+        public void WarmUp_RunsFiveSecondsAfterSpawningIntoAnotherWorld()
+        {
+            var old = ObjectDB.instance;
+            var db = new GameObject("world2").AddComponent<ObjectDB>();
+            db.CopyOtherDB(old);
+            try
+            {
+                int mark = HostFixture.Mark;
+                Me.OnSpawned();
+                Host.Host.Wait(4.5f);
+                Assert.DoesNotContain("[통합 창 미리 준비]", HostFixture.Since(mark));
+                Host.Host.Wait(1f);
+                Assert.Matches(@"\[통합 창 미리 준비\] 글자 \d+개, 코드 [1-9]\d*개", HostFixture.Since(mark));
+            }
+            finally
+            {
+                ObjectDB.instance = old;
+                UnityEngine.Object.Destroy(db.gameObject);
+            }
+        }
+
         /// <summary>Wild meadows far from any base, a spawn system with one monster (chance 0 %) and its trophy.</summary>
         private (ItemDrop trophy, SpawnSystem.SpawnData entry) Wilds()
         {
