@@ -127,10 +127,10 @@ namespace Meldador.Storage
     internal static class P_RecipeCull_UpdateRecipeList
     {
         /// <summary>
-        /// Priority -1 runs this after default-priority postfixes, so deferred rows are settled
-        /// last.
+        /// Priority.Last runs this after default-priority postfixes (the sort among them), so
+        /// deferred rows are settled last. (Harmony reads -1 as no priority, i.e. the default.)
         /// </summary>
-        [HarmonyPriority(-1)]
+        [HarmonyPriority(Priority.Last)]
         static void Postfix()
         {
             bool showAll = false;

@@ -290,6 +290,7 @@ public partial class InventoryGui : MonoBehaviour
         if (p != null && m_dragInventory != null && m_dragInventory.ContainsItem(m_dragItem))
             p.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
         SetupDragItem(null, null, 1);
+        UpdateCraftingPanel(false);
     }
 
     public void OnTakeAll()

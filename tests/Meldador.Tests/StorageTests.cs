@@ -27,6 +27,7 @@ namespace Meldador.Tests
         public void Dispose()
         {
             Gui.Hide();
+            Gui.m_craftDuration = 2f;
             ClearBag();
             foreach (var o in _made) if (o != null) UnityEngine.Object.Destroy(o);
             foreach (var r in _recipes) ObjectDB.instance.m_recipes.Remove(r);
@@ -168,7 +169,7 @@ namespace Meldador.Tests
                 Assert.Equal(0, Count(Bag, wood));
                 Assert.Equal(3, Count(chest.GetInventory(), wood));
             }
-            finally { ZRoutedRpc.instance.m_remote = null; Gui.m_craftDuration = 2f; }
+            finally { ZRoutedRpc.instance.m_remote = null; }
         }
 
         [Fact]
@@ -224,6 +225,76 @@ namespace Meldador.Tests
                 Assert.Equal(100f, worn.m_durability);
             }
             finally { auto.Value = was; }
+        }
+
+        private static Vector2 At(Recipe r) => ((RectTransform)Row(r).InterfaceElement.transform).anchoredPosition;
+
+        [Fact]
+        public void RecipeList_IsSorted_WhatCanBeMadeFirst()
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var wood = Kind("$item_wood");
+            var cannot = Recipe(Kind("$item_shield", 1), bench, (Kind("$item_iron"), 1));
+            var can = Recipe(Kind("$item_stool", 1), bench, (wood, 1));
+            Put(Of(wood, 1), 0, 1);
+
+            Tab();
+            Assert.True(Gui.m_availableRecipes.IndexOf(Row(can)) < Gui.m_availableRecipes.IndexOf(Row(cannot)));
+            Assert.True(At(can).y > At(cannot).y);
+        }
+
+        [Fact]
+        public void DroppingMaterials_GreysTheRecipeRowInPlace()
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var wood = Kind("$item_wood");
+            var club = Recipe(Kind("$item_club", 1), bench, (wood, 2));
+            var bow = Recipe(Kind("$item_bow", 1), bench, (wood, 3));
+            Put(Of(wood, 2), 0, 1);
+            Put(Of(wood, 1), 1, 1);
+            Tab();
+            var row = Row(bow).InterfaceElement;
+            Assert.True(Row(bow).CanCraft);
+            Assert.Equal(bow, Gui.m_availableRecipes[0].Recipe);
+
+            // One wood is picked up and dropped on the ground.
+            Click(Gui.m_playerGrid, 1, 1);
+            Gui.OnDropOutside();
+            foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+                if (d.m_itemData.m_shared.m_name == "$item_wood") _made.Add(d.gameObject);
+
+            // Greyed where it stands: no rebuild, which would sort it below the club.
+            Assert.Equal(bow, Gui.m_availableRecipes[0].Recipe);
+            Assert.Same(row, Row(bow).InterfaceElement);
+            Assert.False(Row(bow).CanCraft);
+            Assert.NotEqual(Color.white, row.transform.Find("name").GetComponent<TMPro.TMP_Text>().color);
+        }
+
+        [Fact]
+        public void RecipeRows_AreCulledFarOutOfView_SkippedWhenUnchanged_AndPooled()
+        {
+            var bench = Bench(0f, 0f);
+            Chest(2f, 2f);
+            var wood = Kind("$item_wood");
+            var recipes = new List<Recipe>();
+            for (int i = 0; i < 30; i++) recipes.Add(Recipe(Kind("$item_thing" + i, 1), bench, (wood, 1)));
+            Put(Of(wood, 1), 0, 1);
+            Tab();
+            var rows = Gui.m_availableRecipes;
+            Assert.True(rows[0].InterfaceElement.activeSelf);
+            Assert.False(rows[rows.Count - 1].InterfaceElement.activeSelf);
+
+            var before = recipes.ConvertAll(r => Row(r).InterfaceElement);
+            Gui.m_tabCraft.onClick.Invoke();
+            Assert.Equal(before, recipes.ConvertAll(r => Row(r).InterfaceElement));
+
+            Gui.m_tabUpgrade.onClick.Invoke();
+            Gui.m_tabCraft.onClick.Invoke();
+            var after = recipes.ConvertAll(r => Row(r).InterfaceElement);
+            Assert.NotEqual(before, after);
+            Assert.Equal(new HashSet<GameObject>(before), new HashSet<GameObject>(after));
         }
 
         [Fact]
@@ -316,6 +387,7 @@ namespace Meldador.Tests
             db.CopyOtherDB(old);
             try
             {
+                Host.Host.Wait(5.5f);
                 int mark = HostFixture.Mark;
                 Me.OnSpawned();
                 Host.Host.Wait(4.5f);
