@@ -297,6 +297,56 @@ namespace Meldador.Tests
             Assert.Equal(new HashSet<GameObject>(before), new HashSet<GameObject>(after));
         }
 
+        /// <summary>One OnGUI pass with the given event, then a repaint.</summary>
+        private static void OnGui(Event e)
+        {
+            Event.current = e;
+            Host.Host.Step(1);
+            Event.current = new Event { type = EventType.Repaint };
+            Host.Host.Step(1);
+        }
+
+        [Fact]
+        public void RecipeSearch_FiltersByName_AndAddsUnknownRecipesOfTheBasesStations()
+        {
+            var forge = Bench(0f, 0f, "$piece_forge");
+            Chest(2f, 2f);
+            var copper = Kind("$item_copper");
+            var known = Recipe(Kind("$item_sword_bronze", 1), forge, (copper, 1));
+            var club = Recipe(Kind("$item_club", 1), forge, (copper, 1));
+            var unknown = Recipe(Kind("$item_sword_iron", 1), forge, (copper, 1));
+            Me.m_knownRecipes.Remove("$item_sword_iron");
+            // The window's layout: the crafting panel with the upgrade tab at its top left.
+            var crafting = Gui.m_crafting;
+            var tab = (RectTransform)Gui.m_tabUpgrade.transform;
+            Vector2 size = crafting.sizeDelta, tabSize = tab.sizeDelta, tabAt = tab.anchoredPosition;
+            crafting.sizeDelta = new Vector2(600f, 600f);
+            tab.sizeDelta = new Vector2(100f, 40f);
+            tab.anchoredPosition = new Vector2(-200f, 280f);
+            try
+            {
+                Tab();
+                Assert.Null(Row(unknown).Recipe);
+                // A click in the field right of the tab, then typing.
+                OnGui(new Event { type = EventType.MouseDown, mousePosition = new Vector2(-100f, Screen.height - 300f + 5f) });
+                Assert.True(CraftSearch.Focused);
+                foreach (char ch in "sword") OnGui(new Event { type = EventType.KeyDown, character = ch });
+
+                Assert.Null(Row(club).Recipe);
+                Assert.Equal(known, Row(known).Recipe);
+                Assert.Contains("(미습득)", Row(unknown).InterfaceElement.transform.Find("name").GetComponent<TMPro.TMP_Text>().text);
+                Assert.DoesNotContain("(미습득)", Row(known).InterfaceElement.transform.Find("name").GetComponent<TMPro.TMP_Text>().text);
+            }
+            finally
+            {
+                OnGui(new Event { type = EventType.KeyDown, keyCode = KeyCode.Escape });
+                Gui.Hide();
+                crafting.sizeDelta = size;
+                tab.sizeDelta = tabSize;
+                tab.anchoredPosition = tabAt;
+            }
+        }
+
         [Fact]
         public void Requirement_OfAnUndiscoveredMaterial_IsMarked()
         {

@@ -71,6 +71,7 @@ namespace UnityEngine
 
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
+        public char character { get; set; }
         public Vector2 mousePosition { get; set; }
 
         public void Use() => type = EventType.Used;
@@ -82,7 +83,7 @@ namespace UnityEngine
         public static int keyboardControl { get; set; }
     }
 
-    // Draws nothing. A mouse-down inside a text field gives it the keyboard focus; typing is not modelled.
+    // Draws nothing. A mouse-down inside a text field gives it the keyboard focus; a key typed while it has the focus adds its character.
     public static class GUI
     {
         private static string s_nextName, s_focused = "";
@@ -106,6 +107,7 @@ namespace UnityEngine
             s_nextName = null;
             Event e = Event.current;
             if (e != null && e.type == EventType.MouseDown && position.Contains(e.mousePosition)) { FocusControl(name); e.Use(); }
+            else if (e != null && e.type == EventType.KeyDown && e.character != '\0' && name != null && GetNameOfFocusedControl() == name) { text += e.character; e.Use(); }
             return text.Length > maxLength ? text.Substring(0, maxLength) : text;
         }
     }
