@@ -29,8 +29,13 @@ namespace Meldador.Tests
             Gui.Hide();
             Gui.m_craftDuration = 2f;
             ClearBag();
+            ObjectDB.instance.m_items.RemoveAll(go => _made.Contains(go));
             foreach (var o in _made) if (o != null) UnityEngine.Object.Destroy(o);
-            foreach (var r in _recipes) ObjectDB.instance.m_recipes.Remove(r);
+            foreach (var r in _recipes)
+            {
+                ObjectDB.instance.m_recipes.Remove(r);
+                Me.m_knownRecipes.Remove(r.m_item.m_itemData.m_shared.m_name);
+            }
             Me.transform.position = _home;
             ZNet.instance.m_peers.RemoveAll(p => p.m_uid == Remote);
             Host.Host.Wait(2.1f);
@@ -93,7 +98,8 @@ namespace Meldador.Tests
             return r;
         }
 
-        /// <summary>Tab inside the base: the inventory with the combined chest window.</summary>
+        /// <summary>Tab inside the base: the inventory with the combined chest window (after the base's benches,
+        /// looked at each second, include the ones just built).</summary>
         private static void Tab()
         {
             Host.Host.Wait(1.1f);
@@ -140,6 +146,7 @@ namespace Meldador.Tests
         {
             ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = Remote });
             var asked = new List<string>();
+            var remote = ZRoutedRpc.instance.m_remote;
             ZRoutedRpc.instance.m_remote = (target, method, args) => { if (target == Remote) asked.Add(method); };
             try
             {
@@ -149,7 +156,6 @@ namespace Meldador.Tests
                 var chest = Chest(3f, 0f, Of(wood, 5));
                 chest.m_nview.GetZDO().SetOwner(Remote);
                 var r = Recipe(club, null, (wood, 4));
-                r.m_craftingStation = null;
                 Put(Of(wood, 2), 0, 1);
 
                 Tab();
@@ -169,7 +175,7 @@ namespace Meldador.Tests
                 Assert.Equal(0, Count(Bag, wood));
                 Assert.Equal(3, Count(chest.GetInventory(), wood));
             }
-            finally { ZRoutedRpc.instance.m_remote = null; }
+            finally { ZRoutedRpc.instance.m_remote = remote; }
         }
 
         [Fact]
@@ -181,7 +187,6 @@ namespace Meldador.Tests
             var far = Chest(8f, 0f, Of(stone, 3));
             var near = Chest(2f, 0f, Of(stone, 3));
             var r = Recipe(wall, null, (stone, 6));
-            r.m_craftingStation = null;
             Put(Of(stone, 2), 0, 1);
             Put(Of(stone, 5), 4, 2);
             SlotLocks.Toggle(4, 2);
