@@ -485,7 +485,7 @@ namespace Meldador.Tests
         private static int Pick => Me.GetComponent<ZNetView>().GetZDO().GetInt(SpawnPicker.KeyPick);
 
         [Fact]
-        public void SpawnPicker_TabOutsideABase_ShowsTheBiomesTrophies_AClickPicksAndAgainUnpicks()
+        public void SpawnPicker_TabOutsideABase_ShowsTheBiomesTrophies_AClickPicks_AgainOrDeathUnpicks()
         {
             var (trophy, _) = Wilds();
             OpenInventory();
@@ -502,6 +502,15 @@ namespace Meldador.Tests
             Assert.Contains("(고름)", grid.m_elements[0].m_tooltip.m_topic);
 
             Click(grid, 0, 0);
+            Assert.Equal(0, Pick);
+
+            // Death unpicks too.
+            Click(grid, 0, 0);
+            Assert.NotEqual(0, Pick);
+            float health = Me.m_health;
+            Me.m_health = 0f;
+            Host.Host.Step(1);
+            Me.m_health = health;
             Assert.Equal(0, Pick);
         }
 
