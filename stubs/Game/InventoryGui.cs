@@ -297,6 +297,7 @@ public partial class InventoryGui : MonoBehaviour
         if (p != null && m_dragInventory != null && m_dragInventory.ContainsItem(m_dragItem))
             p.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
         SetupDragItem(null, null, 1);
+        UpdateCraftingPanel(false);
     }
 
     public void OnTakeAll()
@@ -339,7 +340,7 @@ public partial class InventoryGui : MonoBehaviour
         {
             foreach (var r in recipes) AddRecipeToList(p, r, null, p.HaveRequirements(r, false, 1, 1));
         }
-        else
+        // The upgrade tab lists the items that can be upgraded; the craft tab lists them after the new items.
         {
             foreach (var it in p.GetInventory().GetAllItems())
             {

@@ -587,7 +587,8 @@ namespace Meldador.Tests
                 Assert.NotEmpty(Spawned());
 
                 Bench(here);
-                Host.Host.Wait(31f);
+                // The server rescans and broadcasts every 30 s each, so the base may wait two rounds.
+                Host.Host.Wait(61f);
                 Assert.Contains(sent, s => s.to == 0L && s.method == "LanremexChaWon.BaseNoSpawn.Positions");
                 foreach (var c in Spawned()) Object.DestroyImmediate(c.gameObject);
                 Host.Host.Wait(8.1f);
