@@ -50,6 +50,8 @@ namespace Meldador.Tests
                 foreach (var z in queued) Object.DestroyImmediate(ZNetScene.instance.FindInstance(z).gameObject);
                 foreach (var go in sent) Object.DestroyImmediate(go);
                 Object.DestroyImmediate(prefab);
+                // Farm's plant scan notices the prefab list's change of size.
+                Host.Host.Step(1);
             }
         }
 
