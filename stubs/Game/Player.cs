@@ -217,6 +217,8 @@ public partial class Player : Humanoid
         Piece ghostPiece = m_placementGhost != null ? m_placementGhost.GetComponent<Piece>() : null;
         if (selected == null ? m_placementGhost != null : ghostPiece == null || ghostPiece.m_name != selected.m_name) SetupPlacementGhost();
         m_altPlace = takeInput && (ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace"));
+        // The wheel turns the ghost a rotation step a notch.
+        if (takeInput && Input.mouseScrollDelta.y != 0f) m_placeRotation += Input.mouseScrollDelta.y > 0f ? 1 : -1;
         UpdatePlacementGhost(false);
         if (!takeInput) return;
         if (ZInput.GetButtonDown("Attack") || ZInput.GetButtonDown("JoyPlace")) m_placePressedTime = Time.time;

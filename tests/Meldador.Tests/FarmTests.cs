@@ -183,6 +183,54 @@ namespace Meldador.Tests
         }
 
         [Fact]
+        public void DragPlant_WhileAligning_RunsAlongTheGhostsAxesInHalfMetreCells()
+        {
+            var extra = Shared.File.Bind(Shared.P("Meldador.Farm", "3. 격자"), "작물 간격 추가(m)", 0f);
+            HoldCultivator(10);
+            extra.Value = 0.2f;   // 1.2 m crop spacing: 1.5 m cells
+            Grid.Toggled = true;
+            try
+            {
+                Look(45f);
+                ZInput.SetButton("Attack", true);
+                Host.Host.Step(2);
+                Me.transform.position = new Vector3(1.5f, 0f, 0f);
+                Look(21.8f);   // the ground 5 m ahead
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(6);
+                Assert.Equal(new[] { "0,2", "0,3.5", "0,5", "1.5,2", "1.5,3.5", "1.5,5" }, Planted());
+            }
+            finally { extra.Value = 0f; Cleanup(); }
+        }
+
+        [Fact]
+        public void GridRotation_ATurnOutlivesTheGhostRebuiltForAnotherCrop_AndTheGridIsPlantedTurned()
+        {
+            HoldCultivator(10);
+            var other = Object.Instantiate(_crop, _crop.transform.position, Quaternion.identity);
+            other.GetComponent<Piece>().m_name = "시험 작물 2";
+            var table = Me.GetRightItem().m_shared.m_buildPieces;
+            table.m_pieces.Add(other);
+            table.m_selectedPiece = 1;
+            try
+            {
+                Look(45f);
+                Input.SetScroll(new Vector2(0f, 1f));
+                Host.Host.Step(2);
+                table.m_selectedPiece = 0;
+                DragThreeByTwo();
+                ZInput.SetButton("Attack", false);
+                Host.Host.Step(6);
+                float half = 22.5f * (float)System.Math.PI / 360f;
+                var turned = new Quaternion(0f, Mathf.Sin(half), 0f, Mathf.Cos(half));
+                var crops = Piece.s_allPieces.Where(p => p.m_name == "시험 작물" && p.gameObject != _crop && p.gameObject != Me.m_placementGhost).ToList();
+                Assert.Equal(6, crops.Count);
+                Assert.All(crops, p => Assert.InRange(Quaternion.Angle(p.transform.rotation, turned), 0f, 0.1f));
+            }
+            finally { Me.m_placeRotation = 0; Cleanup(other); }
+        }
+
+        [Fact]
         public void GridSnap_TheGhostSitsOneCropSpacingFromAPlantedCrop()
         {
             HoldCultivator(1);

@@ -419,5 +419,31 @@ namespace Meldador.Tests
                 foreach (var x in Here<Growup>()) Object.DestroyImmediate(x.gameObject);
             }
         }
+
+        // PRD-8
+        [Fact]
+        public void PlantGrowth_TheSpeedSetting_GrowsAPlantedCropSooner()
+        {
+            using var b = new Base();
+            var grown = b.Prefab("Pickable_TestTurnip");
+            var crop = b.Placed<Plant>("sapling_testturnip", new Vector3(3f, 0f, 0f), p => { p.m_growTime = 100f; p.m_grownPrefabs = new[] { grown }; });
+            List<Transform> Grown() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "Pickable_TestTurnip(Clone)").ToList();
+            float speed = ProdCfg.PlantGrowMult.Value;
+            ProdCfg.PlantGrowMult.Value = 1f;
+            try
+            {
+                Host.Host.Wait(11f);
+                Assert.True(crop != null);
+                ProdCfg.PlantGrowMult.Value = 10f;
+                Host.Host.Wait(10f);
+                Assert.True(crop == null);
+                Assert.Single(Grown());
+            }
+            finally
+            {
+                ProdCfg.PlantGrowMult.Value = speed;
+                foreach (var t in Grown()) Object.DestroyImmediate(t.gameObject);
+            }
+        }
     }
 }
