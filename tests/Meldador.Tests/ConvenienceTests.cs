@@ -322,7 +322,8 @@ namespace Meldador.Tests
             piece.m_resources = new[] { new Piece.Requirement { m_resItem = ChestWood(), m_amount = need } };
             try
             {
-                Host.Host.Wait(1.1f);
+                // The chests around the player are looked up again every 3 s.
+                Host.Host.Wait(3.1f);
                 Assert.Equal(can, Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
                 if (can) Me.ConsumeResources(piece.m_resources, 0, -1, 1);
                 Assert.Equal(bagLeft, Bag.CountItems("나무", -1, true));
@@ -551,6 +552,180 @@ namespace Meldador.Tests
                 Gui.SetupDragItem(null, null, 1);
                 Gui.Hide();
                 ClearBag();
+            }
+        }
+
+        /// <summary>The pointer over a cell of a grid.</summary>
+        private static void Hover(InventoryGrid grid, int x, int y) =>
+            Input.mousePosition = grid.m_elements[y * grid.m_width + x].transform.position;
+
+        /// <summary>A left press on a cell; a release on the same cell is the button's click.</summary>
+        private static void LeftPress(InventoryGrid grid, int x, int y)
+        {
+            Hover(grid, x, y);
+            Input.SetMouseButton(0, true);
+            Host.Host.Step(1);
+            grid.OnLeftDown(grid.m_elements[y * grid.m_width + x].m_button);
+        }
+
+        private static void LeftClickAt(InventoryGrid grid, int x, int y)
+        {
+            LeftPress(grid, x, y);
+            Host.Host.Step(1);
+            Input.SetMouseButton(0, false);
+            grid.OnLeftClick(grid.m_elements[y * grid.m_width + x].m_button);
+        }
+
+        private static void EndInvClicks(Vector3 mouse)
+        {
+            Input.SetMouseButton(0, false);
+            Input.SetMouseButton(1, false);
+            Input.mousePosition = mouse;
+            Gui.SetupDragItem(null, null, 1);
+            Gui.Hide();
+            ClearBag();
+            Host.Host.Step(1);
+        }
+
+        private static int StackAt(int x, int y) => Bag.GetItemAt(x, y)?.m_stack ?? 0;
+
+        [Theory]
+        [InlineData(0f, 20, 4, 0)]
+        [InlineData(0.5f, 5, 16, 3)]
+        public void InvClicks_DoubleClick_GathersTheSameItemSmallestStacksFirst(float pause, int first, int big, int small)
+        {
+            ClearBag();
+            Put(Item("나무", stack: 5, maxStack: 20), 0, 1);
+            Put(Item("나무", stack: 16, maxStack: 20), 1, 1);
+            Put(Item("나무", stack: 3, maxStack: 20), 2, 1);
+            Put(Item("돌", stack: 4, maxStack: 20), 3, 1);
+            Vector3 mouse = Input.mousePosition;
+            OpenInventory();
+            try
+            {
+                LeftClickAt(Gui.m_playerGrid, 0, 1);
+                Assert.Equal(5, Gui.m_dragAmount);
+                Host.Host.Wait(pause);
+                LeftClickAt(Gui.m_playerGrid, 0, 1);
+                Assert.Equal(new[] { first, big, small, 4 }, new[] { StackAt(0, 1), StackAt(1, 1), StackAt(2, 1), StackAt(3, 1) });
+            }
+            finally { EndInvClicks(mouse); }
+        }
+
+        /// <summary>Ten wood picked from (0,1), pressed on cell fromX of row 1 and dragged to toX.</summary>
+        [Theory]
+        [InlineData(3, 5, 3, 1)]
+        [InlineData(0, 1, 10, 0)]
+        public void InvClicks_LeftDragWithAStack_SplitsItEvenlyOverTheCells(int fromX, int toX, int each, int left)
+        {
+            ClearBag();
+            Put(Item("나무", stack: 10, maxStack: 50), 0, 1);
+            Vector3 mouse = Input.mousePosition;
+            OpenInventory();
+            var grid = Gui.m_playerGrid;
+            try
+            {
+                LeftClickAt(grid, 0, 1);
+                // Slower than a double click, which would gather instead.
+                Host.Host.Wait(0.4f);
+                LeftPress(grid, fromX, 1);
+                for (int x = fromX + 1; x <= toX; x++)
+                {
+                    Hover(grid, x, 1);
+                    Host.Host.Step(1);
+                }
+                Input.SetMouseButton(0, false);
+                Host.Host.Step(1);
+                for (int x = System.Math.Max(1, fromX); x <= toX; x++) Assert.Equal(each, StackAt(x, 1));
+                Assert.Equal(left, StackAt(0, 1));
+                Assert.Equal(left, Gui.m_dragItem == null ? 0 : Gui.m_dragAmount);
+            }
+            finally { EndInvClicks(mouse); }
+        }
+
+        [Fact]
+        public void InvClicks_RightClickWithAStack_PlacesOne_AndDraggingPlacesOneACell()
+        {
+            ClearBag();
+            Put(Item("나무", stack: 10, maxStack: 50), 0, 1);
+            Vector3 mouse = Input.mousePosition;
+            OpenInventory();
+            var grid = Gui.m_playerGrid;
+            try
+            {
+                LeftClickAt(grid, 0, 1);
+                Hover(grid, 3, 1);
+                Host.Host.Step(1);
+                Input.SetMouseButton(1, true);
+                grid.OnRightDown(grid.m_elements[1 * grid.m_width + 3].m_button);
+                Assert.Equal(1, StackAt(3, 1));
+                Assert.Equal(9, Gui.m_dragAmount);
+                Hover(grid, 4, 1);
+                Host.Host.Step(1);
+                Hover(grid, 5, 1);
+                Host.Host.Step(1);
+                Input.SetMouseButton(1, false);
+                Host.Host.Step(1);
+                Assert.Equal(new[] { 7, 1, 1, 1 }, new[] { StackAt(0, 1), StackAt(3, 1), StackAt(4, 1), StackAt(5, 1) });
+                // Holding the right button kept the stack in hand.
+                Assert.Equal(7, Gui.m_dragAmount);
+            }
+            finally { EndInvClicks(mouse); }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void InvClicks_HotbarKey_SwapsTheHoveredItemWithThatHotbarSlot(bool sameKind)
+        {
+            ClearBag();
+            var wood = Put(Item("나무", stack: 5, maxStack: 50), 3, 2);
+            var there = Put(sameKind ? Item("나무", stack: 20, maxStack: 50) : Item("돌", stack: 4, maxStack: 50), 1, 0);
+            Vector3 mouse = Input.mousePosition;
+            OpenInventory();
+            try
+            {
+                Hover(Gui.m_playerGrid, 3, 2);
+                ZInput.SetButton("Hotbar2", true);
+                Host.Host.Step(2);
+                Assert.Same(wood, Bag.GetItemAt(1, 0));
+                Assert.Same(there, Bag.GetItemAt(3, 2));
+                Assert.Equal(5, wood.m_stack);
+            }
+            finally
+            {
+                ZInput.SetButton("Hotbar2", false);
+                EndInvClicks(mouse);
+            }
+        }
+
+        [Theory]
+        [InlineData(KeyCode.None, 6)]
+        [InlineData(KeyCode.LeftShift, 3)]
+        [InlineData(KeyCode.LeftControl, 0)]
+        public void InvClicks_DropKeyOverAnItem_DropsOneHalfOrAll(KeyCode modifier, int left)
+        {
+            ClearBag();
+            Put(Item("나무", stack: 7, maxStack: 50), 2, 1);
+            Vector3 mouse = Input.mousePosition;
+            OpenInventory();
+            int before = ItemDrop.s_instances.Count;
+            try
+            {
+                Hover(Gui.m_playerGrid, 2, 1);
+                if (modifier != KeyCode.None) Input.SetKey(modifier, true);
+                Input.SetKey(KeyCode.Q, true);
+                Host.Host.Step(3);
+                Assert.Equal(left, StackAt(2, 1));
+                var dropped = Assert.Single(ItemDrop.s_instances.Skip(before));
+                Assert.Equal(7 - left, dropped.m_itemData.m_stack);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.Q, false);
+                if (modifier != KeyCode.None) Input.SetKey(modifier, false);
+                foreach (var d in ItemDrop.s_instances.Skip(before).ToList()) Object.DestroyImmediate(d.gameObject);
+                EndInvClicks(mouse);
             }
         }
 
