@@ -485,7 +485,7 @@ namespace Meldador.Tests
         private static int Pick => Me.GetComponent<ZNetView>().GetZDO().GetInt(SpawnPicker.KeyPick);
 
         [Fact]
-        public void SpawnPicker_TabOutsideABase_ShowsTheBiomesTrophies_AClickPicks_AgainOrDeathUnpicks()
+        public void SpawnPicker_TabOutsideABase_ShowsTheBiomesTrophies_AClickPicks_AgainBiomeChangeOrDeathUnpicks()
         {
             var (trophy, _) = Wilds();
             OpenInventory();
@@ -502,6 +502,19 @@ namespace Meldador.Tests
             Assert.Contains("(고름)", grid.m_elements[0].m_tooltip.m_topic);
 
             Click(grid, 0, 0);
+            Assert.Equal(0, Pick);
+
+            // Walking into another biome unpicks.
+            Click(grid, 0, 0);
+            Assert.NotEqual(0, Pick);
+            var forest = new GameObject("forest");
+            forest.transform.position = new Vector3(-3000f, 0f, 3300f);
+            forest.AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
+            _made.Add(forest);
+            Vector3 wild = Me.transform.position;
+            Me.transform.position = forest.transform.position;
+            Host.Host.Step(1);
+            Me.transform.position = wild;
             Assert.Equal(0, Pick);
 
             // Death unpicks too.
