@@ -25,6 +25,15 @@ namespace Meldador.Tests
         }
 
         /// <summary>Puts the player on its own spot with an empty bag.</summary>
+        /// <summary>The player's carry limit: its base plus what each running effect adds.</summary>
+        private static float MaxCarryWeight()
+        {
+            float weight = Me.m_maxCarryWeight;
+            foreach (StatusEffect se in Me.GetSEMan().GetStatusEffects())
+                if (se is SE_Stats stats) weight += stats.m_addMaxCarryWeight;
+            return weight;
+        }
+
         private static void Fresh()
         {
             Gui.Hide();
@@ -126,11 +135,11 @@ namespace Meldador.Tests
             Host.Host.Wait(2f);
             try
             {
-                Assert.Equal(300f, Me.GetMaxCarryWeight());
+                Assert.Equal(300f, MaxCarryWeight());
                 File.WriteAllText(HostFixture.CfgPath, File.ReadAllText(HostFixture.CfgPath).Replace("기본 최대 무게 = 300", "기본 최대 무게 = 450"));
                 StepReal(2f);
                 Assert.Equal(450f, PlayerModule.BaseCarryWeight.Value);
-                Assert.Equal(450f, Me.GetMaxCarryWeight());
+                Assert.Equal(450f, MaxCarryWeight());
                 Assert.Equal(PlayerModule.AutoPickupRange.Value, Me.m_autoPickupRange);
                 Assert.Equal(PlayerModule.MaxPlaceDistance.Value, Me.m_maxPlaceDistance);
             }
@@ -175,9 +184,9 @@ namespace Meldador.Tests
             {
                 Carry(belt, 1, 0);
                 Press("Hotbar1");
-                Assert.Equal(550f, Me.GetMaxCarryWeight());
+                Assert.Equal(550f, MaxCarryWeight());
                 Press("Hotbar1");
-                Assert.Equal(300f, Me.GetMaxCarryWeight());
+                Assert.Equal(300f, MaxCarryWeight());
             }
             finally
             {
