@@ -33,6 +33,8 @@ public partial class CharacterDrop : MonoBehaviour
     public partial class Drop
     {
         public GameObject m_prefab;
+        /// <summary>Chance (0..1) that this drop is rolled in.</summary>
+        public float m_chance = 1f;
     }
 
     public List<Drop> m_drops = new List<Drop>();
@@ -40,11 +42,20 @@ public partial class CharacterDrop : MonoBehaviour
 
     public void Awake() => m_character = GetComponent<Character>();
 
-    /// <summary>Drops one of each listed prefab where the character died.</summary>
+    /// <summary>Each listed prefab whose chance roll succeeds.</summary>
+    public List<GameObject> GenerateDropList()
+    {
+        var list = new List<GameObject>();
+        foreach (Drop d in m_drops)
+            if (d != null && d.m_prefab != null && (d.m_chance >= 1f || UnityEngine.Random.value < d.m_chance))
+                list.Add(d.m_prefab);
+        return list;
+    }
+
+    /// <summary>Drops what the rolled list holds where the character died.</summary>
     public void OnDeath()
     {
-        foreach (Drop d in m_drops)
-            if (d != null && d.m_prefab != null)
-                Instantiate(d.m_prefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+        foreach (GameObject prefab in GenerateDropList())
+            Instantiate(prefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
     }
 }

@@ -731,5 +731,47 @@ namespace Meldador.Tests
             }
             finally { ClearBag(); Clean(); }
         }
+
+        // ---- CMB-14 monster drop chance ----
+
+        [Fact]
+        public void MonsterDropChance_IsScaledAndCappedWhileOn()
+        {
+            ClearBag();
+            var trophy = Make<ZNetView>("TrophyOdds", new Vector3(0f, -50f, 0f)).gameObject.AddComponent<ItemDrop>();
+            trophy.m_itemData = Item("드문 트로피", ItemDrop.ItemData.ItemType.Trophy);
+            var leather = Make<ZNetView>("LeatherOdds", new Vector3(0f, -50f, 0f)).gameObject.AddComponent<ItemDrop>();
+            leather.m_itemData = Item("가죽");
+            var drops = new List<CharacterDrop.Drop>
+            {
+                new CharacterDrop.Drop { m_prefab = trophy.gameObject, m_chance = 0.1f },
+                new CharacterDrop.Drop { m_prefab = leather.gameObject, m_chance = 0.5f },
+            };
+            DropChance.Mult.Value = 10f;
+            try
+            {
+                for (int kill = 0; kill < 3; kill++)
+                {
+                    var mob = Mob("Neck", Me.transform.position + Me.transform.forward * 1.2f, facingBack: true);
+                    mob.m_health = 5f;
+                    mob.gameObject.AddComponent<CharacterDrop>().m_drops.AddRange(drops);
+                    Swing(Me);
+                    Assert.True(mob.IsDead());
+                }
+                Host.Host.Wait(1f);
+                Assert.Equal(3, Bag.GetAllItems().FindAll(i => i.m_shared.m_name == "드문 트로피").Count);
+                Assert.Equal(3, Bag.GetAllItems().FindAll(i => i.m_shared.m_name == "가죽").Count);
+                Assert.Equal(0.1f, drops[0].m_chance);
+                Assert.Equal(0.5f, drops[1].m_chance);
+
+                DropChance.DropOn.Value = false;
+                var cd = Make<CharacterDrop>("Neck", Vector3.zero);
+                cd.m_drops.Add(drops[0]);
+                int rolled = 0;
+                for (int roll = 0; roll < 5; roll++) rolled += cd.GenerateDropList().Count;
+                Assert.True(rolled < 5);
+            }
+            finally { DropChance.Mult.Value = 5f; DropChance.DropOn.Value = true; ClearBag(); Clean(); }
+        }
     }
 }
