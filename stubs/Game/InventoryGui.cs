@@ -76,7 +76,10 @@ public partial class InventoryGui : MonoBehaviour
         if (m_containerGrid == null) m_containerGrid = Part<InventoryGrid>("ContainerGrid", m_container);
         // The container's cells scroll in a view with a vertical bar.
         if (m_containerGrid.m_scrollbar == null)
+        {
             m_containerGrid.gameObject.AddComponent<ScrollRect>().verticalScrollbar = m_containerGrid.m_scrollbar = Part<Scrollbar>("Scrollbar", m_container);
+            m_containerGrid.m_scrollbar.direction = Scrollbar.Direction.BottomToTop;
+        }
         if (m_containerName == null) m_containerName = Part<TextMeshProUGUI>("container_name", m_container);
         if (m_containerWeight == null) m_containerWeight = Part<TextMeshProUGUI>("Weight", m_container);
         if (m_takeAllButton == null) m_takeAllButton = Part<Button>("TakeAll", m_container);

@@ -224,26 +224,28 @@ namespace Meldador.Tests
         public void WheelAndScrollbar_ScrollTheGridByRows()
         {
             string First() => Plugin.Window.Virtual.GetAllItems().Single(i => i.m_gridPos.x == 0 && i.m_gridPos.y == 0).m_shared.m_name;
-            var many = Enumerable.Range(0, 56).Select(i => Stack("Kind" + i.ToString("00"), 1)).ToArray();
-            using (new Base(many))
+            var many = Enumerable.Range(0, 72).Select(i => Stack("Kind" + i.ToString("00"), 1)).ToArray();
+            using (new Base(many.Take(36).ToArray(), many.Skip(36).ToArray()))
             {
                 Tab();
+                // Nine rows, six in view: the window opens on the first row.
                 Assert.Equal(48, Plugin.Window.Virtual.GetAllItems().Count);
+                Assert.Equal("$item_kind00", First());
                 StorageWindow.ScreenRect(Gui.m_container, out Rect panel);
                 Vector3 mouse = Input.mousePosition;
                 Input.mousePosition = new Vector3(panel.x + panel.width / 2f, panel.y + panel.height / 2f, 0f);
                 Input.SetScroll(new Vector2(0f, -1f));
                 Host.Host.Step(3);
-                // One row down: the grid now starts with the ninth kind and holds the last six rows.
+                // One row down: the grid now starts with the ninth kind.
                 Assert.Equal(48, Plugin.Window.Virtual.GetAllItems().Count);
                 Assert.Equal("$item_kind08", First());
                 Input.SetScroll(new Vector2(0f, 1f));
                 Host.Host.Step(3);
                 Assert.Equal("$item_kind00", First());
-                // The bar dragged to its end shows the last rows too.
-                Gui.m_containerGrid.m_scrollbar.value = 1f;
+                // The bar dragged to its bottom end shows the last six rows.
+                Gui.m_containerGrid.m_scrollbar.value = 0f;
                 Host.Host.Step(2);
-                Assert.Equal("$item_kind08", First());
+                Assert.Equal("$item_kind24", First());
                 Input.mousePosition = mouse;
             }
         }
