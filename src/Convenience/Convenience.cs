@@ -362,7 +362,9 @@ namespace Meldador.Convenience
             pos = new Vector3(pos.x / alignment.x, pos.y / alignment.y, pos.z / alignment.z);
             pos = new Vector3(Align(pos.x, out var ax), Align(pos.y, out var ay), Align(pos.z, out var az));
             // An axis without a step has no remainder (its division gave infinity, the remainder NaN).
-            if (!(alignment.x > 0f)) ax = 0f; if (!(alignment.y > 0f)) ay = 0f; if (!(alignment.z > 0f)) az = 0f;
+            if (!(alignment.x > 0f)) ax = 0f;
+            if (!(alignment.y > 0f)) ay = 0f;
+            if (!(alignment.z > 0f)) az = 0f;
             if (snapNow)
             {
                 // Only one axis moves, the one with the largest remainder, and only if that

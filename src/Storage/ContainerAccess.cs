@@ -531,7 +531,7 @@ namespace Meldador.Storage
                 }
             }
             // 남은 양만 새 칸으로 — 한 번에 한 스택까지
-            while (allowEmpty && want > 0 && from.ContainsItem(item) && FindEmptySlot(to, preferNonHotbar, out int fx, out int fy))
+            while (allowEmpty && want > 0 && FindEmptySlot(to, preferNonHotbar, out int fx, out int fy))
             {
                 // Max(1, ...) keeps the chunk at least one for items whose max stack is zero or
                 // one, so the loop still progresses.

@@ -127,8 +127,8 @@ namespace Meldador.Storage
     internal static class P_RecipeCull_UpdateRecipeList
     {
         /// <summary>
-        /// Priority.Last runs this after default-priority postfixes (the sort among them), so
-        /// deferred rows are settled last. (Harmony reads -1 as no priority, i.e. the default.)
+        /// Priority.Last runs this after default-priority postfixes, so deferred rows are settled
+        /// last.
         /// </summary>
         [HarmonyPriority(Priority.Last)]
         static void Postfix()

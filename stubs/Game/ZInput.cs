@@ -35,6 +35,16 @@ public partial class ZInput
     /// <summary>Lets go of a button, so the press is not seen again.</summary>
     public static void ResetButtonStatus(string name) => _held.Remove(name);
 
+    /// <summary>Binds the game's buttons to their default keys and mouse buttons, as a session starts.</summary>
+    public static void Initialize()
+    {
+        foreach (var (name, key) in new[] { ("Use", KeyCode.E), ("GP", KeyCode.F), ("Inventory", KeyCode.Tab), ("AltPlace", KeyCode.LeftShift), ("Crouch", KeyCode.LeftControl), ("Run", KeyCode.LeftShift) })
+            instance.AddButton(name, KeyCodeToPath(key, false));
+        for (int i = 1; i <= 8; i++) instance.AddButton("Hotbar" + i, KeyCodeToPath(KeyCode.Alpha1 + i - 1, false));
+        instance.AddButton("Attack", "<Mouse>/leftButton");
+        instance.AddButton("Remove", "<Mouse>/middleButton");
+    }
+
     public void AddButton(string name, string path, bool altKey = false, bool showHints = true, bool rebindable = true, float repeatDelay = 0f, float repeatInterval = 0f) =>
         _paths[name] = path;
 

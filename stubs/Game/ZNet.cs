@@ -21,6 +21,7 @@ public partial class ZNet : MonoBehaviour
     {
         instance = this;
         m_zdoMan = new ZDOMan();
+        ZSteamSocket.RegisterGlobalCallbacks();
     }
 
     private void OnDestroy()

@@ -48,6 +48,7 @@ namespace Host
         {
             PlayerProfile.s_folder = Path.Combine(configDir, "characters");
             ZNet.SetUID(1L);
+            ZInput.Initialize();
             var net = new GameObject("_NetScene");
             net.AddComponent<ZNet>();
             net.AddComponent<ZNetScene>();

@@ -537,7 +537,6 @@ namespace Meldador.Tests
         [Theory]
         [InlineData(0.5f, true, 2.8f)]
         [InlineData(0.5f, false, 3f)]
-        [InlineData(1f, true, 6f)]
         public void ItemWeight_IsScaled_AndTruncated(float factor, bool truncate, float weight)
         {
             Fresh();

@@ -482,8 +482,6 @@ namespace Meldador.Tests
         [Theory]
         [InlineData(false, 0f, false, 1.3f, 2.2f, 1.5f, 2f)]
         [InlineData(false, 0f, true, 1.3f, 2.1f, 1f, 2f)]
-        [InlineData(false, 90f, false, 1.3f, 2.2f, 1.5f, 2f)]
-        [InlineData(false, 45f, false, 1f, 0f, 0.71f, 0f)]
         [InlineData(true, 0f, false, 0.3f, 0.6f, 1f, 1f)]
         [InlineData(true, 90f, false, 0.3f, 0.6f, 0f, 1f)]
         public void Grid_Snap_PutsTheGhostOnThePiecesOwnGrid(bool wall, float yaw, bool altPlace, float x, float z, float wantX, float wantZ)

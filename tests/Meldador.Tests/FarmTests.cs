@@ -327,7 +327,7 @@ namespace Meldador.Tests
             {
                 Assert.DoesNotContain("(범위)", hive.GetHoverText());
                 hive.IncreseLevel(1);
-                Assert.Contains("LEFTSHIFT + $KEY_Use</b></color>] 꿀 꺼내기 (범위)", hive.GetHoverText());
+                Assert.Contains("$KEY_Run + $KEY_Use</b></color>] 꿀 꺼내기 (범위)", hive.GetHoverText());
                 string crop = grown.GetHoverText();
                 Assert.Contains("] 수확 (범위)", crop);
                 Assert.Contains("다시 심기: 시험 작물", crop);

@@ -97,23 +97,23 @@ namespace Meldador.Tests
             return Time.time - before;
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void Performance_SteamSession_RaisesTheSendRate(bool on)
+        [Fact]
+        public void Performance_SteamSession_RaisesTheSendRate()
         {
+            // Raised as the host's session started.
+            SteamNetworkingUtils.m_global.TryGetValue(EGameNetworkingConfigurationValue_t.k_EConfigValue_SendRateMax, out int rate);
+            Assert.Equal(1048576, rate);
             SteamNetworkingUtils.m_global.Clear();
-            PlayerModule.PerfOn.Value = on;
+            PlayerModule.PerfOn.Value = false;
             try
             {
                 ZSteamSocket.RegisterGlobalCallbacks();
-                SteamNetworkingUtils.m_global.TryGetValue(EGameNetworkingConfigurationValue_t.k_EConfigValue_SendRateMax, out int rate);
-                Assert.Equal(on ? 1048576 : 0, rate);
+                Assert.Empty(SteamNetworkingUtils.m_global);
             }
             finally
             {
                 PlayerModule.PerfOn.Value = true;
-                SteamNetworkingUtils.m_global.Clear();
+                ZSteamSocket.RegisterGlobalCallbacks();
             }
         }
 

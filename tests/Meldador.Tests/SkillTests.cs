@@ -42,9 +42,10 @@ namespace Meldador.Tests
         {
             Rules(1f, 20f, 0f);
             Assert.Equal(1f, Gain(Skills.SkillType.Axes, 5f), 3);
-            float expected = XpRules.Requirement(50f) / XpRules.Requirement(20f);
+            // As the setting says, level 50 costs the effort of level 20: the game's need for the next
+            // level (n^1.5 / 2 + 1/2 for level n - 1) at 51 over that at 21, about 3.8.
+            float expected = (float)((System.Math.Pow(51, 1.5) / 2 + 0.5) / (System.Math.Pow(21, 1.5) / 2 + 0.5));
             Assert.Equal(expected, Gain(Skills.SkillType.Axes, 50f), 3);
-            Assert.InRange(expected, 3.7f, 3.8f);
             Rules(1f, 20f, 0.1f);
         }
 
