@@ -20,7 +20,7 @@ internal static class MeleeAim
     }
 
     /// <summary>
-    /// Searches with mask 13 first. Mask 9 is tried only when the first search finds nothing.
+    /// Searches layer 13 first. Layer 9 is tried only when the first search finds nothing.
     /// </summary>
     internal static bool FindTarget(Humanoid owner, Vector3 pivot, Vector3 fwd, float range, float halfAngle, out Vector3 dir)
     {
@@ -36,11 +36,11 @@ internal static class MeleeAim
             return false;
         }
         hFwd.Normalize();
-        if (FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 13, ref dir))
+        if (FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 1 << 13, ref dir))
         {
             return true;
         }
-        return FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 9, ref dir);
+        return FindOnLayer(owner, pivot, fwd, hFwd, range, halfAngle, 1 << 9, ref dir);
     }
 
     private static bool FindOnLayer(Humanoid owner, Vector3 pivot, Vector3 fwd, Vector3 hFwd, float range, float halfAngle, int layerMask, ref Vector3 dir)

@@ -34,6 +34,8 @@ public partial class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
+        // Creatures stand on layer 13, the first layer melee aim searches.
+        gameObject.layer = 13;
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
