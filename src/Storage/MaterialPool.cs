@@ -370,7 +370,7 @@ namespace Meldador.Storage
                     string name = req.m_resItem.m_itemData.m_shared.m_name;
                     int have = OwnedCount(name);
                     int fromChest = 0;
-                    foreach (Container c in _chests)
+                    foreach (Container c in _chests ?? new List<Container>())
                     {
                         // Skips chests that are already owned; their contents are already in
                         // OwnedCount.
@@ -468,7 +468,7 @@ namespace Meldador.Storage
         /// </summary>
         private void AddChestsFor(string name, int amount, int have, List<Container> need)
         {
-            foreach (Container c in _chests)
+            foreach (Container c in _chests ?? new List<Container>())
             {
                 if (have >= amount)
                 {
