@@ -123,27 +123,27 @@ internal static class BPSource
 	/// </summary>
 	private static long MyId(Player me)
 	{
-		long num = 0L;
+		long id = 0L;
 		try
 		{
-			num = me.GetPlayerID();
+			id = me.GetPlayerID();
 		}
 		catch
 		{
 		}
-		if (num == 0)
+		if (id == 0)
 		{
 			try
 			{
-				num = me.GetZDOID().UserID;
+				id = me.GetZDOID().UserID;
 			}
 			catch
 			{
 			}
 		}
-		if (num != 0)
+		if (id != 0)
 		{
-			return num;
+			return id;
 		}
 		return 1L;
 	}
@@ -194,20 +194,20 @@ internal static class BPSource
 		long key = ((RpcSender == 0L) ? MyId(me) : IdOfSender(RpcSender));
 		// Keys are collected first because _src cannot change while it is being enumerated.
 		_off.Clear();
-		foreach (KeyValuePair<int, HashSet<long>> item in _src)
+		foreach (KeyValuePair<int, HashSet<long>> entry in _src)
 		{
-			if (item.Key != hash && !BP.IsGifted(item.Key) && item.Value.Remove(key) && item.Value.Count == 0)
+			if (entry.Key != hash && !BP.IsGifted(entry.Key) && entry.Value.Remove(key) && entry.Value.Count == 0)
 			{
-				_off.Add(item.Key);
+				_off.Add(entry.Key);
 			}
 		}
 		// A copy, because each removal saves (BP_SrcRemove), and Save clears _off.
-		foreach (int item2 in _off.ToArray())
+		foreach (int offHash in _off.ToArray())
 		{
-			_src.Remove(item2);
+			_src.Remove(offHash);
 			try
 			{
-				sem.RemoveStatusEffect(item2, false);
+				sem.RemoveStatusEffect(offHash, false);
 			}
 			catch
 			{
@@ -237,29 +237,29 @@ internal static class BPSource
 				return;
 			}
 			_off.Clear();
-			foreach (KeyValuePair<int, HashSet<long>> item in _src)
+			foreach (KeyValuePair<int, HashSet<long>> entry in _src)
 			{
-				if (sem == null || sem.GetStatusEffect(item.Key) == null || item.Value.Count == 0)
+				if (sem == null || sem.GetStatusEffect(entry.Key) == null || entry.Value.Count == 0)
 			{
-				_off.Add(item.Key);
+				_off.Add(entry.Key);
 			}
 			}
-			foreach (int item2 in _off)
+			foreach (int offHash in _off)
 			{
-				_src.Remove(item2);
+				_src.Remove(offHash);
 			}
 			_off.Clear();
 			CultureInfo invariant = CultureInfo.InvariantCulture;
 			StringBuilder sb = new StringBuilder();
-			foreach (KeyValuePair<int, HashSet<long>> item3 in _src)
+			foreach (KeyValuePair<int, HashSet<long>> entry in _src)
 			{
 				if (sb.Length > 0)
 				{
 					sb.Append(';');
 				}
-				sb.Append(item3.Key.ToString(invariant)).Append(':');
+				sb.Append(entry.Key.ToString(invariant)).Append(':');
 				bool first = true;
-				foreach (long value in item3.Value)
+				foreach (long value in entry.Value)
 				{
 					if (!first)
 					{
@@ -292,28 +292,28 @@ internal static class BPSource
             string raw = CharStore.Get(Key);
             if (!string.IsNullOrEmpty(raw))
             {
-                string[] array = raw.Split(';');
-                foreach (string text in array)
+                string[] parts = raw.Split(';');
+                foreach (string part in parts)
                 {
-                    int num = text.IndexOf(':');
+                    int colon = part.IndexOf(':');
                     // Parts with no key before ':' or a non-integer key are skipped. Ids that do
                     // not parse are dropped, and a key with no ids left is not kept.
-                    if (num <= 0 || !int.TryParse(text.Substring(0, num), NumberStyles.Integer, invariant, out var result))
+                    if (colon <= 0 || !int.TryParse(part.Substring(0, colon), NumberStyles.Integer, invariant, out var hash))
                     {
                         continue;
                     }
-                    HashSet<long> hashSet = new HashSet<long>();
-                    string[] array2 = text.Substring(num + 1).Split(',');
-                    foreach (string s in array2)
+                    HashSet<long> ids = new HashSet<long>();
+                    string[] idTexts = part.Substring(colon + 1).Split(',');
+                    foreach (string s in idTexts)
                     {
-                        if (long.TryParse(s, NumberStyles.Integer, invariant, out var result2))
+                        if (long.TryParse(s, NumberStyles.Integer, invariant, out var id))
                         {
-                            hashSet.Add(result2);
+                            ids.Add(id);
                         }
                     }
-                    if (hashSet.Count > 0)
+                    if (ids.Count > 0)
                     {
-                        _src[result] = hashSet;
+                        _src[hash] = ids;
                     }
                 }
             }

@@ -50,7 +50,7 @@ internal static class HD_GroundPatch
             b = Mathf.Min(b, st.JumpStartY.Value);
         }
         // Clamped at 0, so landing higher than the start never gives negative damage.
-        float num = Mathf.Max(0f, b - y);
+        float fall = Mathf.Max(0f, b - y);
         if (st.Name == null)
         {
             st.Name = __instance.gameObject.name;
@@ -67,21 +67,21 @@ internal static class HD_GroundPatch
         }
         // Every landing that gets past the exemptions consumes the recorded jump start.
         st.JumpStartY = null;
-        float value = Plugin.HD_MinHeight.Value;
-        if (!(num <= value))
+        float minHeight = Plugin.HD_MinHeight.Value;
+        if (!(fall <= minHeight))
         {
             // Example: min height 4, interval 2, 10 per interval and a 10 m fall give (10 - 4) / 2
             // * 10 = 30 damage.
-            float num2 = (num - value) / Plugin.HD_Interval.Value * Plugin.HD_PerInterval.Value;
+            float damage = (fall - minHeight) / Plugin.HD_Interval.Value * Plugin.HD_PerInterval.Value;
             if (Plugin.HD_MaxDamage.Value > 0f)
             {
-                num2 = Mathf.Min(num2, Plugin.HD_MaxDamage.Value);
+                damage = Mathf.Min(damage, Plugin.HD_MaxDamage.Value);
             }
-            __instance.GetSEMan()?.ModifyFallDamage(num2, ref num2);
-            if (num2 > 0f)
+            __instance.GetSEMan()?.ModifyFallDamage(damage, ref damage);
+            if (damage > 0f)
             {
                 HitData hitData = new HitData();
-                hitData.m_damage.m_damage = num2;
+                hitData.m_damage.m_damage = damage;
                 hitData.m_point = (Vector3)HD.F_contactPoint.GetValue(__instance);
                 hitData.m_dir = (Vector3)HD.F_contactNormal.GetValue(__instance);
                 hitData.m_hitType = HitData.HitType.Fall;

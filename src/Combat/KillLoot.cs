@@ -222,12 +222,12 @@ internal static class KillLoot
         }
         Inventory inventory = localPlayer.GetInventory();
         Vector3 position = localPlayer.transform.position;
-        for (int num = _mine.Count - 1; num >= 0; num--)
+        for (int i = _mine.Count - 1; i >= 0; i--)
         {
-            ItemDrop item = _mine[num];
+            ItemDrop item = _mine[i];
             if (item == null || !item.gameObject.activeInHierarchy)
             {
-                _mine.RemoveAt(num);
+                _mine.RemoveAt(i);
                 continue;
             }
             try
@@ -236,7 +236,7 @@ internal static class KillLoot
                 // it, stays on the ground.
                 if ((item.transform.position - position).sqrMagnitude > 4096f || inventory == null || !inventory.CanAddItem(item.m_itemData))
                 {
-                    _mine.RemoveAt(num);
+                    _mine.RemoveAt(i);
                 }
                 else if (!item.CanPickup())
                 {
@@ -245,12 +245,12 @@ internal static class KillLoot
                 }
                 else if (localPlayer.Pickup(item.gameObject, true, false))
                 {
-                    _mine.RemoveAt(num);
+                    _mine.RemoveAt(i);
                 }
             }
             catch
             {
-                _mine.RemoveAt(num);
+                _mine.RemoveAt(i);
             }
         }
     }

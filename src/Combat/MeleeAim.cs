@@ -48,39 +48,39 @@ internal static class MeleeAim
         // The 0.35 radius widens the cast. Candidates are living non-player characters outside the
         // owner's group, whose hit point lies within halfAngle of the heading in the horizontal
         // plane.
-        RaycastHit[] array = Physics.SphereCastAll(pivot, 0.35f, fwd, range, layerMask);
-        if (array == null || array.Length == 0)
+        RaycastHit[] hits = Physics.SphereCastAll(pivot, 0.35f, fwd, range, layerMask);
+        if (hits == null || hits.Length == 0)
         {
             return false;
         }
         bool result = false;
-        float num = float.MaxValue;
-        Vector3 val = default(Vector3);
-        foreach (RaycastHit raycastHit in array)
+        float nearest = float.MaxValue;
+        Vector3 bestDir = default(Vector3);
+        foreach (RaycastHit raycastHit in hits)
         {
             Collider collider = raycastHit.collider;
             if (collider == null)
             {
                 continue;
             }
-            Character componentInParent = collider.GetComponentInParent<Character>();
-            if (!(componentInParent == null) && !(componentInParent == owner) && !componentInParent.IsDead() && !componentInParent.IsPlayer() && !BaseAI.IsSameGroup(componentInParent, owner) && !(Vector3.Angle(hFwd, new Vector3(raycastHit.point.x - pivot.x, 0f, raycastHit.point.z - pivot.z)) > halfAngle))
+            Character target = collider.GetComponentInParent<Character>();
+            if (!(target == null) && !(target == owner) && !target.IsDead() && !target.IsPlayer() && !BaseAI.IsSameGroup(target, owner) && !(Vector3.Angle(hFwd, new Vector3(raycastHit.point.x - pivot.x, 0f, raycastHit.point.z - pivot.z)) > halfAngle))
             {
                 // Aims midway between the top and centre points, and the nearest wins. The 0.0001
                 // floor avoids dividing by zero.
-                Vector3 val2 = (componentInParent.GetTopPoint() + componentInParent.GetCenterPoint()) * 0.5f - pivot;
-                float magnitude = val2.magnitude;
-                if (magnitude < num)
+                Vector3 toTarget = (target.GetTopPoint() + target.GetCenterPoint()) * 0.5f - pivot;
+                float magnitude = toTarget.magnitude;
+                if (magnitude < nearest)
                 {
-                    num = magnitude;
-                    val = val2 / Mathf.Max(magnitude, 0.0001f);
+                    nearest = magnitude;
+                    bestDir = toTarget / Mathf.Max(magnitude, 0.0001f);
                     result = true;
                 }
             }
         }
         if (result)
         {
-            dir = val;
+            dir = bestDir;
         }
         return result;
     }

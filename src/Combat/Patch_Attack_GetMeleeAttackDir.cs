@@ -34,11 +34,11 @@ internal static class Patch_Attack_GetMeleeAttackDir
         Humanoid humanoid = Owner(__instance);
         if (!(humanoid == null) && !(humanoid != Player.m_localPlayer))
         {
-            float num = MeleeAim.MaxPitch.Value;
-            if (__instance.m_maxYAngle < num)
+            float maxPitch = MeleeAim.MaxPitch.Value;
+            if (__instance.m_maxYAngle < maxPitch)
             {
                 __state = __instance.m_maxYAngle;
-                __instance.m_maxYAngle = num;
+                __instance.m_maxYAngle = maxPitch;
             }
         }
     }
@@ -60,16 +60,16 @@ internal static class Patch_Attack_GetMeleeAttackDir
             if (!(humanoid == null) && !(humanoid != Player.m_localPlayer) && !(originJoint == null))
             {
                 Vector3 forward = humanoid.transform.forward;
-                float num = Mathf.Max(30f, __instance.m_attackAngle * 0.5f);
-                if (MeleeAim.FindTarget(humanoid, originJoint.position, forward, __instance.m_attackRange, num, out var dir))
+                float halfAngle = Mathf.Max(30f, __instance.m_attackAngle * 0.5f);
+                if (MeleeAim.FindTarget(humanoid, originJoint.position, forward, __instance.m_attackRange, halfAngle, out var dir))
                 {
-                    Vector3 normalized = new Vector3(forward.x, 0f, forward.z).normalized;
-                    // 57.29578 converts radians to degrees. Example: a target 1 m up and 1 m away
+                    Vector3 heading = new Vector3(forward.x, 0f, forward.z).normalized;
+                    // Example: a target 1 m up and 1 m away
                     // horizontally gives 45 degrees.
-                    float f = Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * 57.29578f;
-                    float num2 = Mathf.Clamp(MeleeAim.MaxPitch.Value, 0f, 89f);
-                    f = Mathf.Clamp(f, 0f - num2, num2);
-                    attackDir = (normalized * Mathf.Cos(f * ((float)System.Math.PI / 180f)) + Vector3.up * Mathf.Sin(f * ((float)System.Math.PI / 180f))).normalized;
+                    float pitch = Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * Mathf.Rad2Deg;
+                    float maxPitch = Mathf.Clamp(MeleeAim.MaxPitch.Value, 0f, 89f);
+                    pitch = Mathf.Clamp(pitch, 0f - maxPitch, maxPitch);
+                    attackDir = (heading * Mathf.Cos(pitch * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(pitch * Mathf.Deg2Rad)).normalized;
                 }
             }
         }

@@ -76,12 +76,12 @@ internal static class Patch_Humanoid_BlockAttack_Difficulty
                 hit.ApplyModifier(__state);
                 return;
             }
-            float num = hit.GetTotalDamage();
-            if (!(num <= 0.0001f))
+            float afterBlock = hit.GetTotalDamage();
+            if (!(afterBlock <= 0.0001f))
             {
-                float num2 = _preBlock - num;
-                float num3 = Mathf.Max(0f, _preBlock * __state - num2);
-                hit.ApplyModifier(num3 / num);
+                float blocked = _preBlock - afterBlock;
+                float wanted = Mathf.Max(0f, _preBlock * __state - blocked);
+                hit.ApplyModifier(wanted / afterBlock);
             }
         }
     }
