@@ -35,7 +35,7 @@ namespace Meldador.Convenience
         static readonly List<CraftingStation> _emptyStations = new List<CraftingStation>(0);
         // 다른 모듈이 알려 주는 기지 위치와 그 추가 반경
         static readonly List<Vector3> _known = new List<Vector3>();
-        static readonly List<float> _knownX = new List<float>();
+        static readonly List<float> _knownExtras = new List<float>();
 
         static void RefreshBenches()
         {
@@ -80,8 +80,8 @@ namespace Meldador.Convenience
             }
 
             // 알려진 기지 위치도 벤치로 합친다.
-            _known.Clear(); _knownX.Clear();
-            try { Meldador.Combat.BaseNoSpawn.AppendKnown(_known, _knownX); }
+            _known.Clear(); _knownExtras.Clear();
+            try { Meldador.Combat.BaseNoSpawn.AppendKnown(_known, _knownExtras); }
             catch { }
             if (_known.Count > 0) MergeKnown(baseR);
             // 해시는 벤치 위치·반경이 바뀔 때만 달라진다.
@@ -108,7 +108,7 @@ namespace Meldador.Convenience
         static void MergeKnown(float baseR)
         {
             // A known position is skipped when its rounded cell already holds a bench or an
-            // earlier known entry. Its extra radius is _knownX at the same index, or 0 if that
+            // earlier known entry. Its extra radius is _knownExtras at the same index, or 0 if that
             // list is shorter.
             _seen.Clear();
             for (int i = 0; i < _benches.Count; i++) _seen.Add(Cell(_benches[i]));
@@ -116,7 +116,7 @@ namespace Meldador.Convenience
             {
                 long c = Cell(_known[i]);
                 if (!_seen.Add(c)) continue;
-                float r = baseR + (i < _knownX.Count ? _knownX[i] : 0f);
+                float r = baseR + (i < _knownExtras.Count ? _knownExtras[i] : 0f);
                 _benches.Add(_known[i]); _benchR.Add(r);
                 _radiusAt[c] = r;
                 if (r > _maxR) _maxR = r;

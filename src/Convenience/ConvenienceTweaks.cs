@@ -91,7 +91,7 @@ namespace Meldador.Convenience
                 if (autoPop && ProdCookStation.Spawn == null) return;
                 for (int slot = 0; slot < slots.Length; slot++)
                 {
-                    ProdCookStation.GetSlot(__instance, slot, out string name, out float time, out int status, out bool flag);
+                    ProdCookStation.GetSlot(__instance, slot, out string name, out float time, out int status, out bool cheated);
                     if (string.IsNullOrEmpty(name) || status != 1) continue;
                     CookingStation.ItemConversion conv = ProdCookStation.GetConv(__instance, name);
                     // Only slots already holding their conversion's output are handled.
@@ -99,14 +99,14 @@ namespace Meldador.Convenience
                     if (autoPop)
                     {
                         // The item is spawned before the slot is cleared.
-                        ProdCookStation.Spawn(__instance, name, slot, slots[slot].position, flag);
+                        ProdCookStation.Spawn(__instance, name, slot, slots[slot].position, cheated);
                         ProdCookStation.SetSlot(__instance, slot, string.Empty, 0f, 0, false, 0L);
                     }
                     else if (noBurn && time > conv.m_cookTime)
                     {
                         // The time is clamped to m_cookTime, so the item never reaches burning.
-                        // Status and flag are kept.
-                        ProdCookStation.SetSlot(__instance, slot, name, conv.m_cookTime, 1, flag, 0L);
+                        // Status and cheated are kept.
+                        ProdCookStation.SetSlot(__instance, slot, name, conv.m_cookTime, 1, cheated, 0L);
                     }
                 }
             }

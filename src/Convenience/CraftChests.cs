@@ -151,13 +151,13 @@ namespace Meldador.Convenience
             });
         }
 
-        private static bool Allowed(Container c, long playerId, Vector3 hitPos) { return Allowed(c, playerId, hitPos, false); }
+        private static bool Allowed(Container c, long playerId, Vector3 chestPos) { return Allowed(c, playerId, chestPos, false); }
 
         /// <summary>
         /// With remoteOk, a chest owned by another online peer passes. Without it, that chest is
         /// added to _remote and rejected.
         /// </summary>
-        private static bool Allowed(Container c, long playerId, Vector3 hitPos, bool remoteOk)
+        private static bool Allowed(Container c, long playerId, Vector3 chestPos, bool remoteOk)
         {
             ZNetView nv = NView(c);
             if (nv == null || !nv.IsValid() || nv.GetZDO() == null) return false;
@@ -175,7 +175,7 @@ namespace Meldador.Convenience
             if (!piece.IsPlacedByPlayer()) { if (ship == null || !PlayerModule.CfcVehicles.Value) return false; }
             if (CheckAccess != null && !CheckAccess(c, playerId)) return false;
             // The ward check uses the chest's position, not the player's.
-            if (PlayerModule.CfcWardCheck.Value && !PrivateArea.CheckAccess(hitPos, 0f, false, true)) return false;
+            if (PlayerModule.CfcWardCheck.Value && !PrivateArea.CheckAccess(chestPos, 0f, false, true)) return false;
             if (Busy(c, nv, cart, ship)) return false;
             if (!Usable(c)) { if (remoteOk) return true; if (!_remote.Contains(c)) _remote.Add(c); return false; }
             return true;

@@ -56,12 +56,12 @@ internal static class Patch_CraftingStation_Start
             }
 
             // Main switch on -> configured range.
-            var a = st.m_rangeBuild = PlayerModule.StationRange;
+            var range = st.m_rangeBuild = PlayerModule.StationRange;
             if (ga != null) {
-                if (cp != null) cp.m_radius = a;
+                if (cp != null) cp.m_radius = range;
                 // The marker scale is relative to 20. Range 25 gives 1.25 on x and z, and y stays
                 // at 1.
-                var f = a / 20f;
+                var f = range / 20f;
                 ga.transform.localScale = new Vector3(f, 1f, f);
             }
         } catch (System.Exception e) {

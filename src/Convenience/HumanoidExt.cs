@@ -177,7 +177,7 @@ namespace Meldador.Convenience
         {
             var replPlaced = AccessTools.Method(typeof(Patch_Piece_DropResources), nameof(PlacedByPlayer));
             var replRecover = AccessTools.Method(typeof(Patch_Piece_DropResources), nameof(Recover));
-            int h2 = 0, h3 = 0;
+            int placedHits = 0, recoverHits = 0;
             foreach (var c in instructions)
             {
                 // Each replacement takes the object the original call or ldfld would have used as
@@ -186,20 +186,20 @@ namespace Meldador.Convenience
                 {
                     c.opcode = OpCodes.Call;
                     c.operand = replPlaced;
-                    h2++;
+                    placedHits++;
                 }
                 else if (c.LoadsField(F_recover))
                 {
                     c.opcode = OpCodes.Call;
                     c.operand = replRecover;
-                    h3++;
+                    recoverHits++;
                 }
                 yield return c;
             }
             // The counts of replaced IsPlacedByPlayer calls and m_recover loads show which half
             // failed.
-            if (h2 == 0 || h3 == 0)
-                Plugin.Log.LogWarning("재료 반환: Piece.DropResources 패치 일부를 적용하지 못했습니다. (" + h2 + "/" + h3 + ")");
+            if (placedHits == 0 || recoverHits == 0)
+                Plugin.Log.LogWarning("재료 반환: Piece.DropResources 패치 일부를 적용하지 못했습니다. (" + placedHits + "/" + recoverHits + ")");
         }
     }
 

@@ -819,7 +819,7 @@ namespace Meldador.Convenience
             System.Collections.IList elements = G_elements(grid);
             int width = G_width(grid);
             Inventory inv = G_gridInv(grid);
-            Sprite strangerIcon = drag.GetIcon();
+            Sprite dragIcon = drag.GetIcon();
             int fr = Time.frameCount;
             for (int i = 0; i < _cells.Count; i++)
             {
@@ -850,7 +850,7 @@ namespace Meldador.Convenience
                 // Only empty cells get the held item's icon, because occupied cells already show
                 // their own. On occupied cells the vanilla amount is made transparent so the two
                 // numbers do not overlap.
-                Sprite spr = existing != null ? null : strangerIcon;
+                Sprite spr = existing != null ? null : dragIcon;
                 if (o.Icon != null && o.LastSprite != spr)
                 {
                     o.LastSprite = spr;

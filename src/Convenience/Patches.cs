@@ -174,16 +174,16 @@ namespace Meldador.Convenience
         static readonly MethodInfo M_effect = AccessTools.Method(typeof(EffectList), "Create",
             new[] { typeof(Vector3), typeof(Quaternion), typeof(Transform), typeof(float), typeof(int), typeof(ZDOID) });
 
-        public static void Repaired(Character c, MessageHud.MessageType t, string msg, int amount, Sprite icon, bool flag)
+        public static void Repaired(Character c, MessageHud.MessageType t, string msg, int amount, Sprite icon, bool log)
         {
             // During area repair the success message is replaced by a count.
             if (AreaRepairState.Active) { AreaRepairState.Count++; return; }
-            c.Message(t, msg, amount, icon, flag);
+            c.Message(t, msg, amount, icon, log);
         }
 
-        public static void NotNeeded(Character c, MessageHud.MessageType t, string msg, int amount, Sprite icon, bool flag)
+        public static void NotNeeded(Character c, MessageHud.MessageType t, string msg, int amount, Sprite icon, bool log)
         {
-            if (!AreaRepairState.Active) c.Message(t, msg, amount, icon, flag);
+            if (!AreaRepairState.Active) c.Message(t, msg, amount, icon, log);
         }
 
         public static GameObject[] Effect(EffectList list, Vector3 pos, Quaternion rot, Transform parent, float scale, int variant, ZDOID owner)

@@ -92,19 +92,19 @@ namespace Meldador.Convenience
                 // engine's own value, and later calls compare against it instead of against a
                 // value this method already wrote.
                 if (_origMaxDelta < 0f) _origMaxDelta = Time.maximumDeltaTime; // 처음 한 번만, 실제 값을 잡아 둠
-                float a = PerfSec ? MaxCatchUp : _origMaxDelta;
+                float cap = PerfSec ? MaxCatchUp : _origMaxDelta;
                 // The server check comes after the option, so a server always keeps the original
                 // cap whatever PerfOn says.
-                if (IsServerNow()) a = _origMaxDelta;
+                if (IsServerNow()) cap = _origMaxDelta;
                 // A non-positive or larger result falls back to the original. Example: with an
                 // original of 0.3333, a result of 0.5 becomes 0.3333.
-                if (a <= 0f || a >= _origMaxDelta) a = _origMaxDelta;
+                if (cap <= 0f || cap >= _origMaxDelta) cap = _origMaxDelta;
                 // The cap is never allowed below one fixed physics step. Example: with
-                // fixedDeltaTime at 0.02 and a at 0.1, a stays 0.1. With fixedDeltaTime at 0.2, a
-                // becomes 0.2.
-                a = Mathf.Max(a, Time.fixedDeltaTime);
+                // fixedDeltaTime at 0.02 and cap at 0.1, cap stays 0.1. With fixedDeltaTime at 0.2,
+                // cap becomes 0.2.
+                cap = Mathf.Max(cap, Time.fixedDeltaTime);
                 // The property is written only when the value actually differs.
-                if (!Mathf.Approximately(Time.maximumDeltaTime, a)) Time.maximumDeltaTime = a;
+                if (!Mathf.Approximately(Time.maximumDeltaTime, cap)) Time.maximumDeltaTime = cap;
             }
             catch (Exception e)
             {

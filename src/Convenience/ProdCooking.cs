@@ -100,8 +100,8 @@ namespace Meldador.Convenience
             System.Collections.Generic.List<Container> cs = ProdChests.Find(c.transform.position, cfg.R, cfg.CheckWard);
             if (cs.Count == 0) return;
 
-            bool nearby = false;
-            int took = ProdChests.Take(cs, c.m_fuelItem.m_itemData.m_shared.m_name, need, ref nearby);  /// nearby 는 쓰지 않는다.
+            bool cheated = false;
+            int took = ProdChests.Take(cs, c.m_fuelItem.m_itemData.m_shared.m_name, need, ref cheated);  /// cheated 는 쓰지 않는다.
             if (took <= 0) return;
 
             // The owner writes fuel directly and plays the effect. Otherwise one RPC_AddFuel is

@@ -15,8 +15,8 @@ internal static class ProdHive
         // Nothing moves when there are no levels, no prefab or no chest in range, and 0 is
         // returned.
         if (level <= 0 || prefab == null) return 0;
-        var refs = ProdChests.Find(station.transform.position, range, true);
-        if (refs.Count == 0) return 0;
+        var chests = ProdChests.Find(station.transform.position, range, true);
+        if (chests.Count == 0) return 0;
         int moved = 0;
         for (int i = 0; i < level; i++) {
             int per = 1;
@@ -26,7 +26,7 @@ internal static class ProdHive
                 if (Game.instance != null) per = Mathf.Max(1, Game.instance.ScaleDrops(data, 1));
             }
             catch { per = 1; }
-            int stored = ProdChests.Deposit(refs, prefab, per, false);
+            int stored = ProdChests.Deposit(chests, prefab, per, false);
             // When no chest takes anything, this level and all later ones stay in the station.
             if (stored <= 0) break;
             if (stored < per) ProdChests.Drop(prefab, dropPos, per - stored, false);

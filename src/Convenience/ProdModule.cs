@@ -47,20 +47,20 @@ internal static class ProdCfg
     {
         _cfg = cfg; _sync = sync;
         // 생산 시설 — 09번대
-        string Prodd = S("09-00 생산 · 공통");
-        AllOn = B(Prodd, "사용", true, "모든 생산 시설(제련소·용광로·숯 가마·발효통·벌통·수액 채집기·물레·풍차·냉동 가마·서리 주조소·에이트르 정제소)에 이 구역과 시설별 구역을 적용합니다. 끄면 모두 바닐라.");
-        AllDeposit = B(Prodd, "자동 보관", true,
+        string Common = S("09-00 생산 · 공통");
+        AllOn = B(Common, "사용", true, "모든 생산 시설(제련소·용광로·숯 가마·발효통·벌통·수액 채집기·물레·풍차·냉동 가마·서리 주조소·에이트르 정제소)에 이 구역과 시설별 구역을 적용합니다. 끄면 모두 바닐라.");
+        AllDeposit = B(Common, "자동 보관", true,
             "만든 물건을 바닥에 떨어뜨리지 않고 주변 상자에 넣습니다(같은 물건이 든 상자 먼저, 가득 차면 떨어뜨림). 발효통은 다 되면, 벌통·수액 채집기는 가득 차거나 꺼낼 때. 서리 주조소 제외." + BoxNote);
-        AllFuel = B(Prodd, "자동 넣기", true,
+        AllFuel = B(Common, "자동 넣기", true,
             "비어 있는 만큼 주변 상자에서 재료와 연료를 꺼내 넣습니다(벌통·수액 채집기 제외). 숯 가마는 '고급 나무·둥근 통나무 안 태움'을 따름." + BoxNote);
-        AllWard = B(Prodd, "와드 검사 무시", true, "자동 넣기·보관에 와드와 상관없이 범위 안 상자를 씁니다. false = 시설이 들어 있지 않은 와드 안의 상자는 안 씀. 벌통·수액 채집기는 항상 와드 검사.");
+        AllWard = B(Common, "와드 검사 무시", true, "자동 넣기·보관에 와드와 상관없이 범위 안 상자를 씁니다. false = 시설이 들어 있지 않은 와드 안의 상자는 안 씀. 벌통·수액 채집기는 항상 와드 검사.");
         // For example, at 10 the smelter's vanilla 30 s becomes 3 s and the fermenter's 2400 s
         // becomes 240 s.
-        AllSpeed = B(Prodd, "생산 속도 배율", 10f, "모든 생산 시설의 속도 배율입니다(10 = 걸리는 시간 1/10, 1 = 바닐라).\n바닐라: 제련소·용광로·물레·냉동 가마 30초, 숯 가마 15초, 풍차 10초, 에이트르 정제소 40초, 서리 주조소 50초, 수액 60초, 꿀 1200초, 발효 2400초.", F(0.1f, 100f));
+        AllSpeed = B(Common, "생산 속도 배율", 10f, "모든 생산 시설의 속도 배율입니다(10 = 걸리는 시간 1/10, 1 = 바닐라).\n바닐라: 제련소·용광로·물레·냉동 가마 30초, 숯 가마 15초, 풍차 10초, 에이트르 정제소 40초, 서리 주조소 50초, 수액 60초, 꿀 1200초, 발효 2400초.", F(0.1f, 100f));
         // KilnStopCoal and WindStopOatFlour are later pointed at this same entry, so one value
         // governs the kiln and the windmill.
-        AllStop = B(Prodd, "자동 넣기 중지 기준(묶음)", 2, "숯 가마·풍차: 기지 안 상자에 만든 물건(숯, 보리·귀리가루 각각)이 이만큼의 묶음 이상 있으면 재료를 더 넣지 않습니다. 0 = 계속 넣음.", I(0, 1000));
-        AllShow = B(Prodd, "남은 시간 표시", false, "발효통·벌통·수액 채집기를 바라보면 다음 생산까지 남은 시간을 보여 줍니다.", null, false);
+        AllStop = B(Common, "자동 넣기 중지 기준(묶음)", 2, "숯 가마·풍차: 기지 안 상자에 만든 물건(숯, 보리·귀리가루 각각)이 이만큼의 묶음 이상 있으면 재료를 더 넣지 않습니다. 0 = 계속 넣음.", I(0, 1000));
+        AllShow = B(Common, "남은 시간 표시", false, "발효통·벌통·수액 채집기를 바라보면 다음 생산까지 남은 시간을 보여 줍니다.", null, false);
         // All three share the one AllShow entry, so a per-station show setting can't differ from
         // the others.
         SapShow = BeehiveShow = FermenterShow = AllShow;

@@ -7,12 +7,12 @@ namespace Meldador.Convenience {
     [HarmonyPatch]
     internal static class ProdPatch_DeferOnDestroyed {
         private static IEnumerable<MethodBase> TargetMethods() {
-            MethodBase m1 = AccessTools.Method(typeof(Smelter), "OnDestroyed");
-            if (m1 != null)
-                yield return m1;
-            MethodBase m2 = AccessTools.Method(typeof(Fermenter), "OnDestroyed");
-            if (m2 != null)
-                yield return m2;
+            MethodBase smelterOnDestroyed = AccessTools.Method(typeof(Smelter), "OnDestroyed");
+            if (smelterOnDestroyed != null)
+                yield return smelterOnDestroyed;
+            MethodBase fermenterOnDestroyed = AccessTools.Method(typeof(Fermenter), "OnDestroyed");
+            if (fermenterOnDestroyed != null)
+                yield return fermenterOnDestroyed;
         }
 
         /// <summary>

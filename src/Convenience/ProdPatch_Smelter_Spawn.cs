@@ -26,12 +26,12 @@ namespace Meldador.Convenience {
                 List<Container> chests = ProdChests.Find(__instance.transform.position, c.R, c.CheckWard);
                 if (chests.Count == 0)
                     return true;
-                bool BaC = ProdChests.QueuedCheated(nv.GetZDO());
-                bool overCap;
-                int n = ProdChests.Deposit(chests, conv.m_to.gameObject, stack, BaC, out overCap);
+                bool cheated = ProdChests.QueuedCheated(nv.GetZDO());
+                bool blocked;
+                int n = ProdChests.Deposit(chests, conv.m_to.gameObject, stack, cheated, out blocked);
                 // When chests are at capacity, the remainder is queued with ProdDefer and counts
                 // as stored.
-                if (stack - n > 0 && overCap && ProdDefer.Add(nv.GetZDO(), conv.m_to.gameObject, stack - n, BaC))
+                if (stack - n > 0 && blocked && ProdDefer.Add(nv.GetZDO(), conv.m_to.gameObject, stack - n, cheated))
                     n = stack;
                 if (n <= 0)
                     return true;

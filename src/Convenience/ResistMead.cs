@@ -63,8 +63,8 @@ namespace Meldador.Convenience {
                 float rm = PlayerModule.ResistMeadMinutes == null ? 0f : PlayerModule.ResistMeadMinutes.Value;
                 float hm = PlayerModule.HealMeadSeconds == null ? 0f : PlayerModule.HealMeadSeconds.Value;
                 foreach (GameObject go in ObjectDB.instance.m_items) {
-                    ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-                    ItemDrop.ItemData.SharedData sh = id != null && id.m_itemData != null ? id.m_itemData.m_shared : null;
+                    ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                    ItemDrop.ItemData.SharedData sh = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
                     if (sh == null || sh.m_itemType != ItemDrop.ItemData.ItemType.Consumable || sh.m_food > 0f || sh.m_consumeStatusEffect == null)
                         continue;
                     StatusEffect se = sh.m_consumeStatusEffect;
@@ -113,8 +113,8 @@ namespace Meldador.Convenience {
             List<StatusEffect> need = new List<StatusEffect>();
             EffectList anyResist = null, anyHeal = null;
             foreach (GameObject go in ObjectDB.instance.m_items) {
-                ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-                ItemDrop.ItemData.SharedData sh = id != null && id.m_itemData != null ? id.m_itemData.m_shared : null;
+                ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                ItemDrop.ItemData.SharedData sh = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
                 if (sh == null || sh.m_itemType != ItemDrop.ItemData.ItemType.Consumable || sh.m_food > 0f || sh.m_consumeStatusEffect == null)
                     continue;
                 StatusEffect se = sh.m_consumeStatusEffect;
@@ -184,10 +184,10 @@ namespace Meldador.Convenience {
             }
             // Each restore window is capped at the duration: with a ttl of 120, a window of 180
             // becomes 120 and a window of 60 stays 60.
-            float New = st.m_ttl;
-            st.m_healthOverTimeDuration = o.x > New ? New : o.x;
-            st.m_staminaOverTimeDuration = o.y > New ? New : o.y;
-            st.m_eitrOverTimeDuration = o.z > New ? New : o.z;
+            float ttl = st.m_ttl;
+            st.m_healthOverTimeDuration = o.x > ttl ? ttl : o.x;
+            st.m_staminaOverTimeDuration = o.y > ttl ? ttl : o.y;
+            st.m_eitrOverTimeDuration = o.z > ttl ? ttl : o.z;
         }
 
         // 내성 버프는 남은 지속이 절반 이하일 때 다시 마실 수 있다.
@@ -214,9 +214,9 @@ namespace Meldador.Convenience {
         internal static bool HaveCategoryBlocking(SEMan sem, string cat) {
             if (string.IsNullOrEmpty(cat))
                 return false;
-            List<StatusEffect> AList = sem.GetStatusEffects();
-            for (int I = 0; I < AList.Count; I++) {
-                StatusEffect se = AList[I];
+            List<StatusEffect> effects = sem.GetStatusEffects();
+            for (int i = 0; i < effects.Count; i++) {
+                StatusEffect se = effects[i];
                 if (se == null || string.IsNullOrEmpty(se.m_category) || se.m_category != cat || Redrinkable(se))
                     continue;
                 // With the option on and the flag at 0 or above, a healing effect blocks only if

@@ -39,9 +39,9 @@ namespace Meldador.Convenience
             {
                 // The button is read from __args by position, so the parameter name does not
                 // matter. Touch input or a disabled feature falls through to the game.
-                var go = __args != null && __args.Length > 0 ? __args[0] as Component : null;
-                if (go == null || ZInput.IsTouchActive() || !InvClicks.On) return true;
-                var pos = InvClicks.ButtonPos(__instance, go.gameObject);
+                var comp = __args != null && __args.Length > 0 ? __args[0] as Component : null;
+                if (comp == null || ZInput.IsTouchActive() || !InvClicks.On) return true;
+                var pos = InvClicks.ButtonPos(__instance, comp.gameObject);
                 // When RightDown handles the click, the original is skipped.
                 return !InvClicks.RightDown(__instance, pos);
             }
