@@ -189,7 +189,7 @@ namespace Meldador.Convenience
             List<Vector3> canon;
             if (_canon.TryGetValue(sig, out canon) && canon.Count == cluster.Count)
             {
-                if ((object)canon != cluster)
+                if (canon != cluster)
                 {
                     // 방문 순서가 달라도 canon과 같은 순서의 반경 배열을 갖게 한다
                     _reorder.Clear();

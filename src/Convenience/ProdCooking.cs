@@ -93,7 +93,7 @@ namespace Meldador.Convenience
             if (c.m_fuelItem == null) return;
             // A partly burned unit counts as full. Example: max 10 and fuel 3.2 give ceil 4, so
             // need is 6. This never overfills.
-            int need = c.m_maxFuel - (int)Math.Ceiling((double)Fuel(c));
+            int need = c.m_maxFuel - (int)Math.Ceiling(Fuel(c));
             if (need <= 0) return;
 
             ProdStation cfg = ProdCfg.FrostFoundry;
