@@ -18,7 +18,7 @@ namespace Meldador.Convenience
         /// PerfSec caps smoke at 30 and otherwise keeps the vanilla cap of 100. The transpiler
         /// below calls this in place of the constant.
         /// </summary>
-        public static int Max() => PlayerModule.PerfSec ? 30 : 100;
+        public static int Max() => PlayerModule.PerfSec ? PlayerModule.MaxSmoke : 100;
 
         /// <summary>상한이 0이면 스폰 안 함.</summary>
         static bool Prefix() => Max() > 0;

@@ -14,7 +14,7 @@ namespace Meldador.Convenience
             {
                 // Only the local player's saved "buffs" entry is removed. Errors are swallowed so
                 // death handling continues.
-                if (__instance != null && __instance == Player.m_localPlayer) CharStore.Remove("buffs");
+                if (__instance != null && __instance == Player.m_localPlayer) CharStore.Remove(BuffKeep.Key);
             }
             catch { }
         }

@@ -16,7 +16,7 @@ namespace Meldador.Convenience
         /// </summary>
         public static int Limit()
         {
-            int kb = PlayerModule.PerfSec ? 32 : 10;
+            int kb = PlayerModule.PerfSec ? PlayerModule.NetQueueKB : 10;
             if (kb < 10) kb = 10; if (kb > 128) kb = 128;
             return kb * 1024;                   /* 1024 바이트 단위(순정과 같음) */
         }

@@ -38,7 +38,7 @@ namespace Meldador.Convenience
             int s = Mathf.Max(scaled, perFrame);
             // With the option on and perFrame below 100, the result is capped at max(perFrame,
             // 25). E.g. perFrame 10 and scaled 80 give 25; perFrame 40 gives 40.
-            return perFrame >= 100 || !PlayerModule.PerfSec ? s : Mathf.Min(s, Mathf.Max(perFrame, 25));
+            return perFrame >= 100 || !PlayerModule.PerfSec ? s : Mathf.Min(s, Mathf.Max(perFrame, PlayerModule.CreateBurstMax));
         }
     }
 }

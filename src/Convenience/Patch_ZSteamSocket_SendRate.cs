@@ -21,7 +21,7 @@ internal static class Patch_ZSteamSocket_SendRate
     private static void Postfix()
     {
         try {
-            var kb = 1024;
+            var kb = PlayerModule.SteamMaxRateKB;
             // kb is fixed at 1024, so only PerfSec gates this. That gives 1024 * 1024 = 1048576
             // bytes per second.
             if (!PlayerModule.PerfSec || kb <= 150) return;
