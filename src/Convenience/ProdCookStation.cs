@@ -128,7 +128,7 @@ namespace Meldador.Convenience
         {
             // This compares the localization token only. Every station other than the frost
             // foundry counts as food here.
-            return cs != null && cs.m_name != "$piece_frostfoundry";
+            return cs != null && cs.m_name != ProdCooking.N_FrostFoundry;
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Meldador.Convenience
             try
             {
                 // Matches on the name token, so other smelters keep vanilla behaviour.
-                if (__instance.m_name != "$piece_charcoalkiln") return true;
+                if (__instance.m_name != ProdSmelter.N_Kiln) return true;
                 if (!ProdCfg.Kiln.On) return true;
                 bool keepWood = ProdCfg.KilnKeepWood.Value;
                 if (!keepWood) return true;
@@ -23,9 +23,9 @@ namespace Meldador.Convenience
                 {
                     if (conv == null || conv.m_from == null) continue;
                     string name = conv.m_from.m_itemData.m_shared.m_name;
-                    if (keepWood && name == "$item_finewood") continue;
+                    if (keepWood && name == ProdSmelter.FineWood) continue;
                     // Round logs are skipped whenever this path runs, whatever keepWood holds.
-                    if (name == "$item_roundlog") continue;
+                    if (name == ProdSmelter.RoundLog) continue;
                     // The first conversion in list order that has a matching item wins.
                     ItemDrop.ItemData item = inventory.GetItem(name, -1, false);
                     if (item != null) { __result = item; return false; }

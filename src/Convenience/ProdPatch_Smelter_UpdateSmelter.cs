@@ -25,7 +25,7 @@ static class ProdPatch_Smelter_UpdateSmelter
 
             // The bathtub only gets its fuel topped up, and the station logic below is skipped for
             // it.
-            if (__instance.m_name == "$piece_bathtub")
+            if (__instance.m_name == ProdSmelter.N_HotTub)
             {
                 if (ProdCfg.FireOn.Value && nv.IsOwner() && __instance.m_maxFuel > 0)
                 {
