@@ -301,14 +301,14 @@ namespace Meldador.Farm.Plant
                 int count = Rows * Cols;
                 int ok = 0;
                 Dictionary<Status, int> counts = new Dictionary<Status, int>();
-                List<Status> s = GhostGrid.GhostPlacementStatus;
+                List<Status> statuses = GhostGrid.GhostPlacementStatus;
                 // The loop is bounded by the status list as well, so a shorter list cannot index
                 // past its end.
-                for (int i = 0; i < count && i < s.Count; i++)
+                for (int i = 0; i < count && i < statuses.Count; i++)
                 {
-                    if (s[i] == Status.Valid) { ok++; continue; }
-                    counts.TryGetValue(s[i], out int n);
-                    counts[s[i]] = n + 1;
+                    if (statuses[i] == Status.Valid) { ok++; continue; }
+                    counts.TryGetValue(statuses[i], out int n);
+                    counts[statuses[i]] = n + 1;
                 }
 
                 StringBuilder sb = new StringBuilder("[드래그 진단] 농사 ").Append(_cropName)
@@ -340,13 +340,13 @@ namespace Meldador.Farm.Plant
 
         private static void End()
         {
-            bool was = Override;
+            bool wasOverride = Override;
             _pressing = false; _dragged = false; Override = false;
             Rows = Cols = 1;
             GhostStatus.ClearCache();
             // The ghost grid is resized back only if a drag grid was in use, and not while a bulk
             // planting is running. By then Rows and Cols are back to 1.
-            if (was && !PlacementController.IsPlanting) GhostGrid.ResizeGrid();
+            if (wasOverride && !PlacementController.IsPlanting) GhostGrid.ResizeGrid();
         }
     }
 

@@ -98,14 +98,14 @@ namespace Meldador.Farm.Plant
             {
                 // The grid runs from the ghost along its own axes, one crop spacing apart, or along
                 // the grid of a crop it snapped to.
-                float s = ModUtils.GetPieceSpacing(ghost);
+                float spacing = ModUtils.GetPieceSpacing(ghost);
                 Vector3 row = ghost.transform.rotation * Vector3.forward, col = ghost.transform.rotation * Vector3.right;
                 PlacementState.SnapDirection = Vector3.zero;
-                Snap(ghost, s, ref row, ref col);
+                Snap(ghost, spacing, ref row, ref col);
                 PlacementState.BasePosition = ghost.transform.position;
                 PlacementState.BaseRotation = ghost.transform.rotation;
-                PlacementState.RowDirection = row * s;
-                PlacementState.ColumnDirection = col * s;
+                PlacementState.RowDirection = row * spacing;
+                PlacementState.ColumnDirection = col * spacing;
             }
             int n = TotalCells;
             if (_cells.Count != n - 1 || GhostPlacementStatus.Count != n) ApplyResize(ghost);
@@ -138,12 +138,12 @@ namespace Meldador.Farm.Plant
         /// With farm snapping and grid alignment on, the ghost moves to the nearest free cell next to
         /// a crop already planted, and the grid takes that crop's axes (world axes when globally aligned).
         /// </summary>
-        private static void Snap(GameObject ghost, float s, ref Vector3 row, ref Vector3 col)
+        private static void Snap(GameObject ghost, float spacing, ref Vector3 row, ref Vector3 col)
         {
             if (!PlantModule.Cfg.SnapActive || !GridGate.Aligning()) return;
             Vector3 at = ghost.transform.position;
             _near.Clear();
-            Piece.GetAllPiecesInRadius(at, s * 1.5f, _near);
+            Piece.GetAllPiecesInRadius(at, spacing * 1.5f, _near);
             SnapPoint best = null;
             float bestD = float.MaxValue;
             foreach (Piece other in _near)
@@ -156,10 +156,10 @@ namespace Meldador.Farm.Plant
                 Vector3 c = Vector3.Cross(Vector3.up, r);
                 foreach (Vector3 d in new[] { r, r * -1f, c, c * -1f })
                 {
-                    Vector3 pos = other.transform.position + d * s;
+                    Vector3 pos = other.transform.position + d * spacing;
                     Vector3 off = pos - at;
                     off.y = 0f;
-                    if (off.magnitude >= bestD || Occupied(pos, s, ghost)) continue;
+                    if (off.magnitude >= bestD || Occupied(pos, spacing, ghost)) continue;
                     bestD = off.magnitude;
                     best = new SnapPoint { pos = pos, rowDir = r, colDir = c, origin = other.transform.position, isCardinal = cardinal };
                 }
@@ -171,10 +171,10 @@ namespace Meldador.Farm.Plant
             PlacementState.SnapDirection = best.pos - best.origin;
         }
 
-        private static bool Occupied(Vector3 pos, float s, GameObject ghost)
+        private static bool Occupied(Vector3 pos, float spacing, GameObject ghost)
         {
             List<Piece> near = new List<Piece>();
-            Piece.GetAllPiecesInRadius(pos, s * 0.5f - 0.01f, near);
+            Piece.GetAllPiecesInRadius(pos, spacing * 0.5f - 0.01f, near);
             return near.Exists(x => x != null && x.gameObject != ghost && ModUtils.IsPlantOrPickable(x.gameObject));
         }
 
@@ -207,21 +207,21 @@ namespace Meldador.Farm.Plant
 
         public static Status Of(Vector3 pos, GameObject ghost, global::Plant plant)
         {
-            if (_cache.TryGetValue(pos, out Status s)) return s;
+            if (_cache.TryGetValue(pos, out Status status)) return status;
             PlantConfig cfg = PlantModule.Cfg;
             float spacing = ModUtils.GetPieceSpacing(ghost);
-            s = Status.Valid;
-            if (!PrivateArea.CheckAccess(pos, 0f, false, false)) s = Status.Blocked;
+            status = Status.Valid;
+            if (!PrivateArea.CheckAccess(pos, 0f, false, false)) status = Status.Blocked;
             else if (plant != null ? cfg.PreventInvalidPlanting : cfg.PreventOverlappingPlacements)
             {
                 _near.Clear();
                 Piece.GetAllPiecesInRadius(pos, spacing * 0.5f - 0.01f, _near);
-                if (_near.Exists(x => x != null && x.gameObject != ghost && ModUtils.IsPlantOrPickable(x.gameObject))) s = Status.NoSpace;
-                else if (plant != null && Reflect.HaveRoof(plant)) s = Status.NoSun;
+                if (_near.Exists(x => x != null && x.gameObject != ghost && ModUtils.IsPlantOrPickable(x.gameObject))) status = Status.NoSpace;
+                else if (plant != null && Reflect.HaveRoof(plant)) status = Status.NoSun;
             }
             if (_cache.Count > 4096) _cache.Clear();
-            _cache[pos] = s;
-            return s;
+            _cache[pos] = status;
+            return status;
         }
 
         /// <summary>How many pieces the player's materials pay for.</summary>
@@ -250,21 +250,21 @@ namespace Meldador.Farm.Plant
         private static Player _player;
         private static Piece _piece;
         private static Quaternion _rot;
-        private static bool _own;
+        private static bool _placingQueued;
         private static int _planted, _skipped;
 
         private static void Start(Player p, Piece piece)
         {
-            List<Status> s = GhostGrid.GhostPlacementStatus;
-            int n = Mathf.Min(GhostGrid.TotalCells, s.Count);
+            List<Status> statuses = GhostGrid.GhostPlacementStatus;
+            int n = Mathf.Min(GhostGrid.TotalCells, statuses.Count);
             _skipped = 0;
-            for (int i = 0; i < n; i++) if (s[i] != Status.Valid) _skipped++;
+            for (int i = 0; i < n; i++) if (statuses[i] != Status.Valid) _skipped++;
             if (_skipped > 0 && PlantModule.Cfg.PreventPartialPlanting)
             {
                 p.Message(MessageHud.MessageType.Center, "심을 수 없는 칸이 " + _skipped + "개 있어 심지 않았습니다");
                 return;
             }
-            for (int i = 0; i < n; i++) if (s[i] == Status.Valid) _queue.Add(GhostGrid.CellPosition(i));
+            for (int i = 0; i < n; i++) if (statuses[i] == Status.Valid) _queue.Add(GhostGrid.CellPosition(i));
             _player = p;
             _piece = piece;
             _rot = PlacementState.BaseRotation;
@@ -280,7 +280,7 @@ namespace Meldador.Farm.Plant
             Quaternion rot = ghost.transform.rotation;
             bool active = ghost.activeSelf;
             ItemDrop.ItemData tool = Reflect.GetRightItem(_player);
-            _own = true;
+            _placingQueued = true;
             try
             {
                 for (int k = 0; k < PlantModule.Cfg.BulkPlantingBatchSize && _queue.Count > 0; k++)
@@ -298,7 +298,7 @@ namespace Meldador.Farm.Plant
             }
             finally
             {
-                _own = false;
+                _placingQueued = false;
                 ghost.transform.position = pos;
                 ghost.transform.rotation = rot;
                 ghost.SetActive(active);
@@ -325,7 +325,7 @@ namespace Meldador.Farm.Plant
 
             private static bool Prefix(Player __instance, Piece piece, ref bool __result)
             {
-                if (_own || __instance != Player.m_localPlayer) return true;
+                if (_placingQueued || __instance != Player.m_localPlayer) return true;
                 if (DragPlant.Suppress) { __result = false; return false; }
                 if (!GhostGrid.ForceFull || IsPlanting || GhostGrid.TotalCells <= 1) return true;
                 Start(__instance, piece);

@@ -120,20 +120,20 @@ namespace Meldador.Farm.Plant
             var inter = go.GetComponentInParent<Interactable>();
             if (inter == null) return;
 
-            bool alt_pressed = alt || ZInput.GetKey(cfg.KeyboardHarvestModifierKey, false);
+            bool altPressed = alt || ZInput.GetKey(cfg.KeyboardHarvestModifierKey, false);
 
             // Replant tracking runs even with bulk harvest off. Only unpicked pickables whose
             // prefab name is in the replant registry are recorded.
-            bool rp = cfg.ReplantOnHarvest && GridGate.Aligning();
-            if (rp && inter is Pickable p && !p.GetPicked() && ReplantDB.Registry.ContainsKey(Utils.GetPrefabName(p.gameObject)))
+            bool replant = cfg.ReplantOnHarvest && GridGate.Aligning();
+            if (replant && inter is Pickable p && !p.GetPicked() && ReplantDB.Registry.ContainsKey(Utils.GetPrefabName(p.gameObject)))
                 HarvestState.Add(p.GetInstanceID());
 
             // Skip bulk processing for unrelated resources.
-            if (!active || !alt_pressed || !(inter is Pickable || inter is Beehive)) return;
+            if (!active || !altPressed || !(inter is Pickable || inter is Beehive)) return;
 
             // Queue every matching resource in radius.
             foreach (var target in ModUtils.FindResourcesInRadius(go))
-                BulkHarvest.Enqueue(target, __instance, hold, alt, rp);
+                BulkHarvest.Enqueue(target, __instance, hold, alt, replant);
         }
     }
 
