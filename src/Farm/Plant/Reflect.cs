@@ -333,8 +333,7 @@ namespace Meldador.Farm.Plant
         {
             // Array covariance lets Collider[] pass as Component[]. A new array is allocated on
             // every call.
-            Component[] arr = Physics.OverlapSphere(pos, radius, mask);
-            return arr;
+            return Physics.OverlapSphere(pos, radius, mask);
         }
 
         /// <summary>구 안에 겹친 물리 콜라이더를 버퍼에 채운다. 버퍼가 Collider 배열이 아니면 0.</summary>
