@@ -52,12 +52,12 @@ internal static class AreaMining
     /// <summary>
     /// This is a case-insensitive substring test. Null or empty input never matches.
     /// </summary>
-    private static bool LooksFossil(string s)
+    private static bool LooksFossil(string name)
     {
-        if (string.IsNullOrEmpty(s)) { return false; }
-        s = s.ToLowerInvariant();
-        return s.Contains("petrif") || s.Contains("fossil") || s.Contains("석화")
-            || s.Contains("giant_rib") || s.Contains("giant_skull") || s.Contains("giantrib") || s.Contains("giantskull");
+        if (string.IsNullOrEmpty(name)) { return false; }
+        name = name.ToLowerInvariant();
+        return name.Contains("petrif") || name.Contains("fossil") || name.Contains("석화")
+            || name.Contains("giant_rib") || name.Contains("giant_skull") || name.Contains("giantrib") || name.Contains("giantskull");
     }
 
     /// <summary>토큰을 표시 이름으로 바꿔 확인합니다.</summary>
@@ -77,19 +77,19 @@ internal static class AreaMining
         bool skip = false;
         if (_list == null)
         {
-            List<string> l = new List<string>();
+            List<string> entries = new List<string>();
             string raw = Exclude.Value ?? string.Empty;
             foreach (string part in raw.Split(new[] { ',', ';' }))
             {
-                if (part.Trim().Length > 0) { l.Add(part.Trim()); }
+                if (part.Trim().Length > 0) { entries.Add(part.Trim()); }
             }
-            _list = l.ToArray();
+            _list = entries.ToArray();
         }
-        foreach (string x in _list)
+        foreach (string entry in _list)
         {
             // Entries match as case-insensitive prefixes, so "MineRock_Copper" excludes every
             // prefab whose name starts with it.
-            if (prefab.StartsWith(x, System.StringComparison.OrdinalIgnoreCase)) { skip = true; break; }
+            if (prefab.StartsWith(entry, System.StringComparison.OrdinalIgnoreCase)) { skip = true; break; }
         }
         if (!skip && SkipFossil.Value)
         {
@@ -104,9 +104,9 @@ internal static class AreaMining
                 foreach (DropTable.DropData d in rock.m_dropItems.m_drops)
                 {
                     if (d.m_item == null) { continue; }
-                    ItemDrop it = d.m_item.GetComponent<ItemDrop>();
+                    ItemDrop itemDrop = d.m_item.GetComponent<ItemDrop>();
                     if (LooksFossil(d.m_item.name)
-                        || (it != null && it.m_itemData != null && it.m_itemData.m_shared != null && LooksFossil(it.m_itemData.m_shared.m_name)))
+                        || (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null && LooksFossil(itemDrop.m_itemData.m_shared.m_name)))
                     {
                         skip = true; break;
                     }
@@ -136,14 +136,14 @@ internal static class AreaMining_Damage
     private static readonly List<KeyValuePair<float, int>> _dist = new List<KeyValuePair<float, int>>();
 
     // 남은 대상은 프레임마다 3개씩 보냅니다. 바위가 사라지거나 오류가 나면 멈춥니다.
-    private static System.Collections.IEnumerator Later(ZNetView nview, HitData h, int[] rest)
+    private static System.Collections.IEnumerator Later(ZNetView nview, HitData hit, int[] rest)
     {
         for (int i = 0; i < rest.Length; i++)
         {
             if (i % 3 == 0) { yield return null; }
             if (nview == null || !nview.IsValid()) { yield break; }
             int idx = rest[i];
-            try { nview.InvokeRPC("RPC_Damage", new object[] { h, idx }); }
+            try { nview.InvokeRPC("RPC_Damage", new object[] { hit, idx }); }
             catch { yield break; }
         }
     }
@@ -193,14 +193,14 @@ internal static class AreaMining_Damage
             if (_targets.Count <= 1) { return true; }
 
             // 피해 분산 + 순서별(타격 지점에 가까운 조각부터) 전달
-            HitData dh = hit;
+            HitData spreadHit = hit;
             // Each target gets damage × multiplier ÷ target count. With 60 damage, a multiplier of
             // 2 and 4 targets, each takes 30, for 120 in total. At 0, every target takes the full,
             // unmodified hit.
             if (AreaMining.SplitMultiplier.Value > 0f)
             {
-                dh = hit.Clone();  // 원래 HitData를 바꾸지 않도록 복제
-                dh.m_damage.Modify(AreaMining.SplitMultiplier.Value / _targets.Count);
+                spreadHit = hit.Clone();  // 원래 HitData를 바꾸지 않도록 복제
+                spreadHit.m_damage.Modify(AreaMining.SplitMultiplier.Value / _targets.Count);
             }
             Vector3 pt = hit.m_point;
             _dist.Clear();
@@ -215,12 +215,12 @@ internal static class AreaMining_Damage
             _dist.Sort((x, y) => x.Key.CompareTo(y.Key));
 
             // 맞은 조각과 가장 가까운 두 조각은 즉시, 나머지는 코루틴으로 나눠 보냄
-            nv.InvokeRPC("RPC_Damage", new object[] { dh, primary });
+            nv.InvokeRPC("RPC_Damage", new object[] { spreadHit, primary });
             int nowCount = Mathf.Min(2, _dist.Count);
             for (int i = 0; i < nowCount; i++)
             {
                 if (!nv.IsValid()) { break; }
-                nv.InvokeRPC("RPC_Damage", new object[] { dh, _dist[i].Value });
+                nv.InvokeRPC("RPC_Damage", new object[] { spreadHit, _dist[i].Value });
             }
             if (_dist.Count > nowCount && nv.IsValid())
             {
@@ -228,18 +228,18 @@ internal static class AreaMining_Damage
                 // clears it before the coroutine finishes.
                 int[] rest = new int[_dist.Count - nowCount];
                 for (int i = nowCount; i < _dist.Count; i++) { rest[i - nowCount] = _dist[i].Value; }
-                if (Plugin.Instance != null) { Plugin.Instance.StartCoroutine(Later(nv, dh, rest)); }
+                if (Plugin.Instance != null) { Plugin.Instance.StartCoroutine(Later(nv, spreadHit, rest)); }
                 else
                 {
                     // 플러그인 인스턴스가 없으면 같은 순서·같은 인자를 즉시 보냅니다.
                     foreach (int idx in rest)
                     {
                         if (!nv.IsValid()) { break; }
-                        nv.InvokeRPC("RPC_Damage", new object[] { dh, idx });
+                        nv.InvokeRPC("RPC_Damage", new object[] { spreadHit, idx });
                     }
                 }
             }
-            return false;  // 바닐라 RPC는 실행하지 않음 → dh로 이미 전송됨
+            return false;  // 바닐라 RPC는 실행하지 않음 → spreadHit로 이미 전송됨
         }
         catch (System.Exception e)
         {
@@ -279,9 +279,9 @@ internal static class MineBatch
 
     private static readonly HashSet<MineRock5> _mesh = new HashSet<MineRock5>();
     private static readonly HashSet<MineRock5> _support = new HashSet<MineRock5>();
-    private static readonly List<MineRock5> _tmp = new List<MineRock5>();
+    private static readonly List<MineRock5> _batch = new List<MineRock5>();
     private static bool _running;
-    private static int _tick;
+    private static int _lastPassFrame;
 
     /// <summary>리플렉션 대상을 모두 찾았는지 여부입니다.</summary>
     public static bool Ready => M_updateMesh != null && M_checkSupport != null && F_areas != null && F_health != null && F_collider != null;
@@ -322,7 +322,7 @@ internal static class MineBatch
     {
         // A new Flush starts if none is running. It also starts if the last recorded pass is more
         // than 5 frames old, so a stuck _running flag is not trusted forever.
-        if (!_running || Time.frameCount - _tick > 5) { _running = true; _tick = Time.frameCount; Plugin.Instance.StartCoroutine(Flush()); }
+        if (!_running || Time.frameCount - _lastPassFrame > 5) { _running = true; _lastPassFrame = Time.frameCount; Plugin.Instance.StartCoroutine(Flush()); }
     }
 
     private static System.Collections.IEnumerator Flush()
@@ -335,7 +335,7 @@ internal static class MineBatch
                 // Waiting one frame first gathers every hit from the current frame before the
                 // meshes update.
                 yield return null;
-                _tick = Time.frameCount;
+                _lastPassFrame = Time.frameCount;
                 Flushing = true;
                 try
                 {
@@ -344,8 +344,8 @@ internal static class MineBatch
                     {
                         // Copying and clearing first sends rocks queued during the calls to the
                         // next loop pass instead of altering the set while it is enumerated.
-                        _tmp.Clear(); _tmp.AddRange(_support); _support.Clear();
-                        foreach (MineRock5 r in _tmp)
+                        _batch.Clear(); _batch.AddRange(_support); _support.Clear();
+                        foreach (MineRock5 r in _batch)
                         {
                             // Unity's overloaded null check also skips rocks that have been
                             // destroyed since they were queued.
@@ -355,8 +355,8 @@ internal static class MineBatch
                     }
                     if (_mesh.Count > 0)
                     {
-                        _tmp.Clear(); _tmp.AddRange(_mesh); _mesh.Clear();
-                        foreach (MineRock5 r in _tmp)
+                        _batch.Clear(); _batch.AddRange(_mesh); _mesh.Clear();
+                        foreach (MineRock5 r in _batch)
                         {
                             if (r == null) { continue; }
                             try { M_updateMesh.Invoke(r, null); } catch (System.Exception e) { Plugin.Log.LogWarning("범위 채광: 모양 갱신 실패 " + e.Message); }

@@ -40,24 +40,24 @@ namespace Meldador.Farm.Mining
         static readonly Dictionary<EffectList, int> _lastFrame = new Dictionary<EffectList, int>();
         static readonly GameObject[] _none = new GameObject[0];
 
-        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> ins)
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            var repl = AccessTools.Method(typeof(MineEffects_DamageArea), nameof(Create));
-            int n = 0;
-            foreach (var i in ins)
+            var replacement = AccessTools.Method(typeof(MineEffects_DamageArea), nameof(Create));
+            int rewritten = 0;
+            foreach (var instruction in instructions)
             {
-                if (M_create != null && i.Calls(M_create))
+                if (M_create != null && instruction.Calls(M_create))
                 {
                     // The instance call becomes a static call, with the EffectList receiver as the
                     // first argument, so Create's parameters must match the original's in order.
-                    i.opcode = OpCodes.Call;
-                    i.operand = repl;
-                    n++;
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = replacement;
+                    rewritten++;
                 }
-                yield return i;
+                yield return instruction;
             }
             // With no call site rewritten, the original method runs unchanged.
-            if (n == 0) Plugin.Log.LogWarning("범위 채광: 효과 줄이기를 적용하지 못했습니다 (바닐라 효과 그대로).");
+            if (rewritten == 0) Plugin.Log.LogWarning("범위 채광: 효과 줄이기를 적용하지 못했습니다 (바닐라 효과 그대로).");
         }
     }
 
@@ -106,23 +106,23 @@ namespace Meldador.Farm.Mining
         // 히트존 개수가 달라지면 다시 훑어 만든다
         static Dictionary<Collider, object> Map(MineRock5 rock)
         {
-            var arr = F_areas.GetValue(rock) as IList;
-            if (arr == null) return null;
+            var areas = F_areas.GetValue(rock) as IList;
+            if (areas == null) return null;
             // Maps are kept per rock and drop with it, so destroyed rocks leave no entries behind.
-            var d = _maps.GetValue(rock, _ => new Dictionary<Collider, object>());
-            if (d.Count != arr.Count)
+            var map = _maps.GetValue(rock, _ => new Dictionary<Collider, object>());
+            if (map.Count != areas.Count)
             {
-                d.Clear();
-                foreach (var a in arr)
+                map.Clear();
+                foreach (var area in areas)
                 {
-                    var c = a == null ? null : F_collider.GetValue(a) as Collider;
-                    if (c != null && !d.ContainsKey(c)) d[c] = a;
+                    var collider = area == null ? null : F_collider.GetValue(area) as Collider;
+                    if (collider != null && !map.ContainsKey(collider)) map[collider] = area;
                 }
                 // A null or repeated collider leaves the map short of the hit-area count, so it is
                 // discarded and the next call rescans.
-                if (d.Count != arr.Count) { d.Clear(); return null; }   // 중복 콜라이더 → 바닐라로
+                if (map.Count != areas.Count) { map.Clear(); return null; }   // 중복 콜라이더 → 바닐라로
             }
-            return d;
+            return map;
         }
 
         static bool Prefix(MineRock5 __instance, Collider c, ref bool __result)
@@ -135,9 +135,9 @@ namespace Meldador.Farm.Mining
                 if (c.gameObject.layer == _ground) return true;
 
                 var map = Map(__instance);
-                if (map == null || !map.TryGetValue(c, out var a)) return true;
+                if (map == null || !map.TryGetValue(c, out var area)) return true;
                 // False skips the original, so __result is the whole answer.
-                __result = G_supported(a);
+                __result = G_supported(area);
                 return false;
             }
             catch { return true; }         // 매핑이 깨지면 조용히 바닐라로
