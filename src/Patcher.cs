@@ -18,7 +18,7 @@ namespace Meldador
 
     internal static class Patcher
     {
-        public static void PatchNamespace(Harmony h, string ns)
+        public static void PatchNamespace(Harmony harmony, string ns)
         {
             Type[] types;
 
@@ -37,7 +37,7 @@ namespace Meldador
                 try
                 {
                     // Each class is patched separately, so one failure does not stop the rest.
-                    h.CreateClassProcessor(t).Patch();
+                    harmony.CreateClassProcessor(t).Patch();
                 }
                 catch (Exception e)
                 {

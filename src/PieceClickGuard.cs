@@ -12,7 +12,7 @@ namespace Meldador
     internal static class PieceClickGuard
     {
         private static bool _armed;
-        private static int _frame = -1;
+        private static int _armedFrame = -1;
         private static readonly FieldInfo F_pressed = AccessTools.Field(typeof(Player), "m_placePressedTime");
 
         private static bool Held() => ZInput.GetButton("Attack") || ZInput.GetButton("JoyPlace");
@@ -22,7 +22,7 @@ namespace Meldador
             _armed = true;
             // Storing the frame blocks input on the arming frame even if the button already reads
             // as released.
-            _frame = Time.frameCount;
+            _armedFrame = Time.frameCount;
         }
 
         public static void OnMenuClosed()
@@ -49,7 +49,7 @@ namespace Meldador
 
             if (!_armed) return;
 
-            if (Time.frameCount == _frame || Held())
+            if (Time.frameCount == _armedFrame || Held())
             {
                 takeInput = false;
                 try

@@ -126,16 +126,16 @@ internal sealed class ServerSync
             "서버(호스트·전용 서버)에서 true면 이 모드를 쓰는 접속자 모두 서버 설정을 따릅니다(접속자 cfg는 그대로). 전용 서버에도 이 모드 필요.\n" +
             "false여도 생산·몬스터·작업대 범위·배 속도·지형 같은 월드 설정은 항상 서버 값. 단축키·화면 표시는 맞추지 않음.");
 
-        config.SettingChanged += (sender, a) =>
+        config.SettingChanged += (sender, args) =>
         {
             // Our own SetSerializedValue calls raise this event too; without this guard they would
             // count as user edits and trigger reapply loops.
             if (_applying) return;
-            if (a == null) return;
-            if (a.ChangedSetting == Force || _entries.Contains(a.ChangedSetting))
+            if (args == null) return;
+            if (args.ChangedSetting == Force || _entries.Contains(args.ChangedSetting))
                 MarkDirty();
             // 접속이 붙어 있는 동안 로컬 cfg를 고치면 서버 값 위에 덮어써지기 전에 기록해 둔다 (스냅샷도 그 값이 담긴다).
-            if (_overridden) OnLocalChange(a.ChangedSetting);
+            if (_overridden) OnLocalChange(args.ChangedSetting);
         };
 
         // 파일에서 다시 읽으면 스냅샷을 새 내 값으로 맞추고, 서버에서 받은 값으로 다시 덮는다.
@@ -396,13 +396,13 @@ internal sealed class ServerSync
         return peer.m_playerName;
     }
 
-    private void ServerWarn(string w)
+    private void ServerWarn(string message)
     {
-        _log.LogWarning(w);
+        _log.LogWarning(message);
         try
         {
             if (Player.m_localPlayer != null)
-                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, _name + ": " + w, 0, null, false);
+                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, _name + ": " + message, 0, null, false);
         }
         catch { }
     }

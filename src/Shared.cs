@@ -174,7 +174,7 @@ namespace Meldador
             // Zero means no reload is pending.
             if (_reloadAt <= 0f || Time.unscaledTime < _reloadAt) return;
             _reloadAt = 0f;
-            bool was = _file.SaveOnConfigSet;
+            bool saveOnConfigSet = _file.SaveOnConfigSet;
             // Save-on-set is off during Reload so that values read from the file are not written
             // straight back. The finally block restores it.
             _file.SaveOnConfigSet = false;
@@ -189,7 +189,7 @@ namespace Meldador
             }
             finally
             {
-                _file.SaveOnConfigSet = was;
+                _file.SaveOnConfigSet = saveOnConfigSet;
                 // Restarting the window after a reload keeps events still queued from the same
                 // edit from scheduling another reload.
                 _ignoreUntil = Time.unscaledTime + 1.5f;
@@ -253,7 +253,7 @@ namespace Meldador
                 // OrphanedEntries is read by reflection. A missing property, an unexpected type or
                 // an empty set returns false.
                 if (!(prop?.GetValue(_file, null) is Dictionary<ConfigDefinition, string> orphaned) || orphaned.Count == 0) return false;
-                if (InitFailed) return false;
+                if (ModulesMissing) return false;
                 // The keys are copied first, because removing from the dictionary while
                 // enumerating it would throw.
                 var dropped = new List<ConfigDefinition>(orphaned.Keys);
@@ -275,11 +275,11 @@ namespace Meldador
         public static void Loaded(string guid) => _loaded.Add(guid);
 
         // True while any module listed in Root.ModuleGuids has not reported in.
-        private static bool InitFailed
+        private static bool ModulesMissing
         {
             get
             {
-                foreach (var g in Root.ModuleGuids) if (!_loaded.Contains(g)) return true;
+                foreach (var guid in Root.ModuleGuids) if (!_loaded.Contains(guid)) return true;
                 return false;
             }
         }
