@@ -20,9 +20,9 @@ namespace Meldador
         {
             try
             {
-                var player = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-                if (player == null) return null;
-                long id = player.GetPlayerID();
+                var profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+                if (profile == null) return null;
+                long id = profile.GetPlayerID();
                 // A zero ID counts as no character and returns null, the same as a missing profile
                 // or a thrown exception.
                 return id == 0L ? null : id.ToString();
