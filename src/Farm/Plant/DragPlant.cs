@@ -473,7 +473,7 @@ namespace Meldador.Farm.Plant
             config.SaveOnConfigSet = false;
 
             keyboardHarvestModifierKey = Bind(S_Controls, "키보드 범위 수확 보조키",
-                K(KeyCode.LeftShift),
+                Shortcut(KeyCode.LeftShift),
                 "키보드에서 범위 수확을 할 때 누르고 있는 보조키입니다." + KeyDoc);
 
             preventPartialPlanting = Bind(S_Difficulty, "일부만 심기 방지", false,
@@ -569,7 +569,7 @@ namespace Meldador.Farm.Plant
             return entry;
         }
 
-        private static KeyboardShortcut K(KeyCode k) => new KeyboardShortcut(k);
+        private static KeyboardShortcut Shortcut(KeyCode k) => new KeyboardShortcut(k);
 
         /// <summary>고정 채집물 간격. 여기에 없는 이름은 기본 격자 간격을 쓴다.</summary>
         private static readonly Dictionary<string, float> DefaultPickableSpacing =
