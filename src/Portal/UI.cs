@@ -111,33 +111,33 @@ namespace Meldador.Portal
         {
             Sprite icon;
             // Only non-null icons are cached, so a failed lookup is retried on a later call.
-            if (_iconCache.TryGetValue(prefab, out icon) && (UnityEngine.Object)icon != (UnityEngine.Object)null)
+            if (_iconCache.TryGetValue(prefab, out icon) && icon != null)
                 return icon;
             icon = null;
             try
             {
-                if ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null)
+                if (ZNetScene.instance != null)
                 {
                     GameObject pg = ZNetScene.instance.GetPrefab(prefab);
-                    Piece pc = (UnityEngine.Object)pg != (UnityEngine.Object)null ? pg.GetComponent<Piece>() : null;
-                    if ((UnityEngine.Object)pc != (UnityEngine.Object)null) icon = pc.m_icon;
+                    Piece pc = pg != null ? pg.GetComponent<Piece>() : null;
+                    if (pc != null) icon = pc.m_icon;
                 }
-                if ((UnityEngine.Object)icon == (UnityEngine.Object)null && (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null)
+                if (icon == null && ZNetScene.instance != null)
                 {
                     // Falls back to the portal_wood icon when the prefab has no Piece icon.
                     GameObject pg = ZNetScene.instance.GetPrefab("portal_wood");
-                    Piece pc = (UnityEngine.Object)pg != (UnityEngine.Object)null ? pg.GetComponent<Piece>() : null;
-                    if ((UnityEngine.Object)pc != (UnityEngine.Object)null) icon = pc.m_icon;
+                    Piece pc = pg != null ? pg.GetComponent<Piece>() : null;
+                    if (pc != null) icon = pc.m_icon;
                 }
             }
             catch { }
-            if ((UnityEngine.Object)icon != (UnityEngine.Object)null) _iconCache[prefab] = icon;
+            if (icon != null) _iconCache[prefab] = icon;
             return icon;
         }
 
         static void RemovePins()
         {
-            if ((UnityEngine.Object)Minimap.instance != (UnityEngine.Object)null)
+            if (Minimap.instance != null)
             {
                 foreach (Minimap.PinData pin in _pins.Keys)
                 {
@@ -213,7 +213,7 @@ namespace Meldador.Portal
                 if (pin != null)
                 {
                     Sprite icon = PortalIcon(w.Prefab);
-                    if ((UnityEngine.Object)icon != (UnityEngine.Object)null) pin.m_icon = icon;
+                    if (icon != null) pin.m_icon = icon;
                     pin.m_doubleSize = true;
                     pin.m_animate = false;
                     _pins[pin] = w;
@@ -240,7 +240,7 @@ namespace Meldador.Portal
         {
             Minimap map = Minimap.instance;
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)map == (UnityEngine.Object)null || (UnityEngine.Object)player == (UnityEngine.Object)null) return false;
+            if (map == null || player == null) return false;
             if (!_subscribed)
             {
                 PortalDirectory.Updated += OnDirectoryUpdated;
@@ -249,7 +249,7 @@ namespace Meldador.Portal
             // The request is answered asynchronously. Pins are built now from the cached list and
             // rebuilt through OnDirectoryUpdated when new data arrives.
             PortalDirectory.RequestFromServer(false);
-            _hasSource = (UnityEngine.Object)source != (UnityEngine.Object)null;
+            _hasSource = source != null;
             // With no source and WarpAnywhere off, the map only shows portals, and clicks just
             // show a message.
             _viewOnly = !_hasSource && !Plugin.On(Plugin.WarpAnywhere);
@@ -285,7 +285,7 @@ namespace Meldador.Portal
         public static void Tick()
         {
             Minimap map = Minimap.instance;
-            if ((UnityEngine.Object)map == (UnityEngine.Object)null) { if (Active) Exit(); return; }
+            if (map == null) { if (Active) Exit(); return; }
             bool large = map.m_mode == Minimap.MapMode.Large;
             if (Active && !large) Exit();
             // Auto-entry is tried once per opening of the large map. The flag resets only after
@@ -314,18 +314,18 @@ namespace Meldador.Portal
             Transform firstParent = null;
             foreach (Minimap.PinData pin in _drawOrder)
             {
-                if (pin != null && (UnityEngine.Object)pin.m_uiElement != (UnityEngine.Object)null)
+                if (pin != null && pin.m_uiElement != null)
                 {
                     firstParent = pin.m_uiElement.parent;
                     break;
                 }
             }
-            int childCount = (UnityEngine.Object)firstParent != (UnityEngine.Object)null ? firstParent.childCount : -1;
+            int childCount = firstParent != null ? firstParent.childCount : -1;
             // Re-parenting is skipped while the parent, its child count and the pin count match
             // the last pass, for at most 30 frames. The frameCount check also forces a pass if the
             // frame counter is below the stored frame.
-            bool sameFrame = (UnityEngine.Object)firstParent != (UnityEngine.Object)null
-                          && (UnityEngine.Object)firstParent == (UnityEngine.Object)_frontParent
+            bool sameFrame = firstParent != null
+                          && firstParent == _frontParent
                           && childCount == _frontChildren
                           && count == _frontPins
                           && (Time.frameCount - _frontFrame) < 30
@@ -351,7 +351,7 @@ namespace Meldador.Portal
             if (!sameFrame)
             {
                 _frontParent = firstParent;
-                _frontChildren = (UnityEngine.Object)firstParent != (UnityEngine.Object)null ? firstParent.childCount : -1;
+                _frontChildren = firstParent != null ? firstParent.childCount : -1;
                 _frontPins = count;
                 _frontFrame = Time.frameCount;
             }
@@ -360,7 +360,7 @@ namespace Meldador.Portal
         public static bool ViewOnlyPinUnderCursor()
         {
             Minimap map = Minimap.instance;
-            return ViewOnly && (UnityEngine.Object)map != (UnityEngine.Object)null && _pins.Count > 0 && PinUnderCursor(map) != null;
+            return ViewOnly && map != null && _pins.Count > 0 && PinUnderCursor(map) != null;
         }
 
         static Minimap.PinData PinUnderCursor(Minimap map)
@@ -401,15 +401,15 @@ namespace Meldador.Portal
         static float InvScale(RectTransform rt)
         {
             Transform p = rt.parent;
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null) return float.NaN;
-            if (_invFrame == Time.frameCount && (UnityEngine.Object)_invParent == (UnityEngine.Object)p) return _inv;
-            if ((UnityEngine.Object)_canvas == (UnityEngine.Object)null || (UnityEngine.Object)_canvasFor != (UnityEngine.Object)p)
+            if (p == null) return float.NaN;
+            if (_invFrame == Time.frameCount && _invParent == p) return _inv;
+            if (_canvas == null || _canvasFor != p)
             {
                 _canvas = rt.GetComponentInParent<Canvas>(); _canvasFor = p;
             }
             Canvas c = _canvas;
-            if ((UnityEngine.Object)c == (UnityEngine.Object)null) return float.NaN;
-            float root = (UnityEngine.Object)c.rootCanvas != (UnityEngine.Object)null ? c.rootCanvas.transform.lossyScale.x : 1f;
+            if (c == null) return float.NaN;
+            float root = c.rootCanvas != null ? c.rootCanvas.transform.lossyScale.x : 1f;
             float r = root > 0f ? p.lossyScale.x / root : 1f;
             // A ratio at or below 0.0001 falls back to 1 instead of producing a huge scale.
             _inv = r > 0.0001f ? 1f / r : 1f;
@@ -419,7 +419,7 @@ namespace Meldador.Portal
 
         static void SetSize(Minimap.PinData pin, float size)
         {
-            if (pin == null || (UnityEngine.Object)pin.m_uiElement == (UnityEngine.Object)null) return;
+            if (pin == null || pin.m_uiElement == null) return;
             RectTransform rt = pin.m_uiElement;
             Vector2 cur = rt.rect.size;
             // Tolerances avoid resizing, and the layout work it causes, when the size is already
@@ -436,7 +436,7 @@ namespace Meldador.Portal
 
         internal static void FixSizes(Minimap map)
         {
-            if (!Active || (UnityEngine.Object)map == (UnityEngine.Object)null || map.m_mode != Minimap.MapMode.Large || _pins.Count == 0) return;
+            if (!Active || map == null || map.m_mode != Minimap.MapMode.Large || _pins.Count == 0) return;
             _hovered = PinUnderCursor(map);
             float zs = Meldador.Convenience.MapPinSize.ZoomScale(map);
             float iconBase = map.m_pinSizeLarge * 1.5f * zs;
@@ -446,14 +446,14 @@ namespace Meldador.Portal
                 float cur;
                 if (!_hoverScale.TryGetValue(pin, out cur)) cur = 1f;
                 // Hover scale eases toward 1.3 at 4 per second, so a full grow takes 0.075 s.
-                float target = (object)pin == (object)_hovered ? 1.3f : 1f;
+                float target = pin == _hovered ? 1.3f : 1f;
                 if (cur != target)
                 {
                     cur = Mathf.MoveTowards(cur, target, dt * 4f);
                     _hoverScale[pin] = cur;
                 }
                 // Linked pins pulse by ±8% at 5 rad/s, except while hovered.
-                float pulse = (_linked.Contains(pin) && (object)pin != (object)_hovered)
+                float pulse = (_linked.Contains(pin) && pin != _hovered)
                     ? 1f + Mathf.Sin(Time.time * 5f) * 0.08f
                     : 1f;
                 // Example: m_pinSizeLarge 32 and zoom scale 1 give iconBase 48. A fully hovered
@@ -473,7 +473,7 @@ namespace Meldador.Portal
         public static bool HandleClick()
         {
             Minimap map = Minimap.instance;
-            if (!Active || (UnityEngine.Object)map == (UnityEngine.Object)null || _pins.Count == 0) return false;
+            if (!Active || map == null || _pins.Count == 0) return false;
             Vector3 world;
             float radius;
             try
@@ -499,7 +499,7 @@ namespace Meldador.Portal
             if (_viewOnly)
             {
                 Player p = Player.m_localPlayer;
-                if ((UnityEngine.Object)p != (UnityEngine.Object)null) p.Message(MessageHud.MessageType.Center, DisplayName(best) + " — 포탈에 들어가야 이동할 수 있습니다", 0, null);
+                if (p != null) p.Message(MessageHud.MessageType.Center, DisplayName(best) + " — 포탈에 들어가야 이동할 수 있습니다", 0, null);
                 return true;
             }
             Warp(best);
@@ -509,12 +509,12 @@ namespace Meldador.Portal
         static void Warp(PortalInfo w)
         {
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null) return;
+            if (player == null) return;
             if (!Rules.CanTeleport(player, _sourceAllowAll)) return;
             // Pins are removed and the map is shrunk before teleporting, so the next Tick does not
             // see an active warp map.
             Exit();
-            if ((UnityEngine.Object)Minimap.instance != (UnityEngine.Object)null)
+            if (Minimap.instance != null)
                 Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             float exit = _hasSource ? _sourceExit : PortalDirectory.ExitDistanceOf(w.Prefab);
             // Lands exit units in front of the target along its rotation and 1 unit up. Example:
@@ -523,7 +523,7 @@ namespace Meldador.Portal
             // Keeps Tick from reopening the warp map for 5 seconds after the jump.
             CooldownUntil = Time.time + 5f;
             player.TeleportTo(land, w.Rot, true);
-            if ((UnityEngine.Object)Game.instance != (UnityEngine.Object)null)
+            if (Game.instance != null)
                 Game.instance.IncrementPlayerStat(PlayerStatType.PortalsUsed);
         }
     }
@@ -537,8 +537,8 @@ namespace Meldador.Portal
         /// </summary>
         public static Sprite Get(bool linked)
         {
-            if ((UnityEngine.Object)_normal == (UnityEngine.Object)null) _normal = Make(false);
-            if ((UnityEngine.Object)_linked == (UnityEngine.Object)null) _linked = Make(true);
+            if (_normal == null) _normal = Make(false);
+            if (_linked == null) _linked = Make(true);
             return linked ? _linked : _normal;
         }
 
@@ -664,7 +664,7 @@ namespace Meldador.Portal
                         // seam between the inner disc's columns.
                         float zcDist = Math.Abs(cn - (float)Math.Round(cn));
                         int ci = (int)Math.Floor(cn + 0.5f);
-                        float flow = (float)Math.Sin((double)((xi * 0.9f + Smooth(xi * 0.05f, yi * 0.06f + ci * 7f) * 10.0f) * 0.7f)) * 0.5f + 0.5f;
+                        float flow = (float)Math.Sin((xi * 0.9f + Smooth(xi * 0.05f, yi * 0.06f + ci * 7f) * 10.0f) * 0.7f) * 0.5f + 0.5f;
                         col = Lerp(bead2, bead1, 0.55f + 0.35f * flow + (Hash(ci, 3) - 0.5f) * 0.25f);
                         if (zcDist < 0.025f) col = Lerp(col, bead2 * 0.6f, 0.85f);
                         col *= 1.05f - 0.45f * rrn * rrn;
@@ -731,7 +731,7 @@ namespace Meldador.Portal
         public static float MinDistant()
         {
             if (!Plugin.On(Plugin.FastTeleport)) return 8f;
-            try { if ((UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null && !ZNet.instance.IsServer()) return 1.5f; }
+            try { if (ZNet.instance != null && !ZNet.instance.IsServer()) return 1.5f; }
             catch { }
             return 0f;
         }
