@@ -151,10 +151,10 @@ public static class PortalDirectory
     {
         if (IsServer || _fromServer == null)
         {
-            int n0 = 0;
+            int count = 0;
             if (ZDOMan.instance == null) { return 0; }
-            foreach (ZDO z in ZDOMan.instance.GetPortalList()) { if (z != null && z.IsValid()) { n0++; } }
-            return n0;
+            foreach (ZDO z in ZDOMan.instance.GetPortalList()) { if (z != null && z.IsValid()) { count++; } }
+            return count;
         }
 
         // The shared buffer avoids a new allocation each second. It is only valid inside this
@@ -213,7 +213,7 @@ public static class PortalDirectory
     /// <summary>클라이언트별 마지막 응답 시각.</summary>
     private static readonly Dictionary<long, float> _lastAnswer = new Dictionary<long, float>();
 
-    private static void OnRequest(long sender, ZPackage a)
+    private static void OnRequest(long sender, ZPackage request)
     {
         if (!IsServer) { return; }
         // 클라이언트가 1초 내 재요청하면 응답 생략

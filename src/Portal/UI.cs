@@ -199,7 +199,6 @@ namespace Meldador.Portal
                 // The badge is added before the icon pin so it comes first in _drawOrder and is
                 // drawn underneath.
                 Minimap.PinData bg = AddPin(w.Pos, string.Empty);
-                Minimap.PinData bgPin = bg;
                 if (bg != null)
                 {
                     bg.m_icon = Badge.Get(linkedHere);
@@ -217,7 +216,7 @@ namespace Meldador.Portal
                     pin.m_doubleSize = true;
                     pin.m_animate = false;
                     _pins[pin] = w;
-                    if (bgPin != null) _badgeOf[pin] = bgPin;
+                    if (bg != null) _badgeOf[pin] = bg;
                     if (linkedHere) _linked.Add(pin);
                     _drawOrder.Add(pin);
                     _warpSet.Add(pin);
@@ -589,9 +588,9 @@ namespace Meldador.Portal
             float rim = size * 0.090f;
             float ringG = size * 0.028f;
             Color shadow = new Color(0.020f, 0.018f, 0.015f);
-            Color a0 = new Color(0.300f, 0.290f, 0.280f);
-            Color a1 = new Color(0.130f, 0.125f, 0.120f);
-            Color a2 = new Color(0.620f, 0.600f, 0.560f);
+            Color steel = new Color(0.300f, 0.290f, 0.280f);
+            Color steelDark = new Color(0.130f, 0.125f, 0.120f);
+            Color steelLight = new Color(0.620f, 0.600f, 0.560f);
             Color glowA = new Color(0.600f, 0.420f, 0.200f);
             Color glowB = new Color(0.860f, 0.660f, 0.340f);
             Color lit = new Color(1.000f, 0.550f, 0.160f);
@@ -620,8 +619,8 @@ namespace Meldador.Portal
                     {
                         float rimBand = (float)Math.Sin((depth - 1.6f) / (rim - 1.6f) * Math.PI);
                         float grain = Smooth(xi * 0.35f, yi * 0.35f) * 0.5f + Hash(xi, yi) * 0.5f;
-                        col = Lerp(a1, a0, 0.45f + 0.45f * rimBand + 0.25f * (dy / R));
-                        col = Lerp(col, a2, Clamp01(rimBand * 0.35f + (dy / R) * 0.3f - 0.1f));
+                        col = Lerp(steelDark, steel, 0.45f + 0.45f * rimBand + 0.25f * (dy / R));
+                        col = Lerp(col, steelLight, Clamp01(rimBand * 0.35f + (dy / R) * 0.3f - 0.1f));
                         col *= 0.86f + 0.22f * grain;
                         float fang = (float)Math.Atan2(dy, dx);
                         float step = (float)(Math.PI / 4.0);
@@ -634,7 +633,7 @@ namespace Meldador.Portal
                         if (bd < beadR + 0.8f)
                         {
                             float back = Clamp01(1f - bd / beadR);
-                            Color steelB = Lerp(a1, a2, 0.35f + 0.65f * Clamp01((bdy - bdx * 0.3f) / beadR * 0.5f + 0.5f));
+                            Color steelB = Lerp(steelDark, steelLight, 0.35f + 0.65f * Clamp01((bdy - bdx * 0.3f) / beadR * 0.5f + 0.5f));
                             col = (bd < beadR) ? Lerp(col * 0.6f, steelB, 0.35f + 0.65f * back) : col * 0.55f;
                         }
                     }
