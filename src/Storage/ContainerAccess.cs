@@ -772,17 +772,17 @@ namespace Meldador.Storage
                 _locInit = true;
                 try
                 {
-                    var T = (Type.GetType("Localization, assembly_guiutils") ?? AccessTools.TypeByName("Localization"));
-                    if (T != null)
+                    var locType = (Type.GetType("Localization, assembly_guiutils") ?? AccessTools.TypeByName("Localization"));
+                    if (locType != null)
                     {
-                        _locInstanceProp = T.GetProperty("instance",
+                        _locInstanceProp = locType.GetProperty("instance",
                             BindingFlags.Static | BindingFlags.Public);
                         if (_locInstanceProp == null)   // 구식 필드
                         {
-                            FieldInfo f = T.GetField("m_instance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+                            FieldInfo f = locType.GetField("m_instance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
                             if (f != null) _locInstanceField = f;
                         }
-                        _locMethod = T.GetMethod("Localize", BindingFlags.Public | BindingFlags.Instance,
+                        _locMethod = locType.GetMethod("Localize", BindingFlags.Public | BindingFlags.Instance,
                             null, new Type[] { typeof(string) }, null);
                     }
                 }

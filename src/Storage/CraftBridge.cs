@@ -23,14 +23,14 @@ internal static class CraftBridge
 	/// </summary>
 	public static IEnumerable<CraftingStation> AllStations()
 	{
-		IEnumerable enumerable = ((F_allStations != null) ? (F_allStations.GetValue(null) as IEnumerable) : null);
-		if (enumerable == null)
+		IEnumerable stations = ((F_allStations != null) ? (F_allStations.GetValue(null) as IEnumerable) : null);
+		if (stations == null)
 		{
-			enumerable = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+			stations = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 		}
-		foreach (object item in enumerable)
+		foreach (object entry in stations)
 		{
-			if (item is CraftingStation s && s != null)
+			if (entry is CraftingStation s && s != null)
 			{
 				yield return s;
 			}
@@ -51,8 +51,8 @@ internal static class CraftBridge
 		{
 			return true;
 		}
-		ZNetView zNetView = ((G_stationNview != null) ? G_stationNview(s) : (F_stationNview.GetValue(s) as ZNetView));
-		return zNetView != null && zNetView.IsValid();
+		ZNetView nview = ((G_stationNview != null) ? G_stationNview(s) : (F_stationNview.GetValue(s) as ZNetView));
+		return nview != null && nview.IsValid();
 	}
 
 	/// <summary>
@@ -60,15 +60,15 @@ internal static class CraftBridge
 	/// </summary>
 	public static string WhyUnusable(CraftingStation s)
 	{
-		bool flag = false;
+		bool haveFire = false;
 		try
 		{
-			flag = F_haveFire != null && (bool)F_haveFire.GetValue(s);
+			haveFire = F_haveFire != null && (bool)F_haveFire.GetValue(s);
 		}
 		catch
 		{
 		}
-		if (s.m_craftRequireFire && !flag)
+		if (s.m_craftRequireFire && !haveFire)
 		{
 			return "불 필요";
 		}

@@ -89,8 +89,8 @@ namespace Meldador.Storage
             if (list == null || !RecipePairs.Init(list)) return;
             for (int i = 0; i < list.Count; i++)
             {
-                Recipe rec; ItemDrop.ItemData it; GameObject go; bool fk;
-                RecipePairs.Read(list, i, out rec, out it, out go, out fk);
+                Recipe rec; ItemDrop.ItemData it; GameObject go; bool canCraft;
+                RecipePairs.Read(list, i, out rec, out it, out go, out canCraft);
                 if (rec == null || go == null || !_unknown.Contains(rec)) continue;
                 var t = go.transform.Find("name");
                 TMP_Text txt = t != null ? t.GetComponent<TMP_Text>() : null;

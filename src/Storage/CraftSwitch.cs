@@ -167,7 +167,7 @@ namespace Meldador.Storage
     [HarmonyPatch(typeof(InventoryGui), "OnSelectedItem")]
     internal static class P_Panel_OnSelectedItem
     {
-        static bool F_dragInvIsVirtual(InventoryGui gui, StorageWindow w)
+        static bool DragInvIsVirtual(InventoryGui gui, StorageWindow w)
         {
             // Any exception counts as "not virtual", which lets the click through.
             try { return w.Virtual != null && StorageWindow.DragInv(gui) == w.Virtual; }
@@ -181,7 +181,7 @@ namespace Meldador.Storage
             if (w == null) return true;
             if (!w.IsOpen)
                 // While closing, clicks on the container grid or a drag from the virtual inventory are refused.
-                return !w.Closing || (grid != StorageWindow.ContainerGrid(__instance) && !F_dragInvIsVirtual(__instance, w));
+                return !w.Closing || (grid != StorageWindow.ContainerGrid(__instance) && !DragInvIsVirtual(__instance, w));
 
             // True from HandleSelected means the click was consumed, so the original is skipped.
             // On an exception, vanilla handles the click.

@@ -21,8 +21,8 @@ namespace Meldador.Storage
 
   public static bool Tick()
   {
-   bool b;
-   return Tick(out b);
+   bool broken;
+   return Tick(out broken);
   }
 
   /// <summary>

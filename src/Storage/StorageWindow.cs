@@ -1758,9 +1758,9 @@ namespace Meldador.Storage
             }
 
             // faded or hidden panels: don't draw the search box over them
-            int af = Time.frameCount;
+            int frame = Time.frameCount;
             float alpha;
-            if (af == _alphaFrame)
+            if (frame == _alphaFrame)
             {
                 alpha = _alpha;
             }
@@ -1775,7 +1775,7 @@ namespace Meldador.Storage
                 for (int ci = 0; ci < _cgTmp.Count; ci++) alpha *= _cgTmp[ci].alpha;
                 _cgTmp.Clear();
                 _alpha = alpha;
-                _alphaFrame = af;
+                _alphaFrame = frame;
             }
             if (alpha < 0.6f)
             {
@@ -3443,8 +3443,8 @@ namespace Meldador.Storage
                     List<Container> owned = Owned(_opened);
                     using (ContainerAccess.Batch())
                     {
-                        int stacks, items;
-                        ContainerAccess.TakeSameKind(p.GetInventory(), owned, out stacks, out items);
+                        int units, containersUsed;
+                        ContainerAccess.TakeSameKind(p.GetInventory(), owned, out units, out containersUsed);
                         if (build != null)
                         {
                             int taken = 0;
@@ -3475,8 +3475,8 @@ namespace Meldador.Storage
                 {
                     using (ContainerAccess.Batch())
                     {
-                        int stacks, items;
-                        ContainerAccess.DepositSameKind(Player.m_localPlayer.GetInventory(), Owned(_opened), Plugin.ExcludeHotbar.Value, out stacks, out items);
+                        int units, containersUsed;
+                        ContainerAccess.DepositSameKind(Player.m_localPlayer.GetInventory(), Owned(_opened), Plugin.ExcludeHotbar.Value, out units, out containersUsed);
                     }
                 });
             });
