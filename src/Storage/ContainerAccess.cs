@@ -742,7 +742,7 @@ namespace Meldador.Storage
         public static Piece SelectedBuildPiece(Player p)
         {
             if (p == null) return null;
-            ItemDrop.ItemData it = ((Humanoid)p).RightItem;
+            ItemDrop.ItemData it = p.RightItem;
             if (it == null || it.m_shared == null || it.m_shared.m_buildPieces == null) return null;
             try { return it.m_shared.m_buildPieces.GetSelectedPiece(); }
             catch { return null; }

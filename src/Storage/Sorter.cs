@@ -364,8 +364,7 @@ namespace Meldador.Storage
                     int ex, ey;
                     if (ContainerAccess.FindEmptySlot(playerInv, true, out ex, out ey))
                     {
-                        int n = it.m_stack;
-                        playerInv.MoveItemToThis(from, it, n, ex, ey);
+                        playerInv.MoveItemToThis(from, it, it.m_stack, ex, ey);
                         // The object found in the target slot is what gets recorded as parked.
                         var dest = playerInv.GetItemAt(ex, ey);
                         if (dest != null) { parked.Add(dest); moves++; return true; }
