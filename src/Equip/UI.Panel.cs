@@ -201,7 +201,7 @@ namespace Meldador.Equip
 
             RectTransform slotRoot = EnsureSlotRoot(grid, gui.m_player);
             RectTransform hidden = EnsureHiddenRoot(gui.m_player);
-            Transform parent = slotRoot != null ? (Transform)slotRoot : grid.m_gridRoot; // 슬롯 컨테이너가 없으면 그리드에
+            Transform parent = slotRoot != null ? slotRoot : grid.m_gridRoot; // 슬롯 컨테이너가 없으면 그리드에
             ItemDrop.ItemData dragging = Drag.CurrentDragItem();
 
             for (int s = 0; s < width; s++)
