@@ -252,13 +252,13 @@ namespace Meldador.Storage
             k.Cat = Category(it.m_shared, out k.Sub);
             k.G = GuideOrder.Of(it.m_dropPrefab != null ? it.m_dropPrefab.name : null);
             // Guide items encode their tab in the millions: G = 3004005 gives tab 3. Items outside
-            // the guide (G == int.MaxValue) take the tab of their category.
-            k.Tab = k.G == int.MaxValue ? GuideOrder.TabOfCategory(k.Cat) : k.G / 1000000;
+            // the guide (G == GuideOrder.Unknown) take the tab of their category.
+            k.Tab = k.G == GuideOrder.Unknown ? GuideOrder.TabOfCategory(k.Cat) : k.G / 1000000;
             k.Name = ContainerAccess.Localize(it.m_shared.m_name);
             k.Set = string.Empty;
             // Tier and set are only needed for items outside the guide; guide items are ordered by
             // G alone.
-            if (k.G == int.MaxValue)
+            if (k.G == GuideOrder.Unknown)
             {
                 k.Tier = ObjectDB.instance != null ? ItemTier(it) : 0f;
                 // Set grouping applies to armor (category 2) only.
@@ -283,7 +283,7 @@ namespace Meldador.Storage
             c = ka.G.CompareTo(kb.G);
             if (c != 0) return c;
             // Two stacks of the same guide entry differ only by quality.
-            if (ka.G != int.MaxValue) return a.m_quality.CompareTo(b.m_quality);
+            if (ka.G != GuideOrder.Unknown) return a.m_quality.CompareTo(b.m_quality);
             c = ka.Cat.CompareTo(kb.Cat);
             if (c != 0) return c;
             if (ka.Cat == 2) // 재료 무거운 세트 선두 + 세트 단위 묶음(가슴·신발·투구 재료 티어 차이로 갈라짐 방지)
@@ -338,7 +338,7 @@ namespace Meldador.Storage
             var sh = r.m_item.m_itemData.m_shared;
             i.Cat = Category(sh, out i.Sub);
             i.G = GuideOrder.Of(Utils.GetPrefabName(r.m_item.gameObject));
-            i.Tab = i.G == int.MaxValue ? GuideOrder.TabOfCategory(i.Cat) : i.G / 1000000;
+            i.Tab = i.G == GuideOrder.Unknown ? GuideOrder.TabOfCategory(i.Cat) : i.G / 1000000;
             i.Name = ContainerAccess.Localize(sh.m_name);
             var lname = Utils.GetPrefabName(r.m_item.gameObject);
             // A negative rank means the item has no guide rank.
@@ -419,7 +419,7 @@ namespace Meldador.Storage
             if (a.Group.Length > 0) { c = a.Part.CompareTo(b.Part); if (c != 0) return c; } // 헬멧→가슴→다리→손→어깨
             c = a.G.CompareTo(b.G);
             if (c != 0) return c;
-            if (a.G == int.MaxValue) { c = string.Compare(a.Name, b.Name, StringComparison.CurrentCulture); if (c != 0) return c; }
+            if (a.G == GuideOrder.Unknown) { c = string.Compare(a.Name, b.Name, StringComparison.CurrentCulture); if (c != 0) return c; }
             c = a.Quality.CompareTo(b.Quality);
             return c != 0 ? c : a.Index.CompareTo(b.Index);
         };
@@ -435,7 +435,7 @@ namespace Meldador.Storage
             if (c != 0) return c;
             c = a.G.CompareTo(b.G);
             if (c != 0) return c;
-            if (a.G == int.MaxValue)
+            if (a.G == GuideOrder.Unknown)
             {
                 c = b.Unit.CompareTo(a.Unit);
                 if (c != 0) return c;
@@ -517,7 +517,7 @@ namespace Meldador.Storage
                         k.StRank = StationRank(k.St);
                     }
                 }
-                else { k.G = int.MaxValue; k.Tab = 99; }
+                else { k.G = GuideOrder.Unknown; k.Tab = 99; }
                 keys.Add(k);
             }
             // 세트 단위 묶음: 같은 세트(broadAxe 등)의 가슴/신발/투구를 헬멧→가슴→신발 순으로 붙이려면
