@@ -2457,7 +2457,7 @@ namespace Meldador.Storage
                 int level = 1;
                 try { level = s.GetLevel(true); } catch { }
                 info.MaxLevel = Math.Max(info.MaxLevel, level);
-                _cands.Add(new Cand { Info = info, S = s, Level = level, D2 = d2, Order = _cands.Count });
+                _cands.Add(new Cand { Info = info, Station = s, Level = level, D2 = d2, Order = _cands.Count });
             }
             // Candidates are ordered by highest level, then nearest, then scan order. The first
             // usable one becomes that type's Best, and later ones are ignored.
@@ -2475,18 +2475,18 @@ namespace Meldador.Storage
                 CStation info = cand.Info;
                 if (info.Best != null)
                     continue;
-                if (!Usable(cand.S, p))
+                if (!Usable(cand.Station, p))
                 {
                     // Among unusable candidates, the reason from the one scanned latest is kept.
                     if (cand.Order > info.WhyOrder)
                     {
                         info.WhyOrder = cand.Order;
-                        info.Why = CraftBridge.WhyUnusable(cand.S);
+                        info.Why = CraftBridge.WhyUnusable(cand.Station);
                     }
                 }
                 else
                 {
-                    info.Best = cand.S;
+                    info.Best = cand.Station;
                     info.Level = cand.Level;
                     info.Why = null;
                 }
@@ -2960,12 +2960,12 @@ namespace Meldador.Storage
             // A cached key is reused only while the name is the same string instance and quality,
             // variant and world level still match.
             if (_keyCache.TryGetValue(it, out kc) && ReferenceEquals(kc.Name, it.m_shared.m_name)
-                && kc.Q == it.m_quality && kc.V == it.m_variant && kc.W == it.m_worldLevel)
+                && kc.Quality == it.m_quality && kc.Variant == it.m_variant && kc.WorldLevel == it.m_worldLevel)
                 return kc.Key;
             // Emptied past 8000 entries. Close also clears it.
             if (_keyCache.Count > 8000)
                 _keyCache.Clear();
-            kc = new KeyCache { Name = it.m_shared.m_name, Q = it.m_quality, V = it.m_variant, W = it.m_worldLevel, Key = ContainerAccess.KeyOf(it) };
+            kc = new KeyCache { Name = it.m_shared.m_name, Quality = it.m_quality, Variant = it.m_variant, WorldLevel = it.m_worldLevel, Key = ContainerAccess.KeyOf(it) };
             _keyCache[it] = kc;
             return kc.Key;
         }
@@ -3575,7 +3575,7 @@ namespace Meldador.Storage
         private struct Cand
         {
             public CStation Info;
-            public CraftingStation S;
+            public CraftingStation Station;
             public int Level;
             public float D2;
             public int Order;
@@ -3585,9 +3585,9 @@ namespace Meldador.Storage
         {
             public string Name;
             public string Key;
-            public int Q;
-            public int V;
-            public int W;
+            public int Quality;
+            public int Variant;
+            public int WorldLevel;
         }
 
         private enum Mode
