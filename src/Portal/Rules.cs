@@ -16,7 +16,7 @@ namespace Meldador.Portal
         {
             ZoneSystem zs = ZoneSystem.instance;
             if (zs != null && zs.GetGlobalKey(GlobalKeys.NoPortals)) { p.Message(MessageHud.MessageType.Center, "$msg_blocked"); return false; }
-            if (zs != null && zs.GetGlobalKey(GlobalKeys.NoBossPortals) && ((RandEventSystem.instance != null && !string.IsNullOrEmpty(RandEventSystem.instance.GetBossEvent())) || (zs.GetGlobalKey(GlobalKeys.activeBosses, out float pev) && pev > 0f))) { p.Message(MessageHud.MessageType.Center, "$msg_blockedbyboss"); return false; }
+            if (zs != null && zs.GetGlobalKey(GlobalKeys.NoBossPortals) && ((RandEventSystem.instance != null && !string.IsNullOrEmpty(RandEventSystem.instance.GetBossEvent())) || (zs.GetGlobalKey(GlobalKeys.activeBosses, out float activeBosses) && activeBosses > 0f))) { p.Message(MessageHud.MessageType.Center, "$msg_blockedbyboss"); return false; }
             if (!p.IsTeleportable(portalAllowsAll)) { p.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return false; }
             return true;
         }
