@@ -281,11 +281,11 @@ namespace Meldador.Equip
             // Color.clear means "not cached yet", so the first button seen supplies the default
             // colours.
             if (_normal == Color.clear) { _normal = cb.normalColor; _highlight = cb.highlightedColor; }
-            Color n = unfit ? new Color(0.80f, 0.20f, 0.20f, 0.50f) : _normal;
-            Color hp = unfit ? new Color(0.90f, 0.30f, 0.30f, 0.70f) : _highlight;
-            if (cb.normalColor != n || cb.highlightedColor != hp)
+            Color normal = unfit ? new Color(0.80f, 0.20f, 0.20f, 0.50f) : _normal;
+            Color highlight = unfit ? new Color(0.90f, 0.30f, 0.30f, 0.70f) : _highlight;
+            if (cb.normalColor != normal || cb.highlightedColor != highlight)
             {
-                cb.normalColor = n; cb.highlightedColor = hp;
+                cb.normalColor = normal; cb.highlightedColor = highlight;
                 // ColorBlock is a struct, so the changed copy must be assigned back.
                 button.colors = cb;
             }
