@@ -88,8 +88,8 @@ namespace Meldador.Storage
             if (cd == null || cd.m_drops == null) return null;
             foreach (var dr in cd.m_drops)
             {
-                var id = dr != null && dr.m_prefab != null ? dr.m_prefab.GetComponent<ItemDrop>() : null;
-                if (id != null && id.m_itemData != null && id.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) return id;
+                var itemDrop = dr != null && dr.m_prefab != null ? dr.m_prefab.GetComponent<ItemDrop>() : null;
+                if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) return itemDrop;
             }
             return null;
         }
