@@ -29,8 +29,8 @@ namespace Meldador.Convenience {
                 bool cheated = ProdChests.QueuedCheated(nv.GetZDO());
                 bool blocked;
                 int n = ProdChests.Deposit(chests, conv.m_to.gameObject, stack, cheated, out blocked);
-                // When chests are at capacity, the remainder is queued with ProdDefer and counts
-                // as stored.
+                // While a remote chest has yet to answer, the remainder is queued with ProdDefer and
+                // counts as stored.
                 if (stack - n > 0 && blocked && ProdDefer.Add(nv.GetZDO(), conv.m_to.gameObject, stack - n, cheated))
                     n = stack;
                 if (n <= 0)
